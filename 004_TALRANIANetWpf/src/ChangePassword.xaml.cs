@@ -1,0 +1,36 @@
+using System.Collections.Concurrent;
+using System.Net.Sockets;
+using System.Timers;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Forms;
+using TALRANIA.ProtocolFraming;
+using TALRANIA.ProtocolFraming.RemoteTrading;
+using TALRANIA.Net.Communication;
+using Application = System.Windows.Application;
+using SelectionMode = System.Windows.SelectionMode;
+using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using TextBox = System.Windows.Controls.TextBox;
+using ListBox = System.Windows.Controls.ListBox;
+using ComboBox = System.Windows.Controls.ComboBox;
+using USER_INTERFACE.Class;
+using System.Net.Http;
+using Microsoft.Web.WebView2.Core;
+
+namespace TALRANIA.Net.Wpf
+{
+    /// <summary>
+    /// Interaction logic for ChangePassword.xaml
+    /// </summary>
+    public partial class ChangePassword : Window
+    {
+        /// <summary>
+        /// This window only builds its XAML, which holds an empty grid. The password fields and
+        /// checks are in ChangePasswordLayout.
+        /// </summary>
+        public ChangePassword()
+        {
+            InitializeComponent();
+        }
+    }
+}
