@@ -10,6 +10,7 @@ using System.Text;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using TALRANIA.SocketScreen;
+using Mono.Security.Cryptography;
 
 namespace TALRANIA.SecureMultiSocket
 {
@@ -177,33 +178,10 @@ namespace TALRANIA.SecureMultiSocket
             }
         }
 
+        // The one-argument form sends on channel 0, numbered and masked like every other channel.
         public override void SendData(Byte[] transmitedData)
         {
-            lock (_TransmitedData)
-            {
-                PutMasker(transmitedData, -1);
-                _tx_data.Clear();
-                _tx_data.PutByte(0x16); // SYN 
-                _tx_data.PutByte(0x10); // DLE 
-                _tx_data.PutByte(0x01); // SOH
-                _tx_data.PutByte(0xff); //
-                _tx_data.PutByte(0xff); // serial num
-                _tx_data.PutByte(0xff); //
-                _tx_data.PutByte(0xff); //
-                _tx_data.PutByte(0x10); // DLE
-                _tx_data.PutByte(0x02); // STX
-                for (int i = 0; i < transmitedData.Length; i++)
-                {
-                    if (transmitedData[i] == 0x10)
-                        _tx_data.PutByte(0x10);
-                    _tx_data.PutByte(transmitedData[i]);
-                }
-
-                _tx_data.PutByte(0x10);
-                _tx_data.PutByte(0x03);
-
-                _TransmitedData.Add(_tx_data.GetByteStream(), DummySeqNum++);
-            }
+            SendData(transmitedData, DummySeqNum++, 0);
         }
 
 
@@ -291,8 +269,11 @@ namespace TALRANIA.SecureMultiSocket
                 _tx_control.PutInt64Dle(connectionId);
 
                 String debugKey = "DH SEND Key : ";
-                if (keyExchanged.Length == 128)
+                if (keyExchanged.Length <= 128)
                 {
+                    // A public key with leading zero bytes comes out shorter; pad it to its 128 bytes.
+                    for (int i = keyExchanged.Length; i < 128; i++)
+                        _tx_control.PutByteDle(0);
                     for (int i = 0; i < keyExchanged.Length; i++)
                     {
                         _tx_control.PutByteDle(keyExchanged[i]);

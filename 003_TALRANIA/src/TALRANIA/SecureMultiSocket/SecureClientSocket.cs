@@ -74,10 +74,26 @@ namespace TALRANIA.SecureMultiSocket
 
     private void execute_thread_secured()
     {
+      run_thread(ProcessSecured);
     }
 
     private void execute_thread_udp()
     {
+      run_thread(ProcessUdp);
+    }
+
+    // Runs process the way execute_thread runs Process, until the thread is stopped.
+    private void run_thread(Action process)
+    {
+      while (_ThreadState != eThreadState.ThreadStopped)
+      {
+        if (_ThreadState == eThreadState.ThreadRunning)
+        {
+          try { process(); }
+          catch (System.Exception) { }
+        }
+        Thread.Sleep(1);
+      }
     }
 
     private void create_thread()

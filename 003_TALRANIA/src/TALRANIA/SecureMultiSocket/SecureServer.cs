@@ -43,10 +43,39 @@ namespace TALRANIA.SecureMultiSocket {
         public SecureServer(int listenerCount, int port) {
             _socklisten = new TcpListener(IPAddress.Any, port);
             _port = port;
+            Listen();
         }
         public SecureServer(int port) {
             _socklisten = new TcpListener(IPAddress.Any, port);
             _port = port;
+            Listen();
+        }
+
+        // Accepted sockets wait here, authenticating, until their IDN groups them into a client.
+        AppSocketRunner _lobby = new AppSocketRunner();
+
+        private void Listen() {
+            _socklisten.Start();
+            _port = ((IPEndPoint)_socklisten.LocalEndpoint).Port;
+            _socklisten.BeginAcceptTcpClient(OnAccept, null);
+        }
+
+        private void OnAccept(IAsyncResult ar) {
+            TcpClient client;
+            try {
+                client = _socklisten.EndAcceptTcpClient(ar);
+                _socklisten.BeginAcceptTcpClient(OnAccept, null);
+            } catch (ObjectDisposedException) {
+                return;
+            } catch (SocketException) {
+                return;
+            }
+            AppSocket sock = new AppSocket(client, false);
+            sock.OnIdn += new EventHandler<IdnDataEventArgs>(OnReceiveFromClientOnIdn);
+            if (sock.AuthenticateAsServer())
+                _lobby.AddSocket(sock);
+            else
+                sock.Dispose();
         }
 
         ~SecureServer() {
@@ -59,6 +88,8 @@ namespace TALRANIA.SecureMultiSocket {
         }
 
         protected virtual void Dispose(bool disposing) {
+            _socklisten.Stop();
+            _lobby.Dispose();
             for (int i = 0; i < ServerSockets.Count; i++) {
                 SecureServerSocket s = (SecureServerSocket)ServerSockets[i];
                 // Prepare for exiting.
@@ -91,6 +122,8 @@ namespace TALRANIA.SecureMultiSocket {
         private void OnReceiveFromClientOnIdn(object sender, IdnDataEventArgs e) {
             SecureServerSocket ownedClient = GetClientOf(e.IdnData);
             ISocket wrappedServerSocket = sender as ISocket;
+            // From here on the client's SecureServerSocket processes it.
+            _lobby.DropSocket(wrappedServerSocket);
             if (ownedClient == null) {
                 // Add to our owned Client Sockets.
                 ownedClient = new SecureServerSocket(e.IdnData);

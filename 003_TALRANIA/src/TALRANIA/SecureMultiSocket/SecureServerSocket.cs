@@ -271,11 +271,15 @@ namespace TALRANIA.SecureMultiSocket
                 checkSequence.Add(new bool[256]);
 
             // A sequence number is accepted once. A later packet with the same number is dropped
-            // before any event is raised and is not acknowledged.
+            // before any event is raised and is not acknowledged, until the number comes round
+            // again: accepting a number forgets the one half the 16-bit range ahead.
             if (checkSequence[sequenceHi][sequenceLo])
                 return;
             else
                 checkSequence[sequenceHi][sequenceLo] = true;
+            Int32 ahead = (sequence + 32768) & 0xffff;
+            if (ahead / 256 < checkSequence.Count)
+                checkSequence[ahead / 256][ahead % 256] = false;
 
             //*********************************
             //Fire the event according the defined channel
