@@ -187,9 +187,9 @@ namespace TALRANIA.Net.Communication
         public void RequestClientPortfolioDetail(DateTime date, string clientId)
         {
             RTClientPortfolioDetailDataRequest rd = new RTClientPortfolioDetailDataRequest();
-            // No culture is given, so the current culture supplies the '/' date separator. Under
-            // the invariant culture the result has the shape "03/05/24", with a two-digit year.
-            rd.Date = date.ToString(@"MM/dd/yy");
+            // The invariant culture keeps the '/' separator, so the date is sent as "03/05/24"
+            // whatever the machine's locale.
+            rd.Date = date.ToString(@"MM/dd/yy", CultureInfo.InvariantCulture);
             rd.ClientId = clientId;
 
             this._socket.SendDataRT(_rt_framing.CreateFrame(rd));
@@ -361,7 +361,7 @@ namespace TALRANIA.Net.Communication
             rd.BuySell = "";
             rd.StockId = "";
             rd.OrderPrice = "";
-            rd.Custom = "88";
+            rd.Custom = custom;
             rd.OrderExpire = "";
             rd.Advertising = "";
             // This ToString uses the current culture, unlike the version numbers elsewhere, which
