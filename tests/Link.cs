@@ -14,7 +14,7 @@ namespace TALRANIA.Tests
         public readonly SecureServer Listener = new SecureServer(0);
         public readonly SecureClientSocket Client;
         public SecureServerSocket Server;
-        public readonly Inbox ClientRt = new Inbox(), ServerRt = new Inbox(), ServerData = new Inbox();
+        public readonly Inbox ClientRt = new Inbox(), ServerRt = new Inbox(), ServerIqp = new Inbox(), ServerData = new Inbox();
 
         public Link(Action<SecureClientSocket> addSockets = null)
         {
@@ -23,6 +23,7 @@ namespace TALRANIA.Tests
             {
                 Server = (SecureServerSocket)e.Client;
                 Server.OnReceiveDataRT += (o, r) => ServerRt.Add(r);
+                Server.OnReceiveDataIqp += (o, r) => ServerIqp.Add(r);
                 Server.OnReceiveData += (o, r) => ServerData.Add(r);
                 joined.Set();
             };
