@@ -1,5 +1,4 @@
 using System;
-using System.Collections.ObjectModel;
 using System.Net;
 
 namespace TALRANIA.SecureMultiSocket
@@ -10,17 +9,13 @@ namespace TALRANIA.SecureMultiSocket
     public interface ISocket : IDisposable
     {
         event EventHandler<ReceiveEventArgs> OnReceiveData;
-        event EventHandler<ConnectedEventArgs> OnConnected;
-        event EventHandler<DisconnectedEventArgs> OnDisconnected;
 
         IPAddress RemoteHost { get; set; }
         int RemotePort { get; set; }
         string RemoteId { get; }
         IPAddress Localhost { get; set; }
         int LocalPort { get; set; }
-        string LocalId { get; }
         object UserInterface { get; set; }
-        object LinkedObject { get; set; }
         bool Connected { get; }
         bool Sending { get; }
         int XmtQueueCount { get; }
@@ -31,7 +26,6 @@ namespace TALRANIA.SecureMultiSocket
         bool Disconnect();
         void SendData(byte[] transmitedData);
         void Process();
-        bool AuthenticateAsServer();
     }
 
     /// <summary>
@@ -39,13 +33,6 @@ namespace TALRANIA.SecureMultiSocket
     /// </summary>
     public interface IMultiSocket : ISocket
     {
-        event EventHandler<NewClientEventArgs> OnNewConnection;
-        event EventHandler<DisconnectedEventArgs> OnConnectionDropped;
-
-        int ConnectionCount { get; }
-        Collection<ISocket> Connections { get; }
-        int AddSocket(ISocket socket);
-        void DropSocket(ISocket socket);
     }
 
     public interface IS21Socket

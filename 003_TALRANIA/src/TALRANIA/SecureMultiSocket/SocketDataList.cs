@@ -4,19 +4,16 @@ using System.Collections.ObjectModel;
 namespace TALRANIA.SecureMultiSocket
 {
     /// <summary>
-    /// One whole frame waiting to be written, with the sequence number it was queued under.
+    /// One whole frame waiting to be written.
     /// </summary>
     public class SocketData
     {
-        public SocketData(byte[] data, short sequence)
+        public SocketData(byte[] data)
         {
             Data = new Collection<byte>(data);
-            Sequence = sequence;
         }
 
         public Collection<byte> Data { get; }
-
-        public short Sequence { get; }
 
         public byte[] GetDataBytes()
         {
@@ -39,9 +36,12 @@ namespace TALRANIA.SecureMultiSocket
 
         public int TotalBytesCount { get; private set; }
 
+        /// <summary>
+        /// Queues a frame; the sequence number it was built under is not kept.
+        /// </summary>
         public void Add(byte[] data, short sequence)
         {
-            _items.Add(new SocketData(data, sequence));
+            _items.Add(new SocketData(data));
             TotalBytesCount += data.Length;
         }
 
