@@ -8,12 +8,10 @@ using TALRANIA.ProtocolFraming;
 using TALRANIA.ProtocolFraming.RemoteTrading;
 using TALRANIA.Net.Communication;
 using Application = System.Windows.Application;
-using SelectionMode = System.Windows.SelectionMode;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using TextBox = System.Windows.Controls.TextBox;
 using ListBox = System.Windows.Controls.ListBox;
 using ComboBox = System.Windows.Controls.ComboBox;
-using USER_INTERFACE.Class;
 using System.Net.Http;
 using Microsoft.Web.WebView2.Core;
 
@@ -25,8 +23,7 @@ namespace TALRANIA.Net.Wpf
     public partial class ChangePassword : Window
     {
         /// <summary>
-        /// This window only builds its XAML, which holds an empty grid. The password fields and
-        /// checks are in ChangePasswordLayout.
+        /// The window shows ChangePasswordLayout, which holds the password fields and checks.
         /// </summary>
         public ChangePassword()
         {

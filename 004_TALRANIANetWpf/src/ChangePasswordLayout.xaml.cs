@@ -13,12 +13,10 @@ using TALRANIA.ProtocolFraming.RemoteTrading;
 using TALRANIA.Net.Communication;
 using System.Windows.Input;
 using Application = System.Windows.Application;
-using SelectionMode = System.Windows.SelectionMode;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using TextBox = System.Windows.Controls.TextBox;
 using ListBox = System.Windows.Controls.ListBox;
 using ComboBox = System.Windows.Controls.ComboBox;
-using USER_INTERFACE.Class;
 
 namespace TALRANIA.Net.Wpf
 {

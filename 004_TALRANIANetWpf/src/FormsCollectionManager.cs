@@ -103,7 +103,7 @@ namespace TALRANIA.Net.Wpf
             {(int)EnumS21FormType.Form024OrderAdvSell,new StFormList((int)EnumS21FormType.Form024OrderAdvSell,typeof(OrderAdvSellLayout).ToString(),
                     "Advertisement Sell", FormsCollectionManager.S21FormCategories.IsOrderType,new System.Windows.Size(800,450), true,true)},
             
-            {(int)EnumS21FormType.Form025OrderMatrixLayout,new StFormList((int)EnumS21FormType.Form025OrderMatrixLayout,typeof(OrderMatrixLayout).ToString(),"Matrix Order", 
+            {(int)EnumS21FormType.Form025OrderMatrixLayout,new StFormList((int)EnumS21FormType.Form025OrderMatrixLayout,typeof(OrderMatrix).ToString(),"Matrix Order", 
                 FormsCollectionManager.S21FormCategories.IsOrderType,new System.Windows.Size(650,400),true,true)},
             
             {(int)EnumS21FormType.FormChangePassword,new StFormList((int)EnumS21FormType.FormChangePassword,typeof(ChangePasswordLayout).ToString(),"Change Password", 
@@ -112,15 +112,19 @@ namespace TALRANIA.Net.Wpf
             {(int)EnumS21FormType.FormChangePin,new StFormList((int)EnumS21FormType.FormChangePin,typeof(ChangePINLayout).ToString(),"Change PIN", FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(350,200),true,true)},
             {(int)EnumS21FormType.Form033ForgetPin,new StFormList((int)EnumS21FormType.Form033ForgetPin,typeof(ForgotPINLayout).ToString(),"Forgot PIN", FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(350,300),true,true)},
 
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {(int)EnumS21FormType.Form040SmartOrderlist,new StFormList((int)EnumS21FormType.Form040SmartOrderlist,typeof(SmartOrderListLayout).ToString(),"Smart Order List"
                 , FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(800,500),true,false)},
             
+#endif
             {(int)EnumS21FormType.Form041SmartBuy,new StFormList((int)EnumS21FormType.Form041SmartBuy,typeof(SmartOrderBuyLayout).ToString(),"Smart Buy"
                 , FormsCollectionManager.S21FormCategories.IsOrderType,new System.Windows.Size(800,470),true,false)},
             
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {(int)EnumS21FormType.Form042SmartSell,new StFormList((int)EnumS21FormType.Form042SmartSell,typeof(SmartOrderSellLayout).ToString(),"Smart Sell"
                 , FormsCollectionManager.S21FormCategories.IsOrderType,new System.Windows.Size(800,500),true,false)},
             
+#endif
             {(int)EnumS21FormType.Form043SmartOrderOCO,new StFormList((int)EnumS21FormType.Form043SmartOrderOCO,typeof(SmartOrderOCOLayout).ToString(),
                     "Smart One Cancel Other", 
                 FormsCollectionManager.S21FormCategories.IsOrderType,new System.Windows.Size(800,500),true,false)},
@@ -128,9 +132,11 @@ namespace TALRANIA.Net.Wpf
             {(int)EnumS21FormType.Form044SmartPortfolio,new StFormList((int)EnumS21FormType.Form044SmartPortfolio,typeof(SmartOrderPortfolioLayout).ToString(),"Smart Portfolio"
                 , FormsCollectionManager.S21FormCategories.IsOrderType,new System.Windows.Size(800,500),true,false)},
             
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {(int)EnumS21FormType.Form045SmartTrailingSell,new StFormList((int)EnumS21FormType.Form045SmartTrailingSell,typeof(SmartOrderTrailingLayout).ToString(),
                     "Smart Trailing Sell", FormsCollectionManager.S21FormCategories.IsOrderType,new System.Windows.Size(800,500),true,false)},
 
+#endif
             {(int)EnumS21FormType.Form101Portfolio,new StFormList((int)EnumS21FormType.Form101Portfolio,typeof(PortfolioLayout).ToString(),"Portfolio", 
                 FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(800,550),true,false)},
 
@@ -155,12 +161,15 @@ namespace TALRANIA.Net.Wpf
             {301,new StFormList(301,typeof(TradeDoneLayout).ToString(),"Trade Done", 
                 FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(734,714),true,false)},
 
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {302,new StFormList(302,typeof(BrokerTrxDetailLayout).ToString(),
                     "Trades by Broker", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(500,500),true,false)},
 
+#endif
             {303,new StFormList(303,typeof(StockTrxDetailLayout).ToString(),
                     "Trades by Stock", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(550,450),true,false)},
 
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {304,new StFormList(304,typeof(StockBrokerSumLayout).ToString(),
                     "Stock Broker Summary", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(800,450),true,false)},
 
@@ -178,9 +187,11 @@ namespace TALRANIA.Net.Wpf
             {310,new StFormList(310,typeof(NetBuySellStockForeignLayout).ToString(),
                 "Net Buy Sell Stock Foreign", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(950,600),true,false)},
 
+#endif
             {311,new StFormList(311,typeof(NetBuySellStockAllLayout).ToString(),
                 "Net Buy Sell Stock", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(950,600),true,false)},
 
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {312,new StFormList(312,typeof(NetBuySellBrokerAllLayout).ToString(),
                 "Net Buy Sell Broker", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(950,600),true,false)},
 
@@ -190,18 +201,22 @@ namespace TALRANIA.Net.Wpf
             {320,new StFormList(320,typeof(MarketSummaryLayout).ToString(),
                 "Market Summary", FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(480,600),true,false)},
 
+#endif
             {(int)EnumS21FormType.Form330OrderTracking,new StFormList((int)EnumS21FormType.Form330OrderTracking,typeof(OrderTrackingLayout).ToString(),"Order Tracking",
                 FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(800,450),true,false)},
             
             {340,new StFormList(340,typeof(ChartGridLayout).ToString(),"Historical Stock Table", 
                 FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(800,450),true,false)},
             
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {(int)EnumS21FormType.Form400WebReport,new StFormList((int)EnumS21FormType.Form400WebReport,typeof(WebReportLayout).ToString(),"Web Report", 
                 FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(900,600),true,true)},
 
-            {(int)EnumS21FormType.Form410ForgetPin,new StFormList((int)EnumS21FormType.Form410ForgetPin,typeof(ForgetPinLayout).ToString(),"Forget PIN", 
+#endif
+            {(int)EnumS21FormType.Form410ForgetPin,new StFormList((int)EnumS21FormType.Form410ForgetPin,typeof(ForgotPINLayout).ToString(),"Forget PIN", 
                 FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(500,570),true,true)},
 
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {421,new StFormList(421,typeof(ChartLayout).ToString(),"Advanced Intraday Chart"
                 , FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(900,600),true,false)},
 
@@ -221,21 +236,25 @@ namespace TALRANIA.Net.Wpf
             {432,new StFormList(432,typeof(StockScreenerLayout).ToString(),
                     "Stock Screener", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(900,600),true,false)},
 
+#endif
             {451,new StFormList(451,typeof(CompanyProfileLayout).ToString(),
                     "Company Profile", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(900,600),true,false)},
 
             {452,new StFormList(452,typeof(IncomeStatementLayout).ToString(),
                     "Income Statement", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(900,600),true,false)},
 
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {453,new StFormList(453,typeof(IncomeStatementCompareLayout).ToString(),
                     "Income Statement Compare", FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(900,600),true,false)},
 
             {471,new StFormList(471,typeof(TradingResourcesLayout).ToString(),
                     "Trading Resources", FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(900,600),true,false)},
 
+#endif
             {(int)EnumS21FormType.Form500StockView,new StFormList((int)EnumS21FormType.Form500StockView,typeof(FavStocksLayout).ToString(),"Favorite Stock", 
                 FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(900,400),true,false)},
 
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {510,new StFormList(510,typeof(StockValuationLayout).ToString(),"Stock Valuation", 
                 FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(800,600),true,false)},
 
@@ -265,28 +284,33 @@ namespace TALRANIA.Net.Wpf
             {528,new StFormList(528, typeof(IDXSubIndustryCardsLayout).ToString(), "IDX SubIndustry Cards",
                 FormsCollectionManager.S21FormCategories.Singleton, new System.Windows.Size(850, 600), true, false)},
             
+#endif
             {529,new StFormList(529,typeof(TradingCalculatorLayout).ToString(),
                 "Trading Calculator", FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(430,550),true,false)},
 
             {530,new StFormList(530,typeof(PivotCalculatorLayout).ToString(),
                 "Pivot Calculator", FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(800,450),true,false)},
 
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {531,new StFormList(531,typeof(HighLowPerfomanceLayout).ToString(),
                 "HighLow Perfomance", FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(800,450),true,false)},
 
             {532,new StFormList(532,typeof(StockETFLayout).ToString(),
                 "Stock ETF", FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(800,450),true,false)},
 
+#endif
             {561,new StFormList(561,typeof(Top20StocksLayout).ToString(),
                 "Top 20 Stocks", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(900,600),true,false)},
 
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {562,new StFormList(562,typeof(Top20BrokersLayout).ToString(),
                 "Top 20 Brokers", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(700,600),true,false)},
 
+#endif
             {(int)EnumS21FormType.Form600OrderBook,new StFormList((int)EnumS21FormType.Form600OrderBook,typeof(OrderBookLayout).ToString(),"Order Book"
                 , FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(325,340),true,false)},
 
-            {601,new StFormList(601,typeof(ComboLayout).ToString(),"Stock Book", 
+            {601,new StFormList(601,typeof(OrderBookRedis).ToString(),"Stock Book", 
                 FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(600,450),true,false)},
 
             {602,new StFormList(602,typeof(OrderBookEtfLayout).ToString(),"Order Book ETF", 
@@ -300,6 +324,7 @@ namespace TALRANIA.Net.Wpf
             {700,new StFormList(700,typeof(LivetradeLayout).ToString(),"Live Trade"
                 , FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(550,680),true,false)},
 
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {701,new StFormList(701,typeof(LivetradeRedis).ToString(),"Live Trade Redis", 
                 FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(550,680),true,false)},
 
@@ -309,9 +334,11 @@ namespace TALRANIA.Net.Wpf
             {801,new StFormList(801,typeof(CurrencyLayout).ToString(),"Currency", 
                 FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(800,450),true,false)},
 
+#endif
             {802,new StFormList(802,typeof(NewsIqpLayout).ToString(),"News Iqp", 
                 FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(800,450),true,false)},
 
+#if INCLUDE_UNWRITTEN_SCREENS // not written: nothing in the first commit says what they show or where it comes from
             {803,new StFormList(803,typeof(RegionalIndexLayout).ToString(),"Regional Index", 
                 FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(800,450),true,false)},
 
@@ -353,6 +380,7 @@ namespace TALRANIA.Net.Wpf
 
             
 
+#endif
             {998,new StFormList(998,typeof(ActivityLayout).ToString(),"Activity", 
                 FormsCollectionManager.S21FormCategories.Singleton,new System.Windows.Size(600,500),true,false)},
 
@@ -439,10 +467,9 @@ namespace TALRANIA.Net.Wpf
         {
             if (formList.ContainsKey(formNumber))
             {
-                // Drops the first 12 characters of the full type name to build the child's Name. A
-                // Name shorter than 12 characters throws ArgumentOutOfRangeException. Generic
-                // screens then append their copy number, so copy 2 gets the suffix "2".
-                string childName = ((StFormList)formList[formNumber]).Name.Remove(0, 12);
+                // The class name, the full type name without its namespace, is the child's Name.
+                // Generic screens then append their copy number, so copy 2 gets the suffix "2".
+                string childName = ((StFormList)formList[formNumber]).Name.Split('.').Last();
                 int duplicate = 1;
 
                 var formCategories = (int)((StFormList)formList[formNumber]).Category;
@@ -600,7 +627,7 @@ namespace TALRANIA.Net.Wpf
         {
             if (formList.ContainsKey(formNumber))
             {
-                string childName = ((StFormList)formList[formNumber]).Name.Remove(0, 12);
+                string childName = ((StFormList)formList[formNumber]).Name.Split('.').Last();
                 int duplicate = 1;
 
                 var formCategories = (int)((StFormList)formList[formNumber]).Category;
@@ -851,7 +878,7 @@ namespace TALRANIA.Net.Wpf
             int formNumber = Child.FormNumber;
             if (formList.ContainsKey(formNumber))
             {
-                string childName = ((StFormList)formList[formNumber]).Name.Remove(0, 12);
+                string childName = ((StFormList)formList[formNumber]).Name.Split('.').Last();
                 int duplicate = GetFromCount(formNumber);
                 childName += duplicate.ToString();
 
@@ -902,7 +929,7 @@ namespace TALRANIA.Net.Wpf
             int formNumber = Child.FormNumber;
             if (formList.ContainsKey(formNumber))
             {
-                string childName = ((StFormList)formList[formNumber]).Name.Remove(0, 12);
+                string childName = ((StFormList)formList[formNumber]).Name.Split('.').Last();
                 int duplicate = GetFromCount(formNumber);
                 childName += duplicate.ToString();
 
@@ -938,7 +965,7 @@ namespace TALRANIA.Net.Wpf
 
         /// <summary>
         /// An empty code falls back to App.StockDefault. Tag is the form number. For 600, 601 and
-        /// 200 the content must be OrderBookLayout, ComboLayout or OrderListLayaout respectively,
+        /// 200 the content must be OrderBookLayout, OrderBookRedis or OrderListLayaout respectively,
         /// or the cast throws InvalidCastException. SetCode runs afterwards for every tag, those
         /// three included.
         /// </summary>
@@ -954,7 +981,7 @@ namespace TALRANIA.Net.Wpf
             }
             else if (Tag == 601)
             {
-                ((ComboLayout)child).GetData(code, "RG");
+                ((OrderBookRedis)child).GetData(code, "RG");
             }
             else if (Tag == 200)
             {

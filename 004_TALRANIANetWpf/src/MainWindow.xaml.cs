@@ -3,8 +3,6 @@ using Newtonsoft.Json;
 using TALRANIA.Layout;
 using TALRANIA.Net.Data;
 using TALRANIA.ProtocolFraming.RemoteTrading;
-using TALRANIA.ProtocolFraming.TradingFeed;
-using TALRANIA.SecureMultiSocket.Requests;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -122,6 +120,7 @@ namespace TALRANIA.Net.Wpf {
 
             //all order freq
             App.DSetTALRANIA.OnMIAllTradeList += DSetTALRANIA_OnMIAllTradeList;
+            App.DSetTALRANIA.OnAllOrderLastData += DSetTALRANIA_OnAllOrderLastData;
 
             //login 
             App.DSetTALRANIA.OnLogPinAccepted += DSetTALRANIA_OnLogPinAccepted;
@@ -1163,7 +1162,7 @@ namespace TALRANIA.Net.Wpf {
 
         public void PubDisplayFormSerach(string name, int tag) {
             if (tag == 999) {
-                mnuAccountInfo_Click(null, null);
+                FormsCollectionManager.DisplayForm(tag);
             } else if (tag == 921) {
                 PrintOrderList_Click(null, null);
             } else if (tag == 922) {
@@ -1383,7 +1382,7 @@ namespace TALRANIA.Net.Wpf {
                 }
                 var formData = "";
                 if (chidd.Name.Contains("StockBook")) {
-                    formData = ((ComboLayout)chidd.Content).GetLastStock();
+                    formData = ((OrderBookRedis)chidd.Content).GetLastStock();
                 } else {
                     formData = FormsCollectionManager.GetCode(chidd.Content, chidd.FormNumber);
                 }
@@ -1401,7 +1400,7 @@ namespace TALRANIA.Net.Wpf {
                 }
                 var formData = "";
                 if (chidd.Name.Contains("StockBook")) {
-                    formData = ((ComboLayout)chidd.Content).GetLastStock();
+                    formData = ((OrderBookRedis)chidd.Content).GetLastStock();
                 } else {
                     formData = FormsCollectionManager.GetCode(chidd.Content, chidd.FormNumber);
                 }
@@ -1766,7 +1765,7 @@ namespace TALRANIA.Net.Wpf {
             int ss = 0;
             int.TryParse(e.Tag, out ss);
             PubDisplayFormSerach(e.Code, ss);
-            SearchBoxSide.Clear();
+            SearchBox.Clear();
         }
 
         private void SearchBoxSide_SelectedIndexChanged(object sender, SearchTextBox.SelectionIndexChangedEventArgs e) {
@@ -1920,6 +1919,7 @@ namespace TALRANIA.Net.Wpf {
         }
 
         public class Child {
+            public enum EnumMdiType { Mdi = 0, Win = 1 }
             public int FormNumber { get; set; }
             public string Code { get; set; }
             public double Top { get; set; }

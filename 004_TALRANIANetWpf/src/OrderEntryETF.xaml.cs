@@ -72,12 +72,12 @@ namespace TALRANIA.Net.Wpf
 
         private void BuySend_Click(object sender, RoutedEventArgs e)
         {
-            App.SendOrderEFF(cboClient.Text, "Redeem", OrderBook.GetStock(), txtBalance.Text);
+            App.SendOrderEFF(cboClient.Text, "Subscribe", OrderBook.GetStock(), txtBalance.Text);
         }
 
         private void SellSend_Click(object sender, RoutedEventArgs e)
         {
-            App.SendOrderEFF(cboClient.Text, "Subscribe", OrderBook.GetStock(), txtBalance.Text);
+            App.SendOrderEFF(cboClient.Text, "Redeem", OrderBook.GetStock(), txtBalance.Text);
         }
     }
 }

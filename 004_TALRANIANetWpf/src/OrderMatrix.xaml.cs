@@ -12,7 +12,7 @@ namespace TALRANIA.Net.Wpf
     /// <summary>
     /// Interaction logic for OrderMatrix.xaml
     /// </summary>
-    public partial class OrderMatrix : Window
+    public partial class OrderMatrix : UserControl
     {
         private string ClientCategory = "";
         private bool NoApprove;
@@ -111,6 +111,11 @@ namespace TALRANIA.Net.Wpf
         }
 
         private void Close_Click(object sender, RoutedEventArgs e) { Close(); }
+
+        /// <summary>
+        /// The screen is hosted as catalogue form 25, so closing it closes that form.
+        /// </summary>
+        private void Close() { FormsCollectionManager.CloseFormExiting(25); }
 
         #endregion
 

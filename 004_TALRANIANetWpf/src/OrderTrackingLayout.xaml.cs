@@ -1,6 +1,5 @@
 using TALRANIA.Net;
 using TALRANIA.Net.Data;
-using TALRANIA.Net.NEO;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;

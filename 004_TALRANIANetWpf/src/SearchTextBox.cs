@@ -114,6 +114,11 @@ namespace TALRANIA.Net.Wpf
 
 		public readonly List<Data> Items;
 
+		static SearchTextBox()
+		{
+			DefaultStyleKeyProperty.OverrideMetadata(typeof(SearchTextBox), new FrameworkPropertyMetadata(typeof(SearchTextBox)));
+		}
+
 		public SearchTextBox()
 		{
 			Items = new List<Data>();

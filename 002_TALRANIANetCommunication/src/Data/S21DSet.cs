@@ -38,8 +38,27 @@ namespace TALRANIA.Net.Data
                 Client = new ClientDataTable(), Client_Cash = new Client_CashDataTable(),
                 Client_Stock = new Client_StockDataTable(), Order = new OrderDataTable(),
                 OrderBook = new OrderBookDataTable(), Quote = new QuoteDataTable(), RTUser = new RTUserDataTable(),
-                Stock = new StockDataTable(), Board = new BoardDataTable() });
+                Stock = new StockDataTable(), Board = new BoardDataTable(), Fraksi, Broker, Trade });
         }
+
+        /// <summary>
+        /// A table of text columns whose first column is its key.
+        /// </summary>
+        static DataTable PlainTable(string name, params string[] columns)
+        {
+            DataTable table = new DataTable(name) { Locale = CultureInfo.InvariantCulture };
+            foreach (string column in columns)
+                table.Columns.Add(column).DefaultValue = "";
+            table.PrimaryKey = new[] { table.Columns[0] };
+            return table;
+        }
+
+        /// <summary>
+        /// The tick-size table: the tick of prices from FromPrice up to the next row's FromPrice.
+        /// </summary>
+        public DataTable Fraksi { get; } = PlainTable("Fraksi", "FromPrice", "Fraksi");
+        public DataTable Broker { get; } = PlainTable("Broker", "BrokerID", "BrokerName");
+        public DataTable Trade { get; } = PlainTable("Trade", "TradeID", "TradeTime", "OrderID", "ClientID", "StockID", "BoardID", "BuySell", "Price", "Lot");
 
         public ClientDataTable Client { get; }
         public Client_CashDataTable Client_Cash { get; }
@@ -339,6 +358,7 @@ namespace TALRANIA.Net.Data
             Client_Stock.Clear();
             Order.Clear();
             RTUser.Clear();
+            Trade.Clear();
         }
 
         public void SendRTCheckConnectData()

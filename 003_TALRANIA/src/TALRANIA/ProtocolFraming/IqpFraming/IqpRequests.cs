@@ -10,6 +10,10 @@ namespace TALRANIA.ProtocolFraming.IqpFraming
         {
         }
 
+        public IqpTop20Request(RTData data) : base(data, KindCode)
+        {
+        }
+
         public string Top20Type { get => Get(0); set => Set(0, value); }
     }
 
@@ -18,6 +22,10 @@ namespace TALRANIA.ProtocolFraming.IqpFraming
         public const string KindCode = "QUOTE";
 
         public IqpQuoteRequest() : base(KindCode)
+        {
+        }
+
+        public IqpQuoteRequest(RTData data) : base(data, KindCode)
         {
         }
 
@@ -30,6 +38,10 @@ namespace TALRANIA.ProtocolFraming.IqpFraming
         public const string KindCode = "BOOK";
 
         public IqpOrderBookRequest() : base(KindCode)
+        {
+        }
+
+        public IqpOrderBookRequest(RTData data) : base(data, KindCode)
         {
         }
 
@@ -47,6 +59,10 @@ namespace TALRANIA.ProtocolFraming.IqpFraming
         public const string KindCode = "INTEREST";
 
         public IqpInterestRequest() : base(KindCode)
+        {
+        }
+
+        public IqpInterestRequest(RTData data) : base(data, KindCode)
         {
         }
 

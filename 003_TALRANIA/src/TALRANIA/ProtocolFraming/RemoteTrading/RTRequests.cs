@@ -8,6 +8,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         {
         }
 
+        public RTLogOnData(RTData data) : base(data, KindCode)
+        {
+        }
+
         public string UserId { get => Get(0); set => Set(0, value); }
         public string Password { get => Get(1); set => Set(1, value); }
         public string TerminalId { get => Get(2); set => Set(2, value); }
@@ -20,6 +24,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         public const string KindCode = "PIN";
 
         public RTLogOnPin() : base(KindCode)
+        {
+        }
+
+        public RTLogOnPin(RTData data) : base(data, KindCode)
         {
         }
 
@@ -69,6 +77,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         {
         }
 
+        public RTOrderWithdrawData(RTData data) : base(data, KindCode)
+        {
+        }
+
         public string OrderId { get => Get(0); set => Set(0, value); }
         public string Status { get => Get(1); set => Set(1, value); }
         public string UserId { get => Get(2); set => Set(2, value); }
@@ -80,6 +92,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         public const string KindCode = "ORDER";
 
         public RTOrderSaveDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTOrderSaveDataRequest(RTData data) : base(data, KindCode)
         {
         }
 
@@ -146,6 +162,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         {
         }
 
+        public RTClientPortfolioHeaderDataRequest(RTData data) : base(data, KindCode)
+        {
+        }
+
         public string ClientId { get => Get(0); set => Set(0, value); }
     }
 
@@ -154,6 +174,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         public const string KindCode = "CHKCON";
 
         public RTCheckConnectDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTCheckConnectDataRequest(RTData data) : base(data, KindCode)
         {
         }
 
@@ -166,6 +190,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         public const string KindCode = "STOCKS";
 
         public RTAllStockDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTAllStockDataRequest(RTData data) : base(data, KindCode)
         {
         }
 
@@ -202,6 +230,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         {
         }
 
+        public RTAllClientDataRequest(RTData data) : base(data, KindCode)
+        {
+        }
+
         public string UserId { get => Get(0); set => Set(0, value); }
     }
 
@@ -210,6 +242,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         public const string KindCode = "ARAP";
 
         public RTClientARAPDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTClientARAPDataRequest(RTData data) : base(data, KindCode)
         {
         }
 
@@ -224,6 +260,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         {
         }
 
+        public RTClientPortfolioDetailDataRequest(RTData data) : base(data, KindCode)
+        {
+        }
+
         public string Date { get => Get(0); set => Set(0, value); }
         public string ClientId { get => Get(1); set => Set(1, value); }
     }
@@ -233,6 +273,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         public const string KindCode = "PFPOSITION";
 
         public RTClientPositionPortfolioDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTClientPositionPortfolioDataRequest(RTData data) : base(data, KindCode)
         {
         }
 
@@ -255,6 +299,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         {
         }
 
+        public RTTradeLimitDataRequest(RTData data) : base(data, KindCode)
+        {
+        }
+
         public string ClientId { get => Get(0); set => Set(0, value); }
         public string StockID { get => Get(1); set => Set(1, value); }
         public string Liquidity { get => Get(2); set => Set(2, value); }
@@ -269,6 +317,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         {
         }
 
+        public RTStockBalanceDataRequest(RTData data) : base(data, KindCode)
+        {
+        }
+
         public string ClientId { get => Get(0); set => Set(0, value); }
         public string StockId { get => Get(1); set => Set(1, value); }
         public string BoardID { get => Get(2); set => Set(2, value); }
@@ -279,6 +331,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         public const string KindCode = "USERLIMIT";
 
         public RTUserTradeLimitDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTUserTradeLimitDataRequest(RTData data) : base(data, KindCode)
         {
         }
 
@@ -314,6 +370,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         {
         }
 
+        public RTConfirmIPORequest(RTData data) : base(data, KindCode)
+        {
+        }
+
         public string OrderID { get => Get(0); set => Set(0, value); }
         public string UserID { get => Get(1); set => Set(1, value); }
     }
@@ -323,6 +383,10 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         public const string KindCode = "ORDERS";
 
         public RTAllOrderDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTAllOrderDataRequest(RTData data) : base(data, KindCode)
         {
         }
 
@@ -351,5 +415,110 @@ namespace TALRANIA.ProtocolFraming.RemoteTrading
         public string DeliveryTo { get => Get(22); set => Set(22, value); }
         public string RequestID { get => Get(23); set => Set(23, value); }
         public string RowVersion { get => Get(24); set => Set(24, value); }
+    }
+
+    /// <summary>
+    /// Asks for a margin client's current ratio (reply RTCurrentRatioData).
+    /// </summary>
+    public class RTCurrentRatioDataRequest : RTData
+    {
+        public const string KindCode = "CURRATIO";
+
+        public RTCurrentRatioDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTCurrentRatioDataRequest(RTData data) : base(data, KindCode)
+        {
+        }
+
+        public string ClientId { get => Get(0); set => Set(0, value); }
+    }
+
+    /// <summary>
+    /// Asks for the ratio a client would have at a price (reply RTPotentialRatioData).
+    /// </summary>
+    public class RTPotentialRatioDataRequest : RTData
+    {
+        public const string KindCode = "POTRATIO";
+
+        public RTPotentialRatioDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTPotentialRatioDataRequest(RTData data) : base(data, KindCode)
+        {
+        }
+
+        public string ClientId { get => Get(0); set => Set(0, value); }
+        public string Price { get => Get(1); set => Set(1, value); }
+    }
+
+    /// <summary>
+    /// Asks for the user's trades of the day, as Trade rows ended by an RTListEndData.
+    /// </summary>
+    public class RTAllTradeDataRequest : RTData
+    {
+        public const string KindCode = "TRADES";
+
+        public RTAllTradeDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTAllTradeDataRequest(RTData data) : base(data, KindCode)
+        {
+        }
+
+        public string UserId { get => Get(0); set => Set(0, value); }
+        public string FromTradeId { get => Get(1); set => Set(1, value); }
+    }
+
+    /// <summary>
+    /// Subscribes or redeems (Type) units of an ETF for an amount.
+    /// </summary>
+    public class RTEtfOrderDataRequest : RTData
+    {
+        public const string KindCode = "ETF";
+
+        public RTEtfOrderDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTEtfOrderDataRequest(RTData data) : base(data, KindCode)
+        {
+        }
+
+        public string ClientId { get => Get(0); set => Set(0, value); }
+        public string Type { get => Get(1); set => Set(1, value); }
+        public string StockId { get => Get(2); set => Set(2, value); }
+        public string Amount { get => Get(3); set => Set(3, value); }
+        public string UserId { get => Get(4); set => Set(4, value); }
+    }
+
+    /// <summary>
+    /// An order the server holds until its condition is met.
+    /// </summary>
+    public class RTSmartOrderDataRequest : RTData
+    {
+        public const string KindCode = "SMART";
+
+        public RTSmartOrderDataRequest() : base(KindCode)
+        {
+        }
+
+        public RTSmartOrderDataRequest(RTData data) : base(data, KindCode)
+        {
+        }
+
+        public string Condition { get => Get(0); set => Set(0, value); }
+        public string ClientId { get => Get(1); set => Set(1, value); }
+        public string ClientOrderId { get => Get(2); set => Set(2, value); }
+        public string StockId { get => Get(3); set => Set(3, value); }
+        public string Quantity { get => Get(4); set => Set(4, value); }
+        public string Price { get => Get(5); set => Set(5, value); }
+        public string BuySell { get => Get(6); set => Set(6, value); }
+        public string Note { get => Get(7); set => Set(7, value); }
+        public string ExpireDate { get => Get(8); set => Set(8, value); }
+        public string UserId { get => Get(9); set => Set(9, value); }
     }
 }
