@@ -1,31 +1,12 @@
 // No data source: nothing in the first commit or in S21DSet carries net buying and selling by broker.
-using System.Windows;
-using System.Windows.Controls;
-
 namespace TALRANIA.Net.Wpf
 {
     /// <summary>
     /// The "Net Buy Sell" tab of Stock Detail, and screen 311 (Net Buy Sell Stock).
-    /// With nothing to show, it names its stock and says there is no net buy/sell data by broker.
     /// </summary>
-    public class NetBuySellStockAllLayout : UserControl
+    public class NetBuySellStockAllLayout : StockDetailTab
     {
-        private string _stockID = "";
-
-        public string StockID
-        {
-            get { return _stockID; }
-            set
-            {
-                _stockID = value ?? "";
-                Content = new TextBlock { Text = _stockID + ": no net buy/sell data by broker in this client", Margin = new Thickness(4) };
-            }
-        }
-
-        /// <summary>
-        /// There is no stock picker to hide: the stock comes from the host or the form link.
-        /// </summary>
-        public void HideComboBox()
+        public NetBuySellStockAllLayout() : base("net buy/sell data by broker")
         {
         }
     }
