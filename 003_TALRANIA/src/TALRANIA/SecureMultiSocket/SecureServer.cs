@@ -50,6 +50,11 @@ namespace TALRANIA.SecureMultiSocket {
             _port = port;
             Listen();
         }
+        public SecureServer(IPAddress address, int port) {
+            _socklisten = new TcpListener(address, port);
+            _port = port;
+            Listen();
+        }
 
         // Accepted sockets wait here, authenticating, until their IDN groups them into a client.
         AppSocketRunner _lobby = new AppSocketRunner();

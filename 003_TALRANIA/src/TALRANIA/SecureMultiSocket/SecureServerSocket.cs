@@ -1243,6 +1243,10 @@ namespace TALRANIA.SecureMultiSocket
                         Thread.Sleep(1);
                     }
 				}
+				catch (ThreadAbortException)
+				{
+					// Aborted at unload: both threads would log at once and collide on the file.
+				}
 				catch (Exception e)
 				{
 					Console.ForegroundColor = ConsoleColor.Red;
@@ -1279,6 +1283,10 @@ namespace TALRANIA.SecureMultiSocket
 						}
                         Thread.Sleep(1);
                     }
+				}
+				catch (ThreadAbortException)
+				{
+					// Aborted at unload: both threads would log at once and collide on the file.
 				}
 				catch (Exception e)
 				{

@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using StackExchange.Redis;
+using TALRANIA.Net.Data;
+using TALRANIA.Net.Wpf;
+using Xunit;
+
+namespace TALRANIA.Tests
+{
+    public class ShellTests
+    {
+        /// <summary>
+        /// A web service on 127.0.0.1 that answers one request with a fixed reply and keeps what
+        /// it received.
+        /// </summary>
+        sealed class WebService : IDisposable
+        {
+            readonly HttpListener listener = new HttpListener();
+            public readonly string Url;
+            public string Method, Path, Key, Body;
+
+            public WebService(string reply)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+                probe.Stop();
+                listener.Prefixes.Add(Url);
+                listener.Start();
+                Task.Run(() =>
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    Method = context.Request.HttpMethod;
+                    Path = context.Request.Url.AbsolutePath;
+                    Key = context.Request.Headers["S21Key"];
+                    Body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    byte[] bytes = Encoding.UTF8.GetBytes(reply);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                });
+            }
+
+            public void Dispose()
+            {
+                listener.Close();
+            }
+        }
+
+        /// <summary>Starts a request on a thread with no SynchronizationContext and waits for its callback.</summary>
+        static T Reply<T>(Action<Intraday.HttpWebRequestState<T>, Intraday.HttpWebRequestState<T>.CallbackResult> start)
+        {
+            var reply = new TaskCompletionSource<T>();
+            Task.Run(() => start(new Intraday.HttpWebRequestState<T>(), reply.SetResult));
+            Assert.True(reply.Task.Wait(10000), "no callback");
+            return reply.Task.Result;
+        }
+
+        [Fact]
+        public void ForgotPasswordPostsWithKeyAndReadsReply()
+        {
+            using (var web = new WebService("{\"Success\":false,\"Message\":\"Unknown user\"}"))
+            {
+                var reply = Reply<Intraday.ReplyForgot>((s, cb) => s.StartRequestJson(web.Url + "apihint/service/EFORMService.svc/ForgetPassword", cb, "POST", "{\"UserID\":\"u1\"}", "application/json", "S21Key", "key"));
+                Assert.Equal(("POST", "/apihint/service/EFORMService.svc/ForgetPassword", "key", "{\"UserID\":\"u1\"}"), (web.Method, web.Path, web.Key, web.Body));
+                Assert.False(reply.Success);
+                Assert.Equal("Unknown user", reply.Message);
+            }
+        }
+
+        [Fact]
+        public void BannerIsFetchedWithGet()
+        {
+            using (var web = new WebService("{\"Version\":3,\"Data\":[{\"Id\":7,\"Img\":\"http://127.0.0.1/7.png\",\"Title\":\"Offer\",\"Link\":\"https://127.0.0.1/\"}]}"))
+            {
+                var banner = Reply<Intraday.Banner>((s, cb) => s.StartRequestJson(web.Url + "banner.json", cb, "GET", "{}", "application/json", "", ""));
+                Assert.Equal(("GET", ""), (web.Method, web.Body));
+                Assert.Equal(3, banner.Version);
+                Assert.Equal((7, "Offer", "https://127.0.0.1/"), (banner.Data[0].Id, banner.Data[0].Title, banner.Data[0].Link));
+            }
+        }
+
+        [Fact]
+        public void TerminalAddressLookupGivesPlainText()
+        {
+            using (var web = new WebService("127.0.0.1"))
+            {
+                Assert.Equal("127.0.0.1", Reply<string>((s, cb) => s.StartRequestPlain(web.Url, cb, "GET", "", "text/plain")));
+            }
+        }
+
+        [Fact]
+        public void TradeListIsPostedAndRead()
+        {
+            using (var web = new WebService("[{\"Time\":\"09:00:01\",\"Price\":1000,\"Volume\":500},{\"Time\":\"09:00:02\",\"Price\":1005,\"Volume\":100}]"))
+            {
+                Intraday.ServerIntraday = web.Url;
+                string json = Newtonsoft.Json.JsonConvert.SerializeObject(new Intraday.TradeDataRequest { Stock = "BBCA", Date = "2024-01-02", Offset = 20, Limit = 20, Version = 1 });
+                var trades = Reply<Intraday.TradeData[]>((s, cb) => s.StartRequestJson(Intraday.ServerIntraday + "StockTradeList", cb, "POST", json, "application/json", "", ""));
+                Assert.Equal(("/StockTradeList", "{\"Stock\":\"BBCA\",\"Date\":\"2024-01-02\",\"Offset\":20,\"Limit\":20,\"Version\":1}"), (web.Path, web.Body));
+                Assert.Equal(2, trades.Length);
+                Assert.Equal(("09:00:02", 1005d, 100d), (trades[1].Time, trades[1].Price, trades[1].Volume));
+            }
+        }
+
+        [Fact]
+        public void OrderQueueIsFetched()
+        {
+            using (var web = new WebService("{\"price\":1000,\"data\":[{\"orderID\":\"11\",\"volume\":500,\"outstanding\":200,\"orderTime\":\"09:00:00\",\"investorType\":\"D\"}]}"))
+            {
+                Intraday.ServerWebConsole = web.Url;
+                Intraday.OrderTrack track = Intraday.WebConsole_GetOrderTrack("", "BBCA", "B", "1000");
+                Assert.Equal(("/OrderTrack", "{\"MarketOrderID\":\"\",\"Stock\":\"BBCA\",\"Side\":\"B\",\"Price\":\"1000\"}"), (web.Path, web.Body));
+                Assert.Equal(1000d, track.price);
+                Assert.Equal(("11", 500d, 200d, "D"), (track.data[0].orderID, track.data[0].volume, track.data[0].outstanding, track.data[0].investorType));
+            }
+        }
+
+        [Fact]
+        public void RemarksGiveTheOrderBookTags()
+        {
+            string remarks = "IDX=LQ45|ABX:MRG=1:PRE=0:NK=BQ";
+            Assert.Contains("ABX", Remarks2.GetIndex(remarks));
+            Assert.Equal(("LQ45|ABX", "1", "0", "BQ"), (Remarks2.GetIndex(":" + remarks), Remarks2.GetMarginFlag(":" + remarks), Remarks2.GetPreOpFlag(":" + remarks), Remarks2.GetNotasiKhusus(":" + remarks)));
+            Assert.Equal("Bankruptcy petition|Q", Remarks2.GetNotasiKhususRemark("BQ"));
+        }
+
+        /// <summary>Needs redis-server on 127.0.0.1:6379 (.ci/run starts it).</summary>
+        [Fact]
+        public void EtfBookIsReadAndFollowedInRedis()
+        {
+            using (var server = ConnectionMultiplexer.Connect("127.0.0.1:6379"))
+            using (var rd = new Redis("127.0.0.1", 6379))
+            {
+                server.GetDatabase().StringSet("ETFBID|XETF", "0:1000|1:995");
+                server.GetDatabase().StringSet("ETFOFFER|XETF", "0:1000|1:1005");
+                bool ok = false;
+                string err = "";
+                rd.Ping("ShellTests", ref ok, ref err);
+                Assert.True(ok, err);
+                var keys = rd.Keys("ETFBID|*", ref ok, ref err);
+                Assert.True(ok, err);
+                Assert.Contains("ETFBID|XETF", keys);
+                Assert.Equal("0:1000|1:1005", rd.Get("ETFOFFER|XETF", ref ok, ref err));
+                Assert.Equal("", rd.Get("ETFOFFER|NONE", ref ok, ref err));
+
+                var got = new BlockingCollection<string>();
+                rd.Subscribe("ETFBID|XETF ETFOFFER|XETF", ref ok, ref err, (k, v) => got.Add(k + "=" + v));
+                Assert.True(ok, err);
+                server.GetSubscriber().Publish(RedisChannel.Literal("ETFOFFER|XETF"), "0:1001|1:1010");
+                Assert.True(got.TryTake(out string message, 10000));
+                Assert.Equal("ETFOFFER|XETF=0:1001|1:1010", message);
+                rd.Unsubscribe(ref ok, ref err);
+                Assert.Equal(0, server.GetSubscriber().Publish(RedisChannel.Literal("ETFBID|XETF"), "x"));
+            }
+        }
+    }
+}

@@ -1,0 +1,139 @@
+using System;
+using System.Linq;
+using System.Threading;
+using TALRANIA.Net.Data;
+using TALRANIA.ProtocolFraming.RemoteTrading;
+using Xunit;
+using static TALRANIA.Tests.TradingServerLink;
+
+namespace TALRANIA.Tests
+{
+    /// <summary>
+    /// The client's jobs against the trading-server stand-in (data: stubs/TradingServer/TradingServer.xml).
+    /// </summary>
+    public class TradingServerJobTests : IDisposable
+    {
+        readonly TradingServerLink link = new TradingServerLink();
+
+        S21DSet Data { get { return link.Data; } }
+
+        public void Dispose()
+        {
+            link.Dispose();
+        }
+
+        static RTLogOnData Logon(string password)
+        {
+            return new RTLogOnData { UserId = "DEMO", Password = password, TerminalId = "127.0.0.1|TEST^", TradingChannel = "1", Version = "1.0.0.0" };
+        }
+
+        static RTOrderSaveDataRequest Buy(string orderId, string price, string lot)
+        {
+            return new RTOrderSaveDataRequest { OrderId = orderId, ClientOrderId = "1", BoardId = "RG", BuySell = "B", StockId = "BBCA",
+                ClientId = "C001", OrderPrice = price, OrderLot = lot, OrderStatus = "o", SaveStatus = orderId == "0" ? "O" : "A", UserId = "DEMO" };
+        }
+
+        [Fact]
+        public void LoginIsAcceptedAndAWrongPasswordDeniedWithItsReason()
+        {
+            var denied = Await<RTLogOnDeniedEventArgs>(h => Data.OnLoginDenied += h, () => link.Send(Logon("guess")));
+            Assert.Equal("Wrong password", denied.Data.Reason);
+            var accepted = Await<RTLogOnEventArgs>(h => Data.OnLoginData += h, () => link.Send(Logon("demo123")));
+            Assert.Equal("DEMO", accepted.Data.UserId);
+        }
+
+        [Fact]
+        public void StockListLoadsInBlocksOf300UntilComplete()
+        {
+            // As the login window does: each block that arrives asks for the next one.
+            int blocks = 0;
+            var complete = new ManualResetEventSlim();
+            Data.OnAllStockBlock += (s, e) =>
+            {
+                blocks++;
+                if (Data.ProgressSendStock < Data.TotalSendStock)
+                    link.Rt.RequestAllStock(12, Data.ProgressSendStock.ToString(), "300");
+                else
+                    complete.Set();
+            };
+            link.Rt.RequestAllStock(12, "0", "300");
+            Assert.True(complete.Wait(10000), "stock list incomplete");
+            Assert.Equal((Data.TotalSendStock + 299) / 300, blocks);
+            Assert.True(blocks > 1);
+            Assert.Equal(Data.TotalSendStock, Data.Stock.Count);
+            Assert.Equal("100", Data.Stock.FindByStockID("BBCA").Lot);
+        }
+
+        [Fact]
+        public void BuyOrderSavedShowsInOrderAndRaisesTheOrderEvents()
+        {
+            var order = Buy("0", "9,500", "10");
+            Data.AddDataOrder(order);
+            S21DSet.RTOrderChangedEventArgs changed = null;
+            Data.OnRTOrderChangedData += (s, e) => changed = e;
+            var saved = Await<RTOrderSaveEventArgs>(h => Data.OnOrderSaveData += h, () => link.Send(order));
+            var row = Data.Order.Single();
+            Assert.Equal(saved.OrderID, row.OrderID);
+            Assert.Equal("O", row.OrderStatus);
+            Assert.Equal(9500 * 10 * 100, row.Amount);
+            Assert.True(SpinWait.SpinUntil(() => changed != null, 10000));
+            Assert.Equal("O", changed.Status);
+        }
+
+        [Fact]
+        public void AmendAndWithdrawChangeTheOrder()
+        {
+            string id = Await<S21DSet.RTOrderChangedEventArgs>(h => Data.OnRTOrderChangedData += h, () => link.Send(Buy("0", "9500", "10"))).OrderID;
+            var amended = Await<S21DSet.RTOrderChangedEventArgs>(h => Data.OnRTOrderChangedData += h, () => link.Send(Buy(id, "9450", "5")));
+            Assert.Equal("A", amended.Status);
+            Assert.Equal(9450, Data.Order.Single().OrderPrice);
+            Assert.Equal(5, Data.Order.Single().OrderLot);
+            var withdrawn = Await<S21DSet.RTOrderChangedEventArgs>(h => Data.OnRTOrderChangedData += h,
+                () => link.Send(new RTOrderWithdrawData { OrderId = id, Status = "O", UserId = "DEMO", TerminalId = "T1" }));
+            Assert.Equal("W", withdrawn.Status);
+            Assert.Equal("W", Data.Order.Single().OrderStatus);
+        }
+
+        [Fact]
+        public void TradeLimitStockBalanceCashAndPortfolioArriveForAClient()
+        {
+            var limit = Await<TradeLimitDataEventArgs>(h => Data.OnTradeLimitLastData += h, () => link.Rt.RequestTradeLimitClient("C002", "1", "BBCA", "RG"));
+            Assert.Equal("300000000", limit.TradeLimit);
+            var balance = Await<StockBalanceDataEventArgs>(h => Data.OnStockBalanceLastData += h, () => link.Rt.RequestStockBalanceClient("C001", "BBCA", "RG"));
+            Assert.Equal("5000", balance.Balance);
+            var cash = Await<ClientPositionPorfolioDataEventArgs>(h => Data.OnClientPositionPortfolioData += h,
+                () => link.Rt.RequestClientPositionPortfolio("", "DEMO", "0", "0", "0", "1", "1", "C001", ""));
+            Assert.Equal("C001", cash.ClientID);
+            Assert.Equal(50000000, Data.Client_Cash.FindByClientID("C001").AC);
+            Await<ClientPorfolioDetailDataEventArgs>(h => Data.OnClientPortfolioDetailData += h, () => link.Rt.RequestClientPortfolioDetail(DateTime.Today, "C001"));
+            var bbca = Data.Client_Stock.FindByClientIDStockID("C001", "BBCA");
+            Assert.Equal(50, bbca.NetBalanceInLot);
+            Assert.Equal(5000 * (9550 - 9000), bbca.Unrealized);
+        }
+
+        [Fact]
+        public void ChangedPasswordAndPinLogOn()
+        {
+            link.Send(new RTChangePasswordDataRequest(new RTData()) { UserId = "DEMO", OldPassword = "demo123", NewPassword = "n3w" });
+            link.Send(new RTChangePINDataRequest(new RTData()) { UserId = "DEMO", OldPIN = "123456", NewPIN = "2468" });
+            Await<RTLogOnEventArgs>(h => Data.OnLoginData += h, () => link.Send(Logon("n3w")));
+            var denied = Await<RTLogOnPinDeniedEventArgs>(h => Data.OnLogPinDenied += h, () => link.Send(new RTLogOnPin { UserId = "DEMO", PIN = "123456" }));
+            Assert.Equal("Wrong PIN", denied.Data.Reason);
+            var accepted = Await<RTLogOnPinEventArgs>(h => Data.OnLogPinAccepted += h, () => link.Send(new RTLogOnPin { UserId = "DEMO", PIN = "2468" }));
+            Assert.Equal("DEMO", accepted.Data.UserId);
+        }
+
+        [Fact]
+        public void QuoteAndOrderBookArriveForAStock()
+        {
+            var quote = Await<QuoteDataEventArgs>(h => Data.OnQuoteDataChanged += h, () => link.Iqp.RequestQuote("BBCA", "RG"));
+            Assert.Equal(new[] { "BBCA" }, quote.CodeList);
+            Assert.Equal(9550, Data.GetMarketPrice("BBCA"));
+            Assert.Equal(9500, Data.GetClosePrice("BBCA"));
+            var book = Await<BestQuoteEventArgs>(h => Data.OnBestQuoteDataChanged += h, () => link.Iqp.RequestOrderbook("BBCA"));
+            Assert.Equal("BBCA", book.Code);
+            Assert.Equal(9550, Data.GetQuoteBestBid("BBCA"));
+            Assert.Equal(9575, Data.GetQuoteBestOffer("BBCA"));
+        }
+    }
+}
