@@ -33,7 +33,6 @@ namespace TALRANIA.Layout
         private Rect _normalBounds;
         private WindowState _windowState = WindowState.Normal;
         private int _formLink;
-        private bool _showIcon, _duplicateBox, _minimizeBox = true, _maximizeBox = true;
         private Point _dragOffset;
 
         public event RoutedEventHandler Closing
@@ -198,42 +197,26 @@ namespace TALRANIA.Layout
 
         public bool ShowIcon
         {
-            get { return _showIcon; }
-            set
-            {
-                _showIcon = value;
-                _icon.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
-            }
+            get { return _icon.Visibility == Visibility.Visible; }
+            set { _icon.Visibility = value ? Visibility.Visible : Visibility.Collapsed; }
         }
 
         public bool DuplicateBox
         {
-            get { return _duplicateBox; }
-            set
-            {
-                _duplicateBox = value;
-                _btnDuplicate.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
-            }
+            get { return _btnDuplicate.Visibility == Visibility.Visible; }
+            set { _btnDuplicate.Visibility = value ? Visibility.Visible : Visibility.Collapsed; }
         }
 
         public bool MinimizeBox
         {
-            get { return _minimizeBox; }
-            set
-            {
-                _minimizeBox = value;
-                _btnMinimize.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
-            }
+            get { return _btnMinimize.Visibility == Visibility.Visible; }
+            set { _btnMinimize.Visibility = value ? Visibility.Visible : Visibility.Collapsed; }
         }
 
         public bool MaximizeBox
         {
-            get { return _maximizeBox; }
-            set
-            {
-                _maximizeBox = value;
-                _btnMaximize.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
-            }
+            get { return _btnMaximize.Visibility == Visibility.Visible; }
+            set { _btnMaximize.Visibility = value ? Visibility.Visible : Visibility.Collapsed; }
         }
 
         /// <summary>

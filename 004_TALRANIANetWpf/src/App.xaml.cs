@@ -572,8 +572,7 @@ namespace TALRANIA.Net.Wpf
 
         public static void RequestIndexQuote(string code, string board)
         {
-            IqpInfoComm.RequestQuote(code, board);
-            IqpInfoComm.InterestingOnQuote(code);
+            RequestStockQuote(code, board);
         }
 
         public static void RequestStockQuote(string code, string board)

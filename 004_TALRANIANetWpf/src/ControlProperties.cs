@@ -80,34 +80,15 @@ namespace TALRANIA.Net.Wpf
     public static class BackgroundColor
     {
         public static readonly DependencyProperty MouseOverBackgroundProperty =
-            DependencyProperty.RegisterAttached("MouseOverBackground", typeof(Brush), typeof(BackgroundColor), new PropertyMetadata(null, Hook));
+            DependencyProperty.RegisterAttached("MouseOverBackground", typeof(Brush), typeof(BackgroundColor), new PropertyMetadata(null, MouseBrushes.Hook));
 
         public static readonly DependencyProperty MouseLeaveBackgroundProperty =
-            DependencyProperty.RegisterAttached("MouseLeaveBackground", typeof(Brush), typeof(BackgroundColor), new PropertyMetadata(null, Hook));
+            DependencyProperty.RegisterAttached("MouseLeaveBackground", typeof(Brush), typeof(BackgroundColor), new PropertyMetadata(null, MouseBrushes.Hook));
 
         public static Brush GetMouseOverBackground(DependencyObject d) { return (Brush)d.GetValue(MouseOverBackgroundProperty); }
         public static void SetMouseOverBackground(DependencyObject d, Brush value) { d.SetValue(MouseOverBackgroundProperty, value); }
         public static Brush GetMouseLeaveBackground(DependencyObject d) { return (Brush)d.GetValue(MouseLeaveBackgroundProperty); }
         public static void SetMouseLeaveBackground(DependencyObject d, Brush value) { d.SetValue(MouseLeaveBackgroundProperty, value); }
-
-        private static void Hook(DependencyObject d, DependencyPropertyChangedEventArgs e)
-        {
-            var c = (Control)d;
-            c.MouseEnter -= Enter;
-            c.MouseEnter += Enter;
-            c.MouseLeave -= Leave;
-            c.MouseLeave += Leave;
-        }
-
-        private static void Enter(object sender, MouseEventArgs e)
-        {
-            ControlStyle.Bind((Control)sender, Control.BackgroundProperty, MouseOverBackgroundProperty);
-        }
-
-        private static void Leave(object sender, MouseEventArgs e)
-        {
-            ControlStyle.Bind((Control)sender, Control.BackgroundProperty, MouseLeaveBackgroundProperty);
-        }
     }
 
     /// <summary>
@@ -116,17 +97,24 @@ namespace TALRANIA.Net.Wpf
     public static class ForegroundColor
     {
         public static readonly DependencyProperty MouseOverForegroundProperty =
-            DependencyProperty.RegisterAttached("MouseOverForeground", typeof(Brush), typeof(ForegroundColor), new PropertyMetadata(null, Hook));
+            DependencyProperty.RegisterAttached("MouseOverForeground", typeof(Brush), typeof(ForegroundColor), new PropertyMetadata(null, MouseBrushes.Hook));
 
         public static readonly DependencyProperty MouseLeaveForegroundProperty =
-            DependencyProperty.RegisterAttached("MouseLeaveForeground", typeof(Brush), typeof(ForegroundColor), new PropertyMetadata(null, Hook));
+            DependencyProperty.RegisterAttached("MouseLeaveForeground", typeof(Brush), typeof(ForegroundColor), new PropertyMetadata(null, MouseBrushes.Hook));
 
         public static Brush GetMouseOverForeground(DependencyObject d) { return (Brush)d.GetValue(MouseOverForegroundProperty); }
         public static void SetMouseOverForeground(DependencyObject d, Brush value) { d.SetValue(MouseOverForegroundProperty, value); }
         public static Brush GetMouseLeaveForeground(DependencyObject d) { return (Brush)d.GetValue(MouseLeaveForegroundProperty); }
         public static void SetMouseLeaveForeground(DependencyObject d, Brush value) { d.SetValue(MouseLeaveForegroundProperty, value); }
+    }
 
-        private static void Hook(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    /// <summary>
+    /// Applies the BackgroundColor and ForegroundColor brushes on mouse enter and leave, each
+    /// pair only where one of its brushes is set.
+    /// </summary>
+    internal static class MouseBrushes
+    {
+        internal static void Hook(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var c = (Control)d;
             c.MouseEnter -= Enter;
@@ -137,12 +125,20 @@ namespace TALRANIA.Net.Wpf
 
         private static void Enter(object sender, MouseEventArgs e)
         {
-            ControlStyle.Bind((Control)sender, Control.ForegroundProperty, MouseOverForegroundProperty);
+            Apply((Control)sender, BackgroundColor.MouseOverBackgroundProperty, ForegroundColor.MouseOverForegroundProperty);
         }
 
         private static void Leave(object sender, MouseEventArgs e)
         {
-            ControlStyle.Bind((Control)sender, Control.ForegroundProperty, MouseLeaveForegroundProperty);
+            Apply((Control)sender, BackgroundColor.MouseLeaveBackgroundProperty, ForegroundColor.MouseLeaveForegroundProperty);
+        }
+
+        private static void Apply(Control c, DependencyProperty background, DependencyProperty foreground)
+        {
+            if (BackgroundColor.GetMouseOverBackground(c) != null || BackgroundColor.GetMouseLeaveBackground(c) != null)
+                ControlStyle.Bind(c, Control.BackgroundProperty, background);
+            if (ForegroundColor.GetMouseOverForeground(c) != null || ForegroundColor.GetMouseLeaveForeground(c) != null)
+                ControlStyle.Bind(c, Control.ForegroundProperty, foreground);
         }
     }
 
