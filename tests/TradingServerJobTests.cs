@@ -84,14 +84,79 @@ namespace TALRANIA.Tests
         public void AmendAndWithdrawChangeTheOrder()
         {
             string id = Await<S21DSet.RTOrderChangedEventArgs>(h => Data.OnRTOrderChangedData += h, () => link.Send(Buy("0", "9500", "10"))).OrderID;
-            var amended = Await<S21DSet.RTOrderChangedEventArgs>(h => Data.OnRTOrderChangedData += h, () => link.Send(Buy(id, "9450", "5")));
-            Assert.Equal("A", amended.Status);
+            // Quick Order rebuilds its list on the order-saved reply, which amend and withdraw get too.
+            var amended = Await<RTOrderSaveEventArgs>(h => Data.OnOrderSaveData += h, () => link.Send(Buy(id, "9450", "5")));
+            Assert.Equal(id, amended.OrderID);
             Assert.Equal(9450, Data.Order.Single().OrderPrice);
             Assert.Equal(5, Data.Order.Single().OrderLot);
             var withdrawn = Await<S21DSet.RTOrderChangedEventArgs>(h => Data.OnRTOrderChangedData += h,
                 () => link.Send(new RTOrderWithdrawData { OrderId = id, Status = "O", UserId = "DEMO", TerminalId = "T1" }));
             Assert.Equal("W", withdrawn.Status);
             Assert.Equal("W", Data.Order.Single().OrderStatus);
+        }
+
+        [Fact]
+        public void BuyReachingTheBestOfferIsMatchedIntoTheTradeListHoldingAndCash()
+        {
+            var matched = Await<S21DSet.RTOrderChangedEventArgs>(h => Data.OnRTOrderChangedData += h, () => link.Send(Buy("0", "9600", "10")));
+            Assert.Equal("M", matched.Status);
+            Assert.Equal(10, Data.Order.Single().DoneLot);
+            Await<EventArgs>(h => Data.OnMIAllTradeList += h, () => link.Send(new RTAllTradeDataRequest { UserId = "DEMO", FromTradeId = "0" }));
+            var trade = Data.Trade.Rows.Cast<System.Data.DataRow>().Single();
+            Assert.Equal(new object[] { matched.OrderID, "C001", "BBCA", "B", "9575", "10" }, new[] { "OrderID", "ClientID", "StockID", "BuySell", "Price", "Lot" }.Select(c => trade[c]));
+            Await<ClientPositionPorfolioDataEventArgs>(h => Data.OnClientPositionPortfolioData += h,
+                () => link.Rt.RequestClientPositionPortfolio("", "DEMO", "0", "0", "0", "1", "1", "C001", ""));
+            Assert.Equal(50000000 - 9575 * 1000, Data.Client_Cash.FindByClientID("C001").AC);
+            Await<ClientPorfolioDetailDataEventArgs>(h => Data.OnClientPortfolioDetailData += h, () => link.Rt.RequestClientPortfolioDetail(DateTime.Today, "C001"));
+            Assert.Equal(6000, Data.Client_Stock.FindByClientIDStockID("C001", "BBCA").NetBalance);
+            // A buy below the best offer stays open.
+            Assert.Equal("O", Await<S21DSet.RTOrderChangedEventArgs>(h => Data.OnRTOrderChangedData += h, () => link.Send(Buy("0", "9550", "10"))).Status);
+        }
+
+        [Fact]
+        public void OrderListArrivesForTheUserTheRequestNamesOnAConnectionNotLoggedOn()
+        {
+            Await<RTOrderSaveEventArgs>(h => Data.OnOrderSaveData += h, () => link.Send(Buy("0", "9500", "10")));
+            using (var reconnected = new TradingServerLink(link.Server))
+            {
+                Await<EventArgs>(h => reconnected.Data.OnAllOrderLastData += h, () => reconnected.Rt.RequestAllOrder("DEMO", 4));
+                Assert.Equal("BBCA", reconnected.Data.Order.Single().StockID);
+            }
+        }
+
+        [Fact]
+        public void ExerciseAndAdvertisementOrdersCountShares()
+        {
+            RTOrderSaveDataRequest Order(string buySell, string stock, string board, string price, string shares) => new RTOrderSaveDataRequest { OrderId = "0",
+                ClientOrderId = "1", BoardId = board, BuySell = buySell, StockId = stock, ClientId = "C001", OrderPrice = price, OrderLot = shares, SaveStatus = "O" };
+            Assert.Equal("O", Await<S21DSet.RTOrderChangedEventArgs>(h => Data.OnRTOrderChangedData += h, () => link.Send(Order("7", "BBRI-R", "RG", "3500", "2000"))).Status);
+            Assert.Equal("O", Await<S21DSet.RTOrderChangedEventArgs>(h => Data.OnRTOrderChangedData += h, () => link.Send(Order("S", "BBCA", "NG", "9500", "5000"))).Status);
+            Assert.Equal("Over stock balance", Await<S21DSet.RTOrderChangedEventArgs>(h => Data.OnRTOrderChangedData += h, () => link.Send(Order("S", "BBCA", "NG", "9500", "1"))).Note);
+        }
+
+        [Fact]
+        public void AccountInfoShowsTheClientsSidAndSre()
+        {
+            var header = Await<RTClientPortfolioHeaderEventArgs>(h => Data.OnClientPortfolioHeaderData += h,
+                () => link.Send(new RTClientPortfolioHeaderDataRequest { ClientId = "C001" }));
+            Assert.Equal("IDD010100001", header.Data.ComplianceID);
+            Assert.Equal("XA0010001", header.Data.KSEISubAccountNo);
+        }
+
+        [Fact]
+        public void HeartbeatBringsTheMarketSession()
+        {
+            Await<EventArgs>(h => Data.SessionChanged += h, () => link.Rt.RequestCheckConnectStatus("DEMO", "T1"));
+            Assert.Equal("Session 1", Data.Session);
+        }
+
+        [Fact]
+        public void LiveTradeTapeCarriesHhmmssTimeAndVolumeInShares()
+        {
+            var tape = Await<S21DSet.LiveTradeEventArgs>(h => Data.OnOneDataLiveTrade += h, () => link.Iqp.InterestingLivetrade());
+            var bbca = tape.FrameData.Single(f => f.Code == "BBCA").TradeData;
+            Assert.Matches("^[0-2][0-9][0-5][0-9][0-5][0-9]$", bbca.Time);
+            Assert.Equal("2800", bbca.Volume);
         }
 
         [Fact]
@@ -109,6 +174,17 @@ namespace TALRANIA.Tests
             var bbca = Data.Client_Stock.FindByClientIDStockID("C001", "BBCA");
             Assert.Equal(50, bbca.NetBalanceInLot);
             Assert.Equal(5000 * (9550 - 9000), bbca.Unrealized);
+        }
+
+        [Fact]
+        public void ExpiredPasswordIsDeniedSoUntilChanged()
+        {
+            var logon = new RTLogOnData { UserId = "OLDPASS", Password = "old123", TerminalId = "T1", TradingChannel = "1", Version = "1.0.0.0" };
+            string reason = Await<RTLogOnDeniedEventArgs>(h => Data.OnLoginDenied += h, () => link.Send(logon)).Data.Reason.ToLower();
+            Assert.True(reason.Contains("expired") && reason.Contains("password"), reason);
+            link.Send(new RTChangePasswordDataRequest(new RTData()) { UserId = "OLDPASS", OldPassword = "old123", NewPassword = "new456" });
+            logon.Password = "new456";
+            Await<RTLogOnEventArgs>(h => Data.OnLoginData += h, () => link.Send(logon));
         }
 
         [Fact]

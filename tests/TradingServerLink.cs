@@ -18,14 +18,20 @@ namespace TALRANIA.Tests
     /// </summary>
     public sealed class TradingServerLink : IDisposable
     {
-        public readonly TradingServer Server = new TradingServer(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TradingServer.xml"));
+        public readonly TradingServer Server;
         public readonly SecureClientSocket Socket;
         public readonly RTCommunication Rt = new RTCommunication();
         public readonly IqpCommunication Iqp = new IqpCommunication();
         public readonly S21DSet Data = DataSetTests.NewDataSet();
+        readonly bool _ownsServer;
 
-        public TradingServerLink()
+        /// <summary>
+        /// Connects to <paramref name="server"/>, or to a new stand-in of its own.
+        /// </summary>
+        public TradingServerLink(TradingServer server = null)
         {
+            _ownsServer = server == null;
+            Server = server ?? new TradingServer(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TradingServer.xml"));
             // What the client sends before the stand-in listens to it is lost, so its joining is awaited.
             var joined = new ManualResetEventSlim();
             Server.Listener.OnNewClient += (s, e) => joined.Set();
@@ -64,7 +70,8 @@ namespace TALRANIA.Tests
         public void Dispose()
         {
             Socket.Dispose();
-            Server.Dispose();
+            if (_ownsServer)
+                Server.Dispose();
         }
     }
 }

@@ -292,10 +292,11 @@ namespace TALRANIA.Net.Communication
             //Matriks Setting Value
             rd.MarketId = "BEJ";
             rd.BoardId = "";
-            rd.ControllerId = "";
-            rd.ClientId = "";
-            rd.DealerId = "";
-            rd.SalesId = "";
+            // As in RequestAllOrderByOrderId, statusUser picks the id field that carries userId.
+            rd.ControllerId = statusUser == 1 ? userId : "";
+            rd.ClientId = statusUser == 4 ? userId : "";
+            rd.DealerId = statusUser == 2 ? userId : "";
+            rd.SalesId = statusUser == 3 ? userId : "";
             rd.BuySell = "";
             rd.StockId = "";
             rd.OrderPrice = "";

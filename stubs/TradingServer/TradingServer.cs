@@ -1,6 +1,7 @@
 // A stand-in for the broker's trading server, which cannot be had here. It answers the client's RT
 // and IQP requests from the data in TradingServer.xml and from the orders it has received, kept in
-// memory. Orders stay open (nothing is matched); amend and withdraw change them.
+// memory. A new order that reaches the best opposite price of its stock's book is matched there;
+// other orders stay open until amended or withdrawn.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -20,6 +21,7 @@ namespace TALRANIA.Stubs
         readonly XElement _data;
         readonly List<XElement> _stocks;
         readonly List<RTOrderSaveDataRequest> _orders = new List<RTOrderSaveDataRequest>();
+        readonly List<Trade> _trades = new List<Trade>();
 
         /// <summary>
         /// Listens at <paramref name="port"/> (0: a free one) with the data of the file at <paramref name="dataPath"/>.
@@ -63,6 +65,16 @@ namespace TALRANIA.Stubs
                 Console.WriteLine("Trading-server stand-in listening at port " + server.Listener.Port + " with " + path + "; Ctrl+C stops it.");
                 Thread.Sleep(Timeout.Infinite);
             }
+        }
+
+        /// <summary>
+        /// A matched order and the price it was done at.
+        /// </summary>
+        class Trade
+        {
+            public string Id, Time;
+            public RTOrderSaveDataRequest Order;
+            public double Price;
         }
 
         /// <summary>
@@ -118,9 +130,10 @@ namespace TALRANIA.Stubs
                     case RTLogOnData.KindCode:
                         var logon = new RTLogOnData(request);
                         XElement user = User(logon.UserId);
-                        if (user == null || A(user, "password") != logon.Password)
+                        if (user == null || A(user, "password") != logon.Password || A(user, "expired") == "1")
                         {
-                            replies.Add(new RTLogOnDeniedData { UserId = logon.UserId, Reason = user == null ? "Unknown user ID" : "Wrong password" });
+                            replies.Add(new RTLogOnDeniedData { UserId = logon.UserId, Reason = user == null ? "Unknown user ID"
+                                : A(user, "password") != logon.Password ? "Wrong password" : "Password expired; change it" });
                             break;
                         }
                         session.UserId = A(user, "id");
@@ -137,14 +150,18 @@ namespace TALRANIA.Stubs
                         break;
                     case RTChangePasswordDataRequest.KindCode:
                         var password = new RTChangePasswordDataRequest(request);
-                        Change(password.UserId, "password", password.OldPassword, password.NewPassword);
+                        if (Change(password.UserId, "password", password.OldPassword, password.NewPassword))
+                            User(password.UserId).SetAttributeValue("expired", null);
                         break;
                     case RTChangePINDataRequest.KindCode:
                         var newPin = new RTChangePINDataRequest(request);
                         Change(newPin.UserId, "pin", newPin.OldPIN, newPin.NewPIN);
                         break;
                     case RTCheckConnectDataRequest.KindCode:
-                        return AnswerIqp(request);
+                        // The session goes out with each heartbeat too, so that a main window opened after the logon shows it.
+                        replies = AnswerIqp(request);
+                        replies.Add(new RTSessionData { Session = A(_data, "session") });
+                        break;
                     case RTAllStockDataRequest.KindCode:
                         // "version" for all stocks, or "version;start;count" for a block of them.
                         string[] block = new RTAllStockDataRequest(request).VersionRevision.Split(';');
@@ -195,7 +212,7 @@ namespace TALRANIA.Stubs
                         XElement header = Client(new RTClientPortfolioHeaderDataRequest(request).ClientId);
                         if (header != null)
                             replies.Add(new RTClientPortfolioHeaderData { ClientId = A(header, "id"), BankID1 = A(header, "bank"), BankAccountNo1 = A(header, "account"),
-                                Phone = A(header, "phone"), Email = A(header, "email"), Address = A(header, "address"), KSEISubAccountNo = A(header, "sid"),
+                                Phone = A(header, "phone"), Email = A(header, "email"), Address = A(header, "address"), ComplianceID = A(header, "sid"), KSEISubAccountNo = A(header, "sre"),
                                 SalesId = A(header, "sales") });
                         break;
                     case RTTradeLimitDataRequest.KindCode:
@@ -240,7 +257,11 @@ namespace TALRANIA.Stubs
                         replies.Add(new RTPotentialRatioData { ClientID = potential.ClientId, PotentialRatio = Ratio(Client(potential.ClientId), Num(potential.Price)) });
                         break;
                     case RTAllTradeDataRequest.KindCode:
-                        // Nothing is matched, so there are no trades.
+                        // The trades of the user's clients after FromTradeId.
+                        var trades = new RTAllTradeDataRequest(request);
+                        var traders = new HashSet<string>(Clients(trades.UserId).Select(c => A(c, "id")));
+                        replies.AddRange(_trades.Where(t => traders.Contains(t.Order.ClientId) && Num(t.Id) > Num(trades.FromTradeId)).Select(t => Row("Trade",
+                            t.Id, t.Time, t.Order.OrderId, t.Order.ClientId, t.Order.StockId, t.Order.BoardId, t.Order.BuySell, t.Price, Num(t.Order.OrderLot))));
                         replies.Add(End("Trade", ""));
                         break;
                     case RTEtfOrderDataRequest.KindCode:
@@ -291,11 +312,11 @@ namespace TALRANIA.Stubs
                             Book(interest.Code, replies);
                         else
                         {
-                            // Each traded stock's last trade, of its average size.
+                            // Each traded stock's last trade, of its average size in whole lots, in shares.
                             var trades = new IqpLiveTradeData();
                             foreach (XElement s in _stocks.Where(s => N(s, "freq") > 0))
-                                trades.Fields.AddRange(new[] { A(s, "id"), DateTime.Now.ToString("HH:mm:ss"), S(Price(s, "last")),
-                                    S(Math.Round(N(s, "volume") / N(s, "freq") / N(s, "lot"))), S(Price(s, "last") - Price(s, "close")), "D", "D" });
+                                trades.Fields.AddRange(new[] { A(s, "id"), DateTime.Now.ToString("HHmmss"), S(Price(s, "last")),
+                                    S(Math.Round(N(s, "volume") / N(s, "freq") / N(s, "lot")) * N(s, "lot")), S(Price(s, "last") - Price(s, "close")), "D", "D" });
                             replies.Add(trades);
                         }
                         break;
@@ -313,8 +334,9 @@ namespace TALRANIA.Stubs
         }
 
         /// <summary>
-        /// A new order (OrderId "0") is open, or rejected over its limit or balance. The id of an
-        /// open order with SaveStatus "W" withdraws it; with another SaveStatus it amends its price and lot.
+        /// A new order (OrderId "0") is rejected over its limit or balance, matched when it reaches the
+        /// best opposite price of its book, or open. The id of an open order with SaveStatus "W"
+        /// withdraws it; with another SaveStatus it amends its price and lot.
         /// </summary>
         void SaveOrder(RTOrderSaveDataRequest request, List<RTData> replies)
         {
@@ -329,12 +351,15 @@ namespace TALRANIA.Stubs
                 string reason = client == null ? "Unknown client" : stock == null ? "Unknown stock"
                     : order.BuySell != "S" && Amount(order) > TradeLimit(client) ? "Over trade limit"
                     : (order.BuySell == "S" || order.BuySell == "7") && Shares(order) > Balance(order.ClientId, order.StockId) ? "Over stock balance" : null;
-                order.OrderStatus = reason == null ? "O" : "R";
+                double done = reason == null ? MatchPrice(order) : 0;
+                order.OrderStatus = reason != null ? "R" : done > 0 ? "M" : "O";
                 _orders.Add(order);
+                if (done > 0)
+                    Settle(order, done);
                 replies.Add(OrderRow(order));
                 if (reason == null)
                     replies.Add(new RTOrderSaveData { OrderID = order.OrderId, BuySell = order.BuySell });
-                replies.Add(Changed(order, order.OrderStatus, reason ?? "Open"));
+                replies.Add(Changed(order, order.OrderStatus, reason ?? (done > 0 ? "Matched at " + S(done) : "Open")));
             }
             else if (order.OrderStatus != "O")
                 replies.Add(Changed(order, "R", "Order is not open"));
@@ -342,6 +367,7 @@ namespace TALRANIA.Stubs
             {
                 order.OrderStatus = "W";
                 replies.Add(OrderRow(order));
+                replies.Add(new RTOrderSaveData { OrderID = order.OrderId, BuySell = order.BuySell });
                 replies.Add(Changed(order, "W", "Withdrawn"));
             }
             else
@@ -349,14 +375,45 @@ namespace TALRANIA.Stubs
                 order.OrderPrice = request.OrderPrice;
                 order.OrderLot = request.OrderLot;
                 replies.Add(OrderRow(order));
+                replies.Add(new RTOrderSaveData { OrderID = order.OrderId, BuySell = order.BuySell });
                 replies.Add(Changed(order, "A", "Amended"));
             }
         }
 
+        /// <summary>
+        /// The best opposite price of the order's book when a buy or sell of the regular market
+        /// reaches it, else 0.
+        /// </summary>
+        double MatchPrice(RTOrderSaveDataRequest o)
+        {
+            if ((o.BuySell != "B" && o.BuySell != "S") || o.BoardId == "NG")
+                return 0;
+            double best = Levels(o.StockId).Where(l => l.Item1 != o.BuySell).Select(l => l.Item2).FirstOrDefault(), price = Num(o.OrderPrice);
+            return best > 0 && (o.BuySell == "B" ? price >= best : price <= best) ? best : 0;
+        }
+
+        /// <summary>
+        /// Keeps the trade of a matched order; the client's holding and cash follow it.
+        /// </summary>
+        void Settle(RTOrderSaveDataRequest o, double price)
+        {
+            _trades.Add(new Trade { Id = (_trades.Count + 1).ToString(), Time = DateTime.Now.ToString("HH:mm:ss"), Order = o, Price = price });
+            XElement client = Client(o.ClientId), holding = client.Elements("Holding").FirstOrDefault(h => A(h, "stock") == o.StockId);
+            if (holding == null)
+                client.Add(holding = new XElement("Holding", new XAttribute("stock", o.StockId), new XAttribute("shares", 0), new XAttribute("price", 0)));
+            double held = N(holding, "shares"), shares = Shares(o) * (o.BuySell == "B" ? 1 : -1);
+            if (shares > 0)
+                holding.SetAttributeValue("price", S((held * N(holding, "price") + shares * price) / (held + shares)));
+            holding.SetAttributeValue("shares", S(held + shares));
+            if (held + shares == 0)
+                holding.Remove();
+            client.SetAttributeValue("cash", S(N(client, "cash") - shares * price));
+        }
+
         RTData OrderRow(RTOrderSaveDataRequest o)
         {
-            double lot = Num(o.OrderLot), left = o.OrderStatus == "O" ? lot : 0;
-            return Row("Order", o.OrderId, o.ClientId, o.StockId, o.BoardId, o.BuySell, o.OrderStatus, Num(o.OrderPrice), lot, Shares(o), 0, 0,
+            double lot = Num(o.OrderLot), left = o.OrderStatus == "O" ? lot : 0, done = o.OrderStatus == "M" ? lot : 0;
+            return Row("Order", o.OrderId, o.ClientId, o.StockId, o.BoardId, o.BuySell, o.OrderStatus, Num(o.OrderPrice), lot, Shares(o), done > 0 ? Shares(o) : 0, done,
                 left, left > 0 ? Shares(o) : 0, Amount(o), o.EntryTime, o.OrderId, "", o.ClientOrderId);
         }
 
@@ -413,11 +470,12 @@ namespace TALRANIA.Stubs
         }
 
         /// <summary>
-        /// A cash withdrawal's lot is its amount; other lots are of the stock's lot size.
+        /// A cash withdrawal's lot is its amount, an exercise's (BuySell "7") and an advertisement's
+        /// (board NG) are shares; other lots are of the stock's lot size.
         /// </summary>
         double Shares(RTOrderSaveDataRequest o)
         {
-            return Num(o.OrderLot) * (o.BuySell == "8" ? 1 : N(Stock(o.StockId), "lot"));
+            return Num(o.OrderLot) * (o.BuySell == "8" || o.BuySell == "7" || o.BoardId == "NG" ? 1 : N(Stock(o.StockId), "lot"));
         }
 
         double Amount(RTOrderSaveDataRequest o)
@@ -441,10 +499,11 @@ namespace TALRANIA.Stubs
         }
 
         /// <summary>
-        /// Five bid levels from the last price down and five offer levels above it, a tick apart,
-        /// with the open orders on the stock added at their prices; best levels first.
+        /// The book of a stock as levels (side "B" or "S", price, number of orders, lots), best first:
+        /// five bid levels from the last price down and five offer levels above it, a tick apart, with
+        /// the open orders of the regular market (not the NG board's advertisements) added at their prices.
         /// </summary>
-        void Book(string code, List<RTData> replies)
+        List<Tuple<string, double, double, double>> Levels(string code)
         {
             XElement s = Stock(code);
             var levels = new Dictionary<Tuple<string, double>, double[]>();
@@ -465,11 +524,16 @@ namespace TALRANIA.Stubs
                         Add("B", last - i * tick, i + 1, 10 * (i + 1));
                     Add("S", last + (i + 1) * tick, i + 1, 10 * (i + 1));
                 }
-                foreach (RTOrderSaveDataRequest o in _orders.Where(o => o.OrderStatus == "O" && o.StockId == code && (o.BuySell == "B" || o.BuySell == "S")))
+                foreach (RTOrderSaveDataRequest o in _orders.Where(o => o.OrderStatus == "O" && o.StockId == code && (o.BuySell == "B" || o.BuySell == "S") && o.BoardId != "NG"))
                     Add(o.BuySell, Num(o.OrderPrice), 1, Num(o.OrderLot));
             }
-            replies.AddRange(levels.OrderBy(l => l.Key.Item1).ThenBy(l => l.Key.Item1 == "B" ? -l.Key.Item2 : l.Key.Item2)
-                .Select(l => Row("OrderBook", code, l.Key.Item1, l.Value[0], l.Value[1], l.Key.Item2)));
+            return levels.OrderBy(l => l.Key.Item1).ThenBy(l => l.Key.Item1 == "B" ? -l.Key.Item2 : l.Key.Item2)
+                .Select(l => Tuple.Create(l.Key.Item1, l.Key.Item2, l.Value[0], l.Value[1])).ToList();
+        }
+
+        void Book(string code, List<RTData> replies)
+        {
+            replies.AddRange(Levels(code).Select(l => Row("OrderBook", code, l.Item1, l.Item3, l.Item4, l.Item2)));
             replies.Add(End("OrderBook", code));
         }
 
@@ -491,11 +555,13 @@ namespace TALRANIA.Stubs
             return s.Attribute(name) == null ? N(s, "close") : N(s, name);
         }
 
-        void Change(string userId, string attribute, string oldValue, string newValue)
+        bool Change(string userId, string attribute, string oldValue, string newValue)
         {
             XElement user = User(userId);
-            if (user != null && A(user, attribute) == oldValue)
-                user.SetAttributeValue(attribute, newValue);
+            if (user == null || A(user, attribute) != oldValue)
+                return false;
+            user.SetAttributeValue(attribute, newValue);
+            return true;
         }
 
         XElement User(string id)
