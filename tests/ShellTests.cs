@@ -52,24 +52,12 @@ namespace TALRANIA.Tests
         }
 
         /// <summary>Starts a request on a thread with no SynchronizationContext and waits for its callback.</summary>
-        static T Reply<T>(Action<Intraday.HttpWebRequestState<T>, Intraday.HttpWebRequestState<T>.CallbackResult> start)
+        internal static T Reply<T>(Action<Intraday.HttpWebRequestState<T>, Intraday.HttpWebRequestState<T>.CallbackResult> start)
         {
             var reply = new TaskCompletionSource<T>();
             Task.Run(() => start(new Intraday.HttpWebRequestState<T>(), reply.SetResult));
             Assert.True(reply.Task.Wait(10000), "no callback");
             return reply.Task.Result;
-        }
-
-        [Fact]
-        public void ForgotPasswordPostsWithKeyAndReadsReply()
-        {
-            using (var web = new WebService("{\"Success\":false,\"Message\":\"Unknown user\"}"))
-            {
-                var reply = Reply<Intraday.ReplyForgot>((s, cb) => s.StartRequestJson(web.Url + "apihint/service/EFORMService.svc/ForgetPassword", cb, "POST", "{\"UserID\":\"u1\"}", "application/json", "S21Key", "key"));
-                Assert.Equal(("POST", "/apihint/service/EFORMService.svc/ForgetPassword", "key", "{\"UserID\":\"u1\"}"), (web.Method, web.Path, web.Key, web.Body));
-                Assert.False(reply.Success);
-                Assert.Equal("Unknown user", reply.Message);
-            }
         }
 
         [Fact]
@@ -90,33 +78,6 @@ namespace TALRANIA.Tests
             using (var web = new WebService("127.0.0.1"))
             {
                 Assert.Equal("127.0.0.1", Reply<string>((s, cb) => s.StartRequestPlain(web.Url, cb, "GET", "", "text/plain")));
-            }
-        }
-
-        [Fact]
-        public void TradeListIsPostedAndRead()
-        {
-            using (var web = new WebService("[{\"Time\":\"09:00:01\",\"Price\":1000,\"Volume\":500},{\"Time\":\"09:00:02\",\"Price\":1005,\"Volume\":100}]"))
-            {
-                Intraday.ServerIntraday = web.Url;
-                string json = Newtonsoft.Json.JsonConvert.SerializeObject(new Intraday.TradeDataRequest { Stock = "BBCA", Date = "2024-01-02", Offset = 20, Limit = 20, Version = 1 });
-                var trades = Reply<Intraday.TradeData[]>((s, cb) => s.StartRequestJson(Intraday.ServerIntraday + "StockTradeList", cb, "POST", json, "application/json", "", ""));
-                Assert.Equal(("/StockTradeList", "{\"Stock\":\"BBCA\",\"Date\":\"2024-01-02\",\"Offset\":20,\"Limit\":20,\"Version\":1}"), (web.Path, web.Body));
-                Assert.Equal(2, trades.Length);
-                Assert.Equal(("09:00:02", 1005d, 100d), (trades[1].Time, trades[1].Price, trades[1].Volume));
-            }
-        }
-
-        [Fact]
-        public void OrderQueueIsFetched()
-        {
-            using (var web = new WebService("{\"price\":1000,\"data\":[{\"orderID\":\"11\",\"volume\":500,\"outstanding\":200,\"orderTime\":\"09:00:00\",\"investorType\":\"D\"}]}"))
-            {
-                Intraday.ServerWebConsole = web.Url;
-                Intraday.OrderTrack track = Intraday.WebConsole_GetOrderTrack("", "BBCA", "B", "1000");
-                Assert.Equal(("/OrderTrack", "{\"MarketOrderID\":\"\",\"Stock\":\"BBCA\",\"Side\":\"B\",\"Price\":\"1000\"}"), (web.Path, web.Body));
-                Assert.Equal(1000d, track.price);
-                Assert.Equal(("11", 500d, 200d, "D"), (track.data[0].orderID, track.data[0].volume, track.data[0].outstanding, track.data[0].investorType));
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using TALRANIA.Net.Communication;
 using TALRANIA.Net.Data;
@@ -31,7 +32,7 @@ namespace TALRANIA.Tests
         public TradingServerLink(TradingServer server = null)
         {
             _ownsServer = server == null;
-            Server = server ?? new TradingServer(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TradingServer.xml"));
+            Server = server ?? new TradingServer(0, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TradingServer.xml"), FreePort());
             // What the client sends before the stand-in listens to it is lost, so its joining is awaited.
             var joined = new ManualResetEventSlim();
             Server.Listener.OnNewClient += (s, e) => joined.Set();
@@ -44,6 +45,15 @@ namespace TALRANIA.Tests
             Socket.Connect("127.0.0.1", Server.Listener.Port);
             if (!joined.Wait(10000) || !SpinWait.SpinUntil(() => Socket.Connected, 10000))
                 throw new TimeoutException("no handshake");
+        }
+
+        static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         /// <summary>

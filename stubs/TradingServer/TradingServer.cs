@@ -16,7 +16,7 @@ using TALRANIA.SecureMultiSocket;
 
 namespace TALRANIA.Stubs
 {
-    public class TradingServer : IDisposable
+    public partial class TradingServer : IDisposable
     {
         readonly XElement _data;
         readonly List<XElement> _stocks;
@@ -24,9 +24,10 @@ namespace TALRANIA.Stubs
         readonly List<Trade> _trades = new List<Trade>();
 
         /// <summary>
-        /// Listens at <paramref name="port"/> (0: a free one) with the data of the file at <paramref name="dataPath"/>.
+        /// Listens at <paramref name="port"/> (0: a free one) with the data of the file at <paramref name="dataPath"/>,
+        /// and answers the web services at <paramref name="webPort"/> (0: none).
         /// </summary>
-        public TradingServer(int port, string dataPath)
+        public TradingServer(int port, string dataPath, int webPort = 0)
         {
             _data = XElement.Load(dataPath);
             _stocks = _data.Elements("Stock").ToList();
@@ -41,6 +42,8 @@ namespace TALRANIA.Stubs
             }
             Listener = new SecureServer(IPAddress.Loopback, port);
             Listener.OnNewClient += OnNewClient;
+            if (webPort > 0)
+                ServeWeb(webPort);
         }
 
         /// <summary>
@@ -51,18 +54,19 @@ namespace TALRANIA.Stubs
         public void Dispose()
         {
             Listener.Dispose();
+            _web?.Close();
         }
 
         /// <summary>
-        /// TradingServer.exe [port, default 10000] [data file, default TradingServer.xml beside it]
+        /// TradingServer.exe [port, default 10000] [data file, default TradingServer.xml beside it] [web port, default 8080]
         /// </summary>
         static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 10000;
             string path = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TradingServer.xml");
-            using (var server = new TradingServer(port, path))
+            using (var server = new TradingServer(port, path, args.Length > 2 ? int.Parse(args[2]) : 8080))
             {
-                Console.WriteLine("Trading-server stand-in listening at port " + server.Listener.Port + " with " + path + "; Ctrl+C stops it.");
+                Console.WriteLine("Trading-server stand-in listening at port " + server.Listener.Port + " with " + path + ", web services at " + server.WebUrl + "; Ctrl+C stops it.");
                 Thread.Sleep(Timeout.Infinite);
             }
         }
@@ -72,7 +76,8 @@ namespace TALRANIA.Stubs
         /// </summary>
         class Trade
         {
-            public string Id, Time;
+            public string Id;
+            public DateTime At;
             public RTOrderSaveDataRequest Order;
             public double Price;
         }
@@ -261,7 +266,7 @@ namespace TALRANIA.Stubs
                         var trades = new RTAllTradeDataRequest(request);
                         var traders = new HashSet<string>(Clients(trades.UserId).Select(c => A(c, "id")));
                         replies.AddRange(_trades.Where(t => traders.Contains(t.Order.ClientId) && Num(t.Id) > Num(trades.FromTradeId)).Select(t => Row("Trade",
-                            t.Id, t.Time, t.Order.OrderId, t.Order.ClientId, t.Order.StockId, t.Order.BoardId, t.Order.BuySell, t.Price, Num(t.Order.OrderLot))));
+                            t.Id, t.At.ToString("HH:mm:ss"), t.Order.OrderId, t.Order.ClientId, t.Order.StockId, t.Order.BoardId, t.Order.BuySell, t.Price, Num(t.Order.OrderLot))));
                         replies.Add(End("Trade", ""));
                         break;
                     case RTEtfOrderDataRequest.KindCode:
@@ -397,7 +402,7 @@ namespace TALRANIA.Stubs
         /// </summary>
         void Settle(RTOrderSaveDataRequest o, double price)
         {
-            _trades.Add(new Trade { Id = (_trades.Count + 1).ToString(), Time = DateTime.Now.ToString("HH:mm:ss"), Order = o, Price = price });
+            _trades.Add(new Trade { Id = (_trades.Count + 1).ToString(), At = DateTime.Now, Order = o, Price = price });
             XElement client = Client(o.ClientId), holding = client.Elements("Holding").FirstOrDefault(h => A(h, "stock") == o.StockId);
             if (holding == null)
                 client.Add(holding = new XElement("Holding", new XAttribute("stock", o.StockId), new XAttribute("shares", 0), new XAttribute("price", 0)));
