@@ -313,4 +313,35 @@ namespace TALRANIA.Tests
             Assert.Equal("U1", user);
         }
     }
+
+    /// <summary>
+    /// What the screens read from the data set, requested as App and Login request it, from the stand-in.
+    /// </summary>
+    public class DataSetJobTests : IDisposable
+    {
+        readonly TradingServerLink link = new TradingServerLink();
+
+        public void Dispose()
+        {
+            link.Dispose();
+        }
+
+        [Fact]
+        public void StockAskedForBringsTheQuoteTheBookReadsAndTheBookTheQuoteReads()
+        {
+            var closeAtBook = new ConcurrentQueue<double>();
+            var bidAtQuote = new ConcurrentQueue<double>();
+            link.Data.OnBestQuoteDataChanged += (s, e) => closeAtBook.Enqueue(link.Data.GetClosePrice(e.Code));
+            link.Data.OnQuoteDataChanged += (s, e) => bidAtQuote.Enqueue(link.Data.GetQuoteBestBid("BBCA"));
+            // As App.RequestStockQuote, and so App.RequestOrderbook, sends them.
+            link.Iqp.RequestQuote("BBCA", "RG");
+            link.Iqp.RequestOrderbook("BBCA");
+            link.Iqp.InterestingOnQuote("BBCA");
+            link.Iqp.InterestingOnOrderbook("BBCA");
+            Assert.True(SpinWait.SpinUntil(() => closeAtBook.Count == 2 && bidAtQuote.Count == 2, 10000));
+            // Stock Detail and Fast Order read the close when a book comes, Quick Order the best bid when a quote comes.
+            Assert.Equal(new[] { 9500d, 9500d }, closeAtBook.ToArray());
+            Assert.Equal(9550, bidAtQuote.ToArray()[1]);
+        }
+    }
 }

@@ -575,16 +575,21 @@ namespace TALRANIA.Net.Wpf
             RequestStockQuote(code, board);
         }
 
+        /// <summary>
+        /// The quote and the book of a stock together, since the screens read both. The quote
+        /// comes first: the book's handlers read its close, and the quote's handlers the book.
+        /// </summary>
         public static void RequestStockQuote(string code, string board)
         {
             IqpInfoComm.RequestQuote(code, board);
+            IqpInfoComm.RequestOrderbook(code);
             IqpInfoComm.InterestingOnQuote(code);
+            IqpInfoComm.InterestingOnOrderbook(code);
         }
 
         public static void RequestOrderbook(string code)
         {
-            IqpInfoComm.RequestOrderbook(code);
-            IqpInfoComm.InterestingOnOrderbook(code);
+            RequestStockQuote(code, "RG");
         }
 
         public static void DeinterestingIndexStock(string code)
