@@ -343,5 +343,13 @@ namespace TALRANIA.Tests
             Assert.Equal(new[] { 9500d, 9500d }, closeAtBook.ToArray());
             Assert.Equal(9550, bidAtQuote.ToArray()[1]);
         }
+
+        [Fact]
+        public void BoardListRequestedAtLogonFillsTheBoardPickers()
+        {
+            link.Rt.RequestAllBoard();
+            Assert.True(SpinWait.SpinUntil(() => link.Data.Board.Count == 3, 10000));
+            Assert.NotNull(link.Data.Board.FindByBoardID("TN"));
+        }
     }
 }

@@ -358,6 +358,7 @@ namespace TALRANIA.Net.Wpf
 
             App.RTradeComm.RequestPriceFraksiData();
             App.RTradeComm.RequestAllBroker(0);
+            App.RTradeComm.RequestAllBoard();
             App.RTradeComm.RequestInitBrokerInterface();
             App.ProgramState = App.eProgramState.eStRun;
             App.LoadFavStockJson();
