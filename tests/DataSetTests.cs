@@ -351,5 +351,17 @@ namespace TALRANIA.Tests
             Assert.True(SpinWait.SpinUntil(() => link.Data.Board.Count == 3, 10000));
             Assert.NotNull(link.Data.Board.FindByBoardID("TN"));
         }
+
+        [Fact]
+        public void OrderRowsGiveTheColumnsTheWithdrawAndExerciseGridsBind()
+        {
+            var order = new RTOrderSaveDataRequest { OrderId = "0", ClientOrderId = "1", BoardId = "RG", BuySell = "B", StockId = "BBCA",
+                ClientId = "C001", OrderPrice = "9500", OrderLot = "10", OrderStatus = "o", SaveStatus = "O", UserId = "DEMO" };
+            TradingServerLink.Await<RTOrderSaveEventArgs>(h => link.Data.OnOrderSaveData += h, () => link.Send(order));
+            var row = new System.Data.DataView(link.Data.Order)[0];
+            Assert.Equal(("O", 9500d, 10d, 1000d, 10d, 0d), (row["Status"], row["Price"], row["Lot"], row["Volume"], row["RemLot"], row["Done_Amount"]));
+            Assert.Equal(row["EntryTime"], row["Time"]);
+            Assert.Equal("", row["ClientName"]);
+        }
     }
 }

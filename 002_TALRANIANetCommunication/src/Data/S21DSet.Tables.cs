@@ -184,7 +184,16 @@ namespace TALRANIA.Net.Data
         {
             public OrderDataTable() : base("Order")
             {
-                AddColumns("OrderID", "", "ClientID", "", "StockID", "", "BoardID", "", "BuySell", "", "OrderStatus", "", "OrderPrice", 0.0, "OrderLot", 0.0, "OrderVolume", 0.0, "DoneVolume", 0.0, "DoneLot", 0.0, "OutstandingLot", 0.0, "OutstandingVolume", 0.0, "Amount", 0.0, "EntryTime", "", "MarketOrderID", "", "OrderExpire_UI", "", "ClientOrderID", "", "Selected", false);
+                AddColumns("OrderID", "", "ClientID", "", "StockID", "", "BoardID", "", "BuySell", "", "OrderStatus", "", "OrderPrice", 0.0, "OrderLot", 0.0, "OrderVolume", 0.0, "DoneVolume", 0.0, "DoneLot", 0.0, "OutstandingLot", 0.0, "OutstandingVolume", 0.0, "Amount", 0.0, "EntryTime", "", "MarketOrderID", "", "OrderExpire_UI", "", "ClientOrderID", "", "Selected", false,
+                    "ClientName", "", "ControlList", "", "MsgHistory", "");
+                // The names the order grids bind, after the columns that the server's rows fill in order.
+                Columns.Add("Time", typeof(string), "EntryTime");
+                Columns.Add("Lot", typeof(double), "OrderLot");
+                Columns.Add("Status", typeof(string), "OrderStatus");
+                Columns.Add("Price", typeof(double), "OrderPrice");
+                Columns.Add("Volume", typeof(double), "OrderVolume");
+                Columns.Add("RemLot", typeof(double), "OutstandingLot");
+                Columns.Add("Done_Amount", typeof(double), "DoneVolume * OrderPrice");
             }
 
             protected override DataRow NewRowFromBuilder(DataRowBuilder builder)
