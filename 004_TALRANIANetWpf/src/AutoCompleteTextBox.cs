@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Data;
 using System.Linq;
 using System.Windows;
@@ -19,7 +20,7 @@ namespace TALRANIA.Net.Wpf
     /// row's position in ItemsSource, and Text its code (ColumnsMemberCode; by default the last
     /// primary-key column, e.g. ClientID or StockID).
     /// </summary>
-    public class AutoCompleteTextBox : Control
+    public class AutoCompleteTextBox : Control, INotifyPropertyChanged
     {
         public class Data
         {
@@ -78,6 +79,11 @@ namespace TALRANIA.Net.Wpf
         /// Raised when Enter leaves the row that was already selected (so no change event runs).
         /// </summary>
         public event EventHandler<SelectionIndexChangedEventArgs> KeyDownHandler;
+
+        /// <summary>
+        /// Raised for Text, so that bindings to it follow.
+        /// </summary>
+        public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
         /// Comma-separated column names. List: the drop-down columns (default: the code column and
@@ -288,6 +294,7 @@ namespace TALRANIA.Net.Wpf
         private void Show(string value)
         {
             text = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Text)));
             if (box == null)
                 return;
             updating = true;
