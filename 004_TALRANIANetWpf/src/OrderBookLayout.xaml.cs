@@ -56,7 +56,10 @@ namespace TALRANIA.Net.Wpf
         {
             string stock = cboStock.SelectedValue as string;
             if (stock != null && stock != _stockID)
+            {
                 GetData(stock, "RG");
+                App.OnStockIDChangeInvoke(stock, this.Uid);
+            }
         }
 
         private void Level_MouseDoubleClick(object sender, MouseButtonEventArgs e)
