@@ -1796,7 +1796,7 @@ namespace TALRANIA.Net.Wpf {
                     MenuList.Add(new SearchTextBox.Data { Code = mn.Header.ToString(), Parent = "Snart Order", Tag = mn.Tag.ToString() });
                 }
             }
-            foreach (MenuItem mn in mnuOrderETF.Items) {
+            foreach (MenuItem mn in ((MenuItem)mnuOrderETF.Parent).Items) {
                 if (mn.Visibility == Visibility.Visible) {
                     MenuList.Add(new SearchTextBox.Data { Code = mn.Header.ToString(), Parent = "ETF", Tag = mn.Tag.ToString() });
                 }
