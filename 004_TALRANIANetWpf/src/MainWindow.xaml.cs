@@ -1842,7 +1842,8 @@ namespace TALRANIA.Net.Wpf {
             }
             var exp = (Expander)sender;
             if (exp.Tag as string == "Right") {
-                exp.Dispatcher.BeginInvoke(new Action(() => {
+                // At Loaded priority, after the layout pass that first measures the box and so applies its template.
+                exp.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() => {
                     SearchBoxSide.SelectAll();
                 }));
             }
