@@ -166,6 +166,8 @@ namespace TALRANIA.Net.Wpf
             foreach (Window window in Current.Windows.Cast<Window>().ToList())
                 window.Close();
             AllComm.Disconnect();
+            // Stops the socket's threads, which would keep the process alive.
+            AllComm.Dispose();
             if (RestartRequest)
                 Process.Start(ResourceAssembly.Location);
             Current.Shutdown();
