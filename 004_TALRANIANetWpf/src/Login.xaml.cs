@@ -367,7 +367,7 @@ namespace TALRANIA.Net.Wpf
                 App.SaveData("UserID.txt", UserID.Text);
                 Settings.Default.UserID = UserID.Text;
             }
-            else { Settings.Default.UserID = null; }
+            else { App.SaveData("UserID.txt", ""); Settings.Default.UserID = null; }
             Settings.Default.Save();
             this.Close();
             App.AppFrmMain = new MainWindow();
