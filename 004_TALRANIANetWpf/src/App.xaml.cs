@@ -195,8 +195,8 @@ namespace TALRANIA.Net.Wpf
         }
 
         /// <summary>
-        /// Logs on again with the stored credentials once the socket, which reconnects on its own,
-        /// is connected.
+        /// Logs on again with the stored credentials, or the password changed since, once the
+        /// socket, which reconnects on its own, is connected.
         /// </summary>
         public static void Relogin()
         {
@@ -216,7 +216,7 @@ namespace TALRANIA.Net.Wpf
             _reloginPending = false;
             RTLogOnData logon = new RTLogOnData();
             logon.UserId = DSetTALRANIA.LoginData.UserId;
-            logon.Password = DSetTALRANIA.LoginData.Password;
+            logon.Password = isChangePass ? NewPass : DSetTALRANIA.LoginData.Password;
             logon.TerminalId = DSetTALRANIA.LoginData.TerminalId + "^";
             logon.TradingChannel = "1";
             logon.Version = ResourceAssembly.GetName().Version.ToString();

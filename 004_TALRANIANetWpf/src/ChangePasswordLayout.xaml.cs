@@ -99,7 +99,7 @@ namespace TALRANIA.Net.Wpf
                 App.AllComm.SendDataRT(data);
 
                 App.isChangePass = true;
-                App.NewPass = txtNewPass.Password;
+                App.NewPass = App.DSetTALRANIA.LoginData.Password;
             }
         }
 

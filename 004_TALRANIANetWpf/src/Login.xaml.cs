@@ -335,6 +335,7 @@ namespace TALRANIA.Net.Wpf
             if (e.Data.Reason.ToLower().Contains("expired") && e.Data.Reason.ToLower().Contains("password"))
             {
                 App.DSetTALRANIA.LoginData.UserId = UserID.Text;
+                App.DSetTALRANIA.LoginData.Password = txtPassword.Password;
                 App.FrmChgPassword = new ChangePassword();
                 App.FrmChgPassword.Show();
             }
