@@ -301,11 +301,11 @@ namespace TALRANIA.Net.Wpf
                     }
                     else if (key.StartsWith("BID|"))
                     {
-                        ConsumeData(data, "OFF");
+                        ConsumeData(data, "BID");
                     }
                     else if (key.StartsWith("OFFER|"))
                     {
-                        ConsumeData(data, "BID");
+                        ConsumeData(data, "OFF");
                     }
                     else if (key.StartsWith("MCAP|"))
                     {
