@@ -1381,7 +1381,7 @@ namespace TALRANIA.Net.Wpf {
                     chidd.WindowState = WindowState.Normal;
                 }
                 var formData = "";
-                if (chidd.Name.Contains("StockBook")) {
+                if (chidd.Name.Contains("OrderBookRedis")) {
                     formData = ((OrderBookRedis)chidd.Content).GetLastStock();
                 } else {
                     formData = FormsCollectionManager.GetCode(chidd.Content, chidd.FormNumber);
@@ -1399,7 +1399,7 @@ namespace TALRANIA.Net.Wpf {
                     chidd.WindowState = WindowState.Normal;
                 }
                 var formData = "";
-                if (chidd.Name.Contains("StockBook")) {
+                if (chidd.Name.Contains("OrderBookRedis")) {
                     formData = ((OrderBookRedis)chidd.Content).GetLastStock();
                 } else {
                     formData = FormsCollectionManager.GetCode(chidd.Content, chidd.FormNumber);
