@@ -35,6 +35,8 @@ namespace TALRANIA.Net.Wpf
                     return;
                 }
                 _stockID = value;
+                ClosePrice = App.DSetTALRANIA.GetClosePrice(_stockID);
+                LotSize = App.DSetTALRANIA.getLotSize(_stockID);
                 Request();
                 cboStock.Text = value;
             }
@@ -167,7 +169,7 @@ namespace TALRANIA.Net.Wpf
                 (new Intraday.TradeDataRequest
                 {
                     Stock = _stockID.Contains("-R") ? _stockID + "TN" : _stockID,
-                    Date = DateTime.Now.ToString("yyyy-MM-dd"),
+                    Date = (dtpDate.SelectedDate ?? DateTime.Now).ToString("yyyy-MM-dd"),
                     Offset = Start,
                     Limit = Count,
                     Version = 1,
