@@ -58,13 +58,14 @@ namespace TALRANIA.Stubs
         }
 
         /// <summary>
-        /// TradingServer.exe [port, default 10000] [data file, default TradingServer.xml beside it] [web port, default 8080]
+        /// TradingServer.exe [port, default 10000] [data file, default TradingServer.xml beside it] [web port, default 8080] [redis host:port, default 127.0.0.1:6379]
         /// </summary>
         static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 10000;
             string path = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TradingServer.xml");
             using (var server = new TradingServer(port, path, args.Length > 2 ? int.Parse(args[2]) : 8080))
+            using (server.FeedRedis(args.Length > 3 ? args[3] : "127.0.0.1:6379"))
             {
                 Console.WriteLine("Trading-server stand-in listening at port " + server.Listener.Port + " with " + path + ", web services at " + server.WebUrl + "; Ctrl+C stops it.");
                 Thread.Sleep(Timeout.Infinite);
@@ -383,6 +384,7 @@ namespace TALRANIA.Stubs
                 replies.Add(new RTOrderSaveData { OrderID = order.OrderId, BuySell = order.BuySell });
                 replies.Add(Changed(order, "A", "Amended"));
             }
+            Publish(order?.StockId);
         }
 
         /// <summary>
