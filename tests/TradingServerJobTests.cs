@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using TALRANIA.Net.Data;
+using TALRANIA.Net.Wpf;
 using TALRANIA.ProtocolFraming.RemoteTrading;
 using Xunit;
 using static TALRANIA.Tests.TradingServerLink;
@@ -210,6 +213,43 @@ namespace TALRANIA.Tests
             Assert.Equal("BBCA", book.Code);
             Assert.Equal(9550, Data.GetQuoteBestBid("BBCA"));
             Assert.Equal(9575, Data.GetQuoteBestOffer("BBCA"));
+        }
+
+        /// <summary>Needs redis-server on 127.0.0.1:6379 (.ci/run starts it).</summary>
+        [Fact]
+        public void BooksAreWrittenIntoRedisAsTheRedisScreensParseThemAndANewBidPricePublished()
+        {
+            using (link.Server.FeedRedis("127.0.0.1:6379"))
+            using (var rd = new Redis("127.0.0.1", 6379))
+            {
+                bool ok = false;
+                string err = "";
+                // PRICE last|open|high|low|close, BID and OFFER price;lot;freq best first, MCAP last|value|volume
+                // (orderbookredis.xaml.cs); ETFBID and ETFOFFER "0:iNAV" and "baskets:price" (OrderBookEtfLayout.xaml.cs).
+                var expected = new Dictionary<string, string>
+                {
+                    ["PRICE|BBCA"] = "9550|9525|9600|9450|9500",
+                    ["BID|BBCA"] = "9550;10;1|9525;20;2|9500;30;3|9475;40;4|9450;50;5",
+                    ["OFFER|BBCA"] = "9575;10;1|9600;20;2|9625;30;3|9650;40;4|9675;50;5",
+                    ["MCAP|BBCA"] = "9550|573000000000|60000000",
+                    ["PRICE|TLKM"] = "3620|3610|3650|3580|3600",
+                    ["BID|TLKM"] = "3620;10;1|3610;20;2|3600;30;3|3590;40;4|3580;50;5",
+                    ["OFFER|TLKM"] = "3630;10;1|3640;20;2|3650;30;3|3660;40;4|3670;50;5",
+                    ["MCAP|TLKM"] = "3620|325000000000|90000000",
+                    ["ETFBID|XIIT"] = "0:521.37|1:520|2:515|3:515|4:510|5:510",
+                    ["ETFOFFER|XIIT"] = "0:521.37|1:525|2:530|3:530|4:535|5:535",
+                };
+                foreach (KeyValuePair<string, string> key in expected)
+                    Assert.Equal(key.Value, rd.Get(key.Key, ref ok, ref err));
+                Assert.Contains("ETFBID|XIIT", rd.Keys("ETFBID|*", ref ok, ref err));
+
+                var published = new BlockingCollection<string>();
+                rd.Subscribe("BID|BBCA OFFER|BBCA", ref ok, ref err, (k, v) => published.Add(k + "=" + v));
+                Assert.True(ok, err);
+                link.Send(Buy("0", "9560", "10"));
+                Assert.True(published.TryTake(out string message, 10000), "nothing published");
+                Assert.Equal("BID|BBCA=9560;10;1|9550;10;1|9525;20;2|9500;30;3|9475;40;4|9450;50;5", message);
+            }
         }
     }
 }
