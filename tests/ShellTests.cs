@@ -117,6 +117,8 @@ namespace TALRANIA.Tests
                 Assert.Equal("ETFOFFER|XETF=0:1001|1:1010", message);
                 rd.Unsubscribe(ref ok, ref err);
                 Assert.Equal(0, server.GetSubscriber().Publish(RedisChannel.Literal("ETFBID|XETF"), "x"));
+                // Not left for the ETF screens to list.
+                server.GetDatabase().KeyDelete(new RedisKey[] { "ETFBID|XETF", "ETFOFFER|XETF" });
             }
         }
     }
