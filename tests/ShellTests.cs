@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using StackExchange.Redis;
@@ -26,10 +25,7 @@ namespace TALRANIA.Tests
 
             public WebService(string reply)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-                probe.Stop();
+                Url = "http://127.0.0.1:" + TradingServerLink.FreePort() + "/";
                 listener.Prefixes.Add(Url);
                 listener.Start();
                 Task.Run(() =>

@@ -47,7 +47,7 @@ namespace TALRANIA.Tests
                 throw new TimeoutException("no handshake");
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

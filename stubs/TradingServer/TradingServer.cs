@@ -393,7 +393,7 @@ namespace TALRANIA.Stubs
         /// </summary>
         double MatchPrice(RTOrderSaveDataRequest o)
         {
-            if ((o.BuySell != "B" && o.BuySell != "S") || o.BoardId == "NG")
+            if (!InBook(o))
                 return 0;
             double best = Levels(o.StockId).Where(l => l.Item1 != o.BuySell).Select(l => l.Item2).FirstOrDefault(), price = Num(o.OrderPrice);
             return best > 0 && (o.BuySell == "B" ? price >= best : price <= best) ? best : 0;
@@ -415,6 +415,15 @@ namespace TALRANIA.Stubs
             if (held + shares == 0)
                 holding.Remove();
             client.SetAttributeValue("cash", S(N(client, "cash") - shares * price));
+        }
+
+        /// <summary>
+        /// Buys and sells of the regular market stand in the book; exercises, cash withdrawals and
+        /// the NG board's advertisements do not.
+        /// </summary>
+        static bool InBook(RTOrderSaveDataRequest o)
+        {
+            return (o.BuySell == "B" || o.BuySell == "S") && o.BoardId != "NG";
         }
 
         RTData OrderRow(RTOrderSaveDataRequest o)
@@ -531,7 +540,7 @@ namespace TALRANIA.Stubs
                         Add("B", last - i * tick, i + 1, 10 * (i + 1));
                     Add("S", last + (i + 1) * tick, i + 1, 10 * (i + 1));
                 }
-                foreach (RTOrderSaveDataRequest o in _orders.Where(o => o.OrderStatus == "O" && o.StockId == code && (o.BuySell == "B" || o.BuySell == "S") && o.BoardId != "NG"))
+                foreach (RTOrderSaveDataRequest o in _orders.Where(o => o.OrderStatus == "O" && o.StockId == code && InBook(o)))
                     Add(o.BuySell, Num(o.OrderPrice), 1, Num(o.OrderLot));
             }
             return levels.OrderBy(l => l.Key.Item1).ThenBy(l => l.Key.Item1 == "B" ? -l.Key.Item2 : l.Key.Item2)

@@ -61,7 +61,8 @@ namespace TALRANIA.Stubs
             object reply;
             lock (_orders)
             {
-                switch (path.Substring(path.LastIndexOf('/') + 1))
+                string service = path.Substring(path.LastIndexOf('/') + 1);
+                switch (service)
                 {
                     case "StockTradeList":
                         reply = Trades(Field("Stock"), Field("Date"), Field("Date")).Reverse()
@@ -94,11 +95,11 @@ namespace TALRANIA.Stubs
                     case "ForgotPIN":
                         user = Forgotten(Field("Email"), Field("IDCardType"), Field("IDCardNumber"), Field("BirthDate"), Field("UserID"));
                         reply = new { Success = user != null, Message = user == null ? "No user " + Field("UserID") + " has that e-mail, ID card and birth date"
-                            : (path.EndsWith("ForgotPIN") ? "PIN" : "Password") + " reset sent to " + A(user, "email") };
+                            : (service == "ForgotPIN" ? "PIN" : "Password") + " reset sent to " + A(user, "email") };
                         break;
                     case "historical.html":
                     case "intraday.html":
-                        reply = Chart(Stock(Field("StockID")), path.EndsWith("intraday.html"));
+                        reply = Chart(Stock(Field("StockID")), service == "intraday.html");
                         break;
                     default:
                         reply = null;
@@ -131,16 +132,16 @@ namespace TALRANIA.Stubs
         /// </summary>
         object OrderTrack(string marketOrderId, string stock, string side, double price)
         {
-            RTOrderSaveDataRequest order = marketOrderId == "" ? null : _orders.FirstOrDefault(o => o.OrderId == marketOrderId && o.OrderStatus == "O");
-            if (order != null)
+            RTOrderSaveDataRequest order = marketOrderId == "" ? null : Order(marketOrderId);
+            if (marketOrderId != "")
             {
+                if (order?.OrderStatus != "O")
+                    return new { price = 0, data = new object[0] };
                 stock = order.StockId;
                 side = order.BuySell;
                 price = Num(order.OrderPrice);
             }
-            else if (marketOrderId != "")
-                return new { price = 0, data = new object[0] };
-            var queue = _orders.Where(o => o.OrderStatus == "O" && o.StockId == stock && o.BuySell == side && o.BoardId != "NG" && Num(o.OrderPrice) == price).ToList();
+            var queue = _orders.Where(o => o.OrderStatus == "O" && o.StockId == stock && o.BuySell == side && InBook(o) && Num(o.OrderPrice) == price).ToList();
             double market = Levels(stock).Where(l => l.Item1 == side && l.Item2 == price).Sum(l => l.Item4) - queue.Sum(o => Num(o.OrderLot));
             if (order != null)
                 queue = queue.Take(queue.IndexOf(order) + 1).ToList();
