@@ -63,11 +63,12 @@ namespace TALRANIA.Stubs
         /// A stock's keys and their values as the screens parse them: PRICE|code last|open|high|low|close,
         /// BID|code and OFFER|code the levels of its book best first as price;lots;orders joined by "|",
         /// MCAP|code last|value|volume; an ETF (a stock with an iNAV) adds ETFBID|code and ETFOFFER|code.
+        /// A right (a code holding "-R") is read on board TN, with "TN" after its code in its keys.
         /// </summary>
         IEnumerable<KeyValuePair<string, string>> Keys(XElement s)
         {
-            string code = A(s, "id");
-            List<Tuple<string, double, double, double>> levels = Levels(code);
+            string id = A(s, "id"), code = id.Contains("-R") ? id + "TN" : id;
+            List<Tuple<string, double, double, double>> levels = Levels(id);
             yield return new KeyValuePair<string, string>("PRICE|" + code, string.Join("|", new[] { "last", "open", "high", "low", "close" }.Select(p => S(Price(s, p)))));
             yield return new KeyValuePair<string, string>("BID|" + code, string.Join("|", levels.Where(l => l.Item1 == "B").Select(l => S(l.Item2) + ";" + S(l.Item4) + ";" + S(l.Item3))));
             yield return new KeyValuePair<string, string>("OFFER|" + code, string.Join("|", levels.Where(l => l.Item1 == "S").Select(l => S(l.Item2) + ";" + S(l.Item4) + ";" + S(l.Item3))));
