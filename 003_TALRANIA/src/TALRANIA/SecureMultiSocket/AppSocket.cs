@@ -631,6 +631,7 @@ namespace TALRANIA.SecureMultiSocket
 
             if (ReceivedDataAvailable == true)
             {
+                ReceivedDataCount = 0;
                 try
                 {
                     ReceivedDataCount = AllStream.Read(ReceivedData, 0, ConstReceivedBufferSize);
