@@ -47,6 +47,7 @@ namespace TALRANIA.SecureMultiSocket {
             if (_ExecutionThread != null) return;
             _ThreadState = eThreadState.ThreadStopped;
             _ExecutionThread = new Thread(new ThreadStart(execute_thread));
+            _ExecutionThread.IsBackground = true;
             ThreadList.Add(_ExecutionThread);
         }
 
@@ -168,7 +169,7 @@ namespace TALRANIA.SecureMultiSocket {
         /// </summary>
         public int AddSocket(ISocket socket) {
             AppSocket newSocket = socket as AppSocket;
-            _allConnections.Add(newSocket);
+            lock (_allConnections) _allConnections.Add(newSocket);
             newSocket.OnIdn += new EventHandler<IdnDataEventArgs>(theSocket_OnIdn);
             return _allConnections.Count;
         }
@@ -183,7 +184,7 @@ namespace TALRANIA.SecureMultiSocket {
 
         public void DropSocket(ISocket socket) {
             if (_allConnections.Count > 0) {
-                _allConnections.Remove(socket as AppSocket);
+                lock (_allConnections) _allConnections.Remove(socket as AppSocket);
             }
         }
 
@@ -239,7 +240,8 @@ namespace TALRANIA.SecureMultiSocket {
         // this is called in the main thread loop
         public void Process() {
             // process all connections too
-            AppSocket[] SocketArray = _allConnections.ToArray();
+            AppSocket[] SocketArray;
+            lock (_allConnections) SocketArray = _allConnections.ToArray();
             for (int x = 0; x < SocketArray.Length; x++) {
                 AppSocket socket = SocketArray[x];
                 if (socket == null)
@@ -249,14 +251,14 @@ namespace TALRANIA.SecureMultiSocket {
                 } catch (Exception) {
                     socket.Disconnect();
                     socket.Dispose();
-                    _allConnections.Remove(socket);
+                    lock (_allConnections) _allConnections.Remove(socket);
                 }
                 if (socket.ConnectionState == EnumSocketState.StateDisconnected) {
                     socket.Disconnect();
                     // Reconnect keeps the socket in the list. Without auto connect it is removed
                     // and is no longer polled.
                     if (_auto_connect) socket.Connect(socket.RemoteHost.ToString(), socket.RemotePort);
-                    else _allConnections.Remove(socket);
+                    else lock (_allConnections) _allConnections.Remove(socket);
                 }
             }
         }
