@@ -61,7 +61,7 @@ namespace TALRANIA.SecureMultiSocket {
                 tobeHead = headPointer;
                 tobeTail = tailPointer;
             }
-            if ((tobeHead+1) == tobeTail)
+            if (((tobeHead+1) % MAX) == tobeTail)
                 return false;
             else {
                 this.headPointer++;
@@ -99,7 +99,7 @@ namespace TALRANIA.SecureMultiSocket {
                 tobeHead = headPointer;
                 tobeTail = tailPointer;
             }
-            if (tobeHead ==  tobeTail)
+            if (((tobeTail+1) % MAX) ==  tobeHead)
                 return false;
             else {
                 this.tailPointer++;
