@@ -28,7 +28,7 @@ namespace TALRANIA.SecureMultiSocket
          get
          {
             if (AllStream == null) return 0;
-            else return (int)AllStream.Length;
+            else return AllStream.CanSeek ? (int)AllStream.Length : 0;
          }
       }
 
@@ -82,6 +82,7 @@ namespace TALRANIA.SecureMultiSocket
       private bool _UseSsl = true;
       private SslStream _Ssl = null;
       private static X509Certificate Certificate = null;
+      private static X509Certificate ClientCertificate = null;
 
       private int _ReconnectCountdown = 2000;
       public int ReconnectCountdown
@@ -276,7 +277,7 @@ namespace TALRANIA.SecureMultiSocket
       // ==================================
       protected virtual bool CheckConnection()
       {
-         if (!TheSocket.Connected) return false;
+         if (TheSocket == null || !TheSocket.Connected) return false;
          else
          {
             // Detect if client disconnected
@@ -313,6 +314,7 @@ namespace TALRANIA.SecureMultiSocket
             {
                byte[] stuffl = _TransmitedData[transmitIndex].GetDataBytes();
                int stufflen = _TransmitedData[transmitIndex].Data.Count;
+               if (gTransmitLen == 0 && stufflen >= gTransmitBuffer.Length) Array.Resize(ref gTransmitBuffer, stufflen + 1);
                if (stufflen < gTransmitBuffer.Length - gTransmitLen)
                {
                   Array.Copy(stuffl, 0, gTransmitBuffer, gTransmitLen, stufflen);
@@ -462,6 +464,7 @@ namespace TALRANIA.SecureMultiSocket
             TheSocket.Connect(_remote_host, _remote_port);
 
             AuthenticateSocket();
+            if (SocketState != EnumSocketState.StateConnected) return;
             ExitState(EnumSocketState.StateConnected);
             InvokeOnConnected();
          }
@@ -602,8 +605,8 @@ namespace TALRANIA.SecureMultiSocket
       }
       protected static X509Certificate LocalCertificateSelectionCallback(object sender, string targetHost, X509CertificateCollection localCertificates, X509Certificate remoteCertificate, string[] acceptableIssuers)
       {
-         if (Certificate == null) Certificate = X509Certificate.CreateFromCertFile("client.cer");
-         return Certificate;
+         if (ClientCertificate == null) ClientCertificate = X509Certificate.CreateFromCertFile("client.cer");
+         return ClientCertificate;
       }
       protected bool BuildSslSrv(System.Net.Sockets.TcpClient tcpClient)
       {
