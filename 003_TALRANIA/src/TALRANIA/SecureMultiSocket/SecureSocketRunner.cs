@@ -77,6 +77,7 @@ namespace TALRANIA.SecureMultiSocket
           this._ThreadState = eThreadState.ThreadStopped;
           this._ExecutionThread = new Thread(new ThreadStart(this.execute_thread));
           this._ExecutionThread.Name = "SecureSocketRunner";
+          this._ExecutionThread.IsBackground = true;
           // ThreadList is static and shared by every runner. destroy_thread removes this entry
           // again.
           ThreadList.Add(this._ExecutionThread);   //  動作中スレッドリストに登録
@@ -225,13 +226,17 @@ namespace TALRANIA.SecureMultiSocket
        {
           // Any ISocket that is not a SecureSocket is added as null. Process and RcvQueueCount
           // skip null entries. Returns the list count after adding.
-          this._AllConnection.Add(socket as SecureSocket);
-          return _AllConnection.Count;
+          lock (this._AllConnection) {
+             this._AllConnection.Add(socket as SecureSocket);
+             return _AllConnection.Count;
+          }
        }
 
        public void DropSocket(ISocket socket)
        {
-          this._AllConnection.Remove(socket as SecureSocket);
+          lock (this._AllConnection) {
+             this._AllConnection.Remove(socket as SecureSocket);
+          }
        }
 
 
@@ -388,7 +393,11 @@ namespace TALRANIA.SecureMultiSocket
        {
           // Called over and over by the execution thread, and each call services every socket
           // once. It iterates a copy of the list so sockets can be added or dropped meanwhile.
-          foreach (SecureSocket socket in _AllConnection.ToArray()) {
+          SecureSocket[] sockets;
+          lock (this._AllConnection) {
+             sockets = _AllConnection.ToArray();
+          }
+          foreach (SecureSocket socket in sockets) {
              if (socket != null) {
                 socket.Process();
                 //  Clientに再接続要求
