@@ -34,9 +34,18 @@ namespace TALRANIA.SecureMultiSocket
 			{
 				if (_UdpSocket == null)
 				{
-					_UdpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-					_UdpSocket.Bind(multicastEndPoint);
-					_UdpSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(multicastGroup));
+					Socket newSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+					try
+					{
+						newSocket.Bind(multicastEndPoint);
+						newSocket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(multicastGroup));
+					}
+					catch
+					{
+						newSocket.Close();
+						throw;
+					}
+					_UdpSocket = newSocket;
 				}
 			}
 			catch (System.Security.SecurityException ex)
@@ -91,7 +100,7 @@ namespace TALRANIA.SecureMultiSocket
 				catch (System.ObjectDisposedException ex)
 				{
 					if (udpDebug) System.Diagnostics.Debug.WriteLine("RecvMulticast Error OD: " + ex.Message);
-					continue;
+					return false;
 				}
 				catch
 				{
