@@ -241,7 +241,7 @@ namespace TALRANIA.Net.Wpf
 
             if (column == null) return ret;
             if (column.Visibility == Visibility.Collapsed) return ret;
-            if (column.Header.ToString().Contains("CheckBox")) return ret;
+            if (column.Header == null || column.Header.ToString().Contains("CheckBox")) return ret;
             if (column.Header.ToString().Length < 2) return ret;
             return true;
         }
