@@ -364,9 +364,9 @@ namespace TALRANIA.Net.Wpf
             double totalOrderBuy = 0;
             double totalOrderSell = 0;
             var found = (TALRANIA.Net.Data.S21DSet.OrderRow[])App.DSetTALRANIA.Order.Select("ClientID = '" + LastClientID + "' and StockID = '" + _stockID + "'");
-            // With no matching orders the row loop is skipped, and only the totals are written, as
-            // 0.
-            if (found != null && found.Length > 0)
+            // With no matching orders every row's own-order cells are cleared, and the totals are
+            // written as 0.
+            if (found != null)
             {
                 int total = dtOrderbook.Count;
                 for (int r = 0; r < total; r++)
@@ -1009,7 +1009,7 @@ namespace TALRANIA.Net.Wpf
                         ShowMessage("Amend", "Client no limit");
                         return;
                     }
-                    if (limit > MaxLimit)
+                    if (!NoApprove && (PriceNew * LotNew) * lotSize > MaxLimit)
                     {
                         ShowMessage("Amend", "Over Limit, Order Canceled!");
                         return;
