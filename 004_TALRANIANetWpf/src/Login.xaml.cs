@@ -682,7 +682,7 @@ namespace TALRANIA.Net.Wpf
         }
 
         /// <summary>
-        /// Only the card number and email are checked, and all errors are listed together. Errors
+        /// Only the card number, email and birth date are checked, and all errors are listed together. Errors
         /// use BuyColor; a later success switches to SellColor, while a failure keeps BuyColor.
         /// </summary>
         private void BtnSendForgetUserid_Click(object sender, RoutedEventArgs e)
@@ -700,6 +700,15 @@ namespace TALRANIA.Net.Wpf
                     msg += Environment.NewLine;
                 }
                 msg += "Email can't empty";
+            }
+
+            if (!dtpDate.SelectedDate.HasValue)
+            {
+                if (!string.IsNullOrEmpty(msg))
+                {
+                    msg += Environment.NewLine;
+                }
+                msg += "Birth Date can't empty";
             }
 
             string IDCardType = "1";
@@ -796,6 +805,15 @@ namespace TALRANIA.Net.Wpf
                     msg += Environment.NewLine;
                 }
                 msg += "Email can't empty";
+            }
+
+            if (!dtpDatePass.SelectedDate.HasValue)
+            {
+                if (!string.IsNullOrEmpty(msg))
+                {
+                    msg += Environment.NewLine;
+                }
+                msg += "Birth Date can't empty";
             }
 
             string IDCardType = "1";
