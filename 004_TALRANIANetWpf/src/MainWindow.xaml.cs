@@ -204,7 +204,7 @@ namespace TALRANIA.Net.Wpf {
         }
 
         private void GetPermission() {
-            var rows = (S21DSet.RTUserRow[])App.DSetTALRANIA.RTUser.Select("UserID Like '%" + EscapeLikeValue(App.DSetTALRANIA.LoginData.UserId) + "%'");
+            var rows = (S21DSet.RTUserRow[])App.DSetTALRANIA.RTUser.Select("UserID Like '" + EscapeLikeValue(App.DSetTALRANIA.LoginData.UserId) + "'");
             if (rows.Length == 0) {
                 return;
             }
