@@ -263,7 +263,7 @@ namespace TALRANIA.Net.Wpf
 
             price = App.doubletryparse(this.txtPrice.Text);
             lot = App.doubletryparse(this.txtLot.Text);
-            if ((price > 0) && (lot > 0))
+            if ((price > 0) && (lot > 0) && !this.txtAmount.IsFocused)
             {
                 double commission = App.GetCommission(this.cboClient.Text, "S");
                 this.txtAmount.Text = (price * lot * (1 - commission)).ToString("N0");
@@ -397,7 +397,7 @@ namespace TALRANIA.Net.Wpf
             this.txtPrice.Text = "";
             this.GetPrice = true;
 
-            if (App.CekSuspendStock(drStock.SuspendBuy))
+            if (App.CekSuspendStock(drStock.SuspendSell))
             {
                 App.Message("", "Stock Already Suspend!!!", false);
                 return;
