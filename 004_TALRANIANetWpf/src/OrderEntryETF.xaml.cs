@@ -44,6 +44,7 @@ namespace TALRANIA.Net.Wpf
             // An empty client list leaves the current binding and selection untouched.
             if (App.DSetTALRANIA.Client.Count > 0)
             {
+                cboClient.ItemsSource = null;
                 cboClient.Items.Clear();
                 cboClient.ItemsSource = App.DSetTALRANIA.Client;
                 cboClient.SelectedIndex = 0;
