@@ -237,10 +237,12 @@ namespace TALRANIA.Net.Wpf
             OB.GetData(drStock.StockID, "RG");
             tbStockName.Text = drStock.StockName;
             txtLimit.Text = "0";
+            txtBalance.Text = "0";
             tbNofitikasi.Text = "";
             if (!String.IsNullOrEmpty(drStock.Notifikasi)) tbNofitikasi.Text = "Note: " + drStock.Notifikasi;
             tbNofitikasi.ToolTip = drStock.NotifikasiDetail.Trim().Replace('|', ' ');
             App.RequestTradeLimit(cboClient.Text, drStock.StockID, "RG");
+            App.RequestStockBalance(cboClient.Text, drStock.StockID, "RG");
         }
 
         private void cboStock_SelectionChanged(object sender, SelectionChangedEventArgs e)
