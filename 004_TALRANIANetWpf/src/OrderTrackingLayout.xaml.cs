@@ -150,6 +150,7 @@ namespace TALRANIA.Net.Wpf
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            if (App.DSetTALRANIA == null) return;
             App.OrderTrack--;
             App.DSetTALRANIA.OnAllClientLastData -= DSetTALRANIA_OnAllClientLastData;
         }
@@ -177,9 +178,12 @@ namespace TALRANIA.Net.Wpf
         private void cboOrder_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (cboMarketOrderID.SelectedIndex < 0) return;
-            if (string.IsNullOrEmpty(cboMarketOrderID.Text)) return;
+            System.Data.DataRow row = cboMarketOrderID.SelectedItem as System.Data.DataRow;
+            if (row == null) return;
+            string selectedID = Convert.ToString(row["MarketOrderID"]);
+            if (string.IsNullOrEmpty(selectedID)) return;
 
-            GetData(cboMarketOrderID.Text, "", "", "");
+            GetData(selectedID, "", "", "");
         }
 
         private void cboStock_SelectedIndexChanged(object sender, AutoCompleteTextBox.SelectionIndexChangedEventArgs e)
