@@ -114,8 +114,9 @@ namespace TALRANIA.Net.Wpf
             data.Color = GetColor(rowS.LastTradedPrice, rowS.ClosePrice);
             data.ColorOp = GetColor(rowS.AveragePrice, rowS.ClosePrice);
 
-            // listStock never holds a code twice, so there is at most one row per code. An
-            // existing row is changed in place rather than replaced.
+            // listStock never holds a code twice, so there is at most one row per code. The row
+            // raises no change notification, so an existing row is replaced by the new one for
+            // the grid to show it.
             LocalData tmp = ListPivot.SingleOrDefault(x => x.Code == Code);
             if (tmp != null)
             {
@@ -128,6 +129,7 @@ namespace TALRANIA.Net.Wpf
                 tmp.SupportLevel3 = (rowS.LowTradePrice - (2 * (rowS.HighTradedPrice - PP))).ToString("N0");
                 tmp.Color = GetColor(rowS.LastTradedPrice, rowS.ClosePrice);
                 tmp.ColorOp = GetColor(rowS.AveragePrice, rowS.ClosePrice);
+                ListPivot[ListPivot.IndexOf(tmp)] = data;
             }
             else
                 ListPivot.Add(data);
