@@ -53,6 +53,7 @@ namespace TALRANIA.Net.Wpf
             // Releases the quote subscriptions and detaches every handler attached in Loaded, so
             // an unloaded panel stops reacting to data events. App.Porto is incremented in Loaded
             // and decremented here.
+            if (App.DSetTALRANIA == null) return;
             Deinteresting();
 
             App.OnLoginState -= App_OnExitLoginState;
@@ -118,6 +119,7 @@ namespace TALRANIA.Net.Wpf
             tbCash_T2.Visibility = Visib;
             tbLqVal.Visibility = Visib;
             tbCRatio.Visibility = Visib;
+            tbEquity.Visibility = Visib;
 
             tbOpenB.Visibility = Visib;
             tbOpenS.Visibility = Visib;
@@ -569,6 +571,7 @@ namespace TALRANIA.Net.Wpf
                     SetLocation(3, 0, tbOpenSTitle, bdOpenS);
                     SetLocation(4, 0, tbMatchBTitle, bdMatchB);
                     SetLocation(5, 0, tbMatchSTitle, bdMatchS);
+                    SetLocation(6, 0, tbEquityTitle, bdEquity);
                     SetLocation(7, 0, tbStockValTitle, bdStockVal);
                     SetLocation(8, 0, tbMarketValTitle, bdMarketVal);
                     SetLocation(9, 0, tbLqValTitle, bdLqVal);
