@@ -144,6 +144,8 @@ namespace TALRANIA.Net.Wpf
             App.DSetTALRANIA.OnCurrentRatio += new EventHandler<CurrentRatioEventArgs>(this.DSetTALRANIA_OnCurrentRatio);
             App.DSetTALRANIA.OnOrderSaveData += new EventHandler<RTOrderSaveEventArgs>(this.DSetTALRANIA_OnOrderSaveData);
             App.DSetTALRANIA.OnQuoteDataChanged += new EventHandler<QuoteDataEventArgs>(this.DSetTALRANIA_OnQuoteDataChanged);
+            this.cboClient.Items.Clear();
+            this.cboStock.Items.Clear();
             if (App.DSetTALRANIA.Client.Count > 0)
             {
                 for (int i = 0; i < App.DSetTALRANIA.Client.Count; i++)
@@ -208,8 +210,11 @@ namespace TALRANIA.Net.Wpf
 
         private void DSetTALRANIA_OnOrderSaveData(object sender, RTOrderSaveEventArgs e)
         {
-            // Any saved order rebuilds the amend/withdraw list, whatever the current mode.
-            this.InsertOrder();
+            // A saved order rebuilds the amend/withdraw list while that list is shown.
+            if (this.flagOrder == 3 || this.flagOrder == 4)
+            {
+                this.InsertOrder();
+            }
         }
 
         private void DSetTALRANIA_OnCurrentRatio(object sender, CurrentRatioEventArgs e)
