@@ -26,6 +26,8 @@ namespace TALRANIA.Net.Wpf
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            if (App.DSetTALRANIA == null)
+                return;
             // A new delegate for the same method and target still removes the one added in Loaded,
             // since delegates compare by target and method.
             App.DSetTALRANIA.OnTradeLimitLastData -= new EventHandler<TradeLimitDataEventArgs>(DSetTALRANIA_OnTradeLimitLastData);
@@ -77,14 +79,16 @@ namespace TALRANIA.Net.Wpf
         }
 
         /// <summary>
-        /// Only sets the stock and price. Limit and balance are requested again only when the
-        /// client selection changes.
+        /// Sets the stock and price, and requests limit and balance again when a client is
+        /// selected.
         /// </summary>
         public void SetData(string Code, string Price)
         {
 			lastCode = Code;
             lastPrice = Price;
             tbTitle.Text = Code + " - " + Price;
+            if (cboClient.SelectedIndex >= 0)
+                RequestAll();
         }
 
         private void RequestAll()
@@ -271,9 +275,9 @@ namespace TALRANIA.Net.Wpf
         }
 
         /// <summary>
-        /// Fills the lot box with the most whole lots the limit covers, after scaling the limit by
-        /// (1 + buy fee). Example: limit 1,000,000 with fee 0.0015 becomes 1,001,500. At price 500
-        /// and 100 shares per lot, Floor(1,001,500 / 50,000) = 20 lots.
+        /// Fills the lot box with the most whole lots the limit covers, after dividing the limit by
+        /// (1 + buy fee). Example: limit 1,000,000 with fee 0.0015 becomes about 998,502. At price 500
+        /// and 100 shares per lot, Floor(998,502 / 50,000) = 19 lots.
         /// </summary>
         private void LimitClick(object sender, RoutedEventArgs e)
         {
@@ -287,7 +291,7 @@ namespace TALRANIA.Net.Wpf
             if (price > 0 && lotsize > 0)
             {
                 double fee = App.GetCommission(cboClient.Text, "B");
-                limit = limit * (1 + fee);
+                limit = limit / (1 + fee);
                 double lot = Math.Floor(limit / (lotsize * price));
                 txtLot.Text = lot.ToString("N0");
             }
