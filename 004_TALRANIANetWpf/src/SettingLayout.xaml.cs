@@ -61,6 +61,7 @@ namespace TALRANIA.Net.Wpf
             // Fills 50 sizes in steps of 0.25, from 7 to 7 + 49 × 0.25 = 19.25. The default of 12
             // is one of them, so its string can be selected directly.
             double isize = 7;
+            cboFontSize.Items.Clear();
 
             for (int i = 0; i < 50; i++)
             {
