@@ -277,7 +277,7 @@ namespace TALRANIA.Net.Wpf
                 string takeProfitWatch = "CO." + cboClient.Text + "." + clientOrderID + ".DONE";
                 matchCode = "Q." + this.cboStock.Text + ".56>=" + App.doubletryparse(this.txtTakeProfitValue.Text).ToString() + "&&" + takeProfitWatch + ">0";
 
-                lastPrice = Convert.ToDouble(this.txtTakeProfitValue.Text).ToString();
+                lastPrice = App.doubletryparse(this.txtTakeProfitValue.Text).ToString();
                 if (this.cboTakeProfitRelease.Text.Trim().ToUpper() != "AT PRICE")
                 {
                     lastPrice = App.GetQuote(this.cboStock.Text, this.cboTakeProfitRelease.Text);
@@ -618,6 +618,7 @@ namespace TALRANIA.Net.Wpf
                 // equal-price dialog in validasiArms. The validation and limit checks still run
                 // again against the current field values.
                 Send_Click(null, null);
+                this.isConfirm = false;
             }
             else
             {
