@@ -224,6 +224,8 @@ namespace TALRANIA.Net.Wpf
 
         private void Send_Click(object sender, RoutedEventArgs e)
         {
+            bool confirmed = isConfirm;
+            isConfirm = false;
             if (!validasiArms())
             {
                 return;
@@ -237,7 +239,7 @@ namespace TALRANIA.Net.Wpf
             // When confirmation is on, the first click only opens the dialog. OK calls
             // HideConfirm(true), which sets isConfirm and re-enters this method, so validation
             // runs again on the values as they are at that moment before anything is sent.
-            if (App.IsConfirmOrder && !isConfirm)
+            if (App.IsConfirmOrder && !confirmed)
             {
                 ShowConfirm();
                 return;
@@ -269,8 +271,8 @@ namespace TALRANIA.Net.Wpf
 
             if (chkStopLoss.IsChecked.Value)
             {
-                qty = Convert.ToDouble(txtLossQtyValue.Text).ToString();
-                price = Convert.ToDouble(txtLossValue.Text).ToString();
+                qty = App.doubletryparse(txtLossQtyValue.Text).ToString();
+                price = App.doubletryparse(txtLossValue.Text).ToString();
 
                 // The second clause stops a zero field value from satisfying the "<=" test. The
                 // stop loss fires only on a positive value at or below the trigger.
@@ -587,12 +589,12 @@ namespace TALRANIA.Net.Wpf
             double price = App.doubletryparse(txtPrice.Text);
             if (chkStopLoss.IsChecked.Value)
             {
-                if (App.doubletryparse(txtLossPercent.Text) == 0 || txtLossValue.Text == "0")
+                if (App.doubletryparse(txtLossPercent.Text) == 0 || App.doubletryparse(txtLossValue.Text) == 0)
                 {
                     ShowMessage("Stop Loss Trigger Condition must not zero");
                     return false;
                 }
-                if (App.doubletryparse(txtLossQtyPercent.Text) == 0 || txtLossQtyValue.Text == "0")
+                if (App.doubletryparse(txtLossQtyPercent.Text) == 0 || App.doubletryparse(txtLossQtyValue.Text) == 0)
                 {
                     ShowMessage("Stop Loss Quantity must not zero");
                     return false;
@@ -609,12 +611,12 @@ namespace TALRANIA.Net.Wpf
 
             if (chkTakeProfit.IsChecked.Value)
             {
-                if (App.doubletryparse(txtProfitPercent.Text) == 0 || txtProfitValue.Text == "0")
+                if (App.doubletryparse(txtProfitPercent.Text) == 0 || App.doubletryparse(txtProfitValue.Text) == 0)
                 {
                     ShowMessage("Take Profit Trigger Condition must not zero");
                     return false;
                 }
-                if (App.doubletryparse(txtProfitQtyPercent.Text) == 0 || txtProfitQtyValue.Text == "0")
+                if (App.doubletryparse(txtProfitQtyPercent.Text) == 0 || App.doubletryparse(txtProfitQtyValue.Text) == 0)
                 {
                     ShowMessage("Take Profit Quantity must not zero");
                     return false;
