@@ -23,6 +23,7 @@ namespace TALRANIA.Net.Wpf
         public StockDetailLayout()
         {
             InitializeComponent();
+            Dispatcher.ShutdownStarted += Dispatcher_ShutdownStarted;
 
             // With no data set loaded, the stock box is left without items and the constructor
             // stops here.
@@ -56,8 +57,13 @@ namespace TALRANIA.Net.Wpf
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
+            if (App.DSetTALRANIA is null) return;
             App.DSetTALRANIA.OnQuoteDataChanged -= DSetTALRANIA_OnQuoteDataChanged;
             App.DSetTALRANIA.OnBestQuoteDataChanged -= DSetTALRANIA_OnBestQuoteDataChanged;
+        }
+
+        private void Dispatcher_ShutdownStarted(object sender, EventArgs e)
+        {
             // Each view is disposed only once its CoreWebView2 has been created.
             if (wbViewHistorical is not null && wbViewHistorical.CoreWebView2 is not null)
                 wbViewHistorical.Dispose();
@@ -236,7 +242,7 @@ namespace TALRANIA.Net.Wpf
             // Single quotes are doubled as the DataTable filter syntax requires, and a null stock
             // ID becomes an empty code.
             var rows = App.DSetTALRANIA.OrderBook.Select("StockCode='" + (_stockID ?? "").Replace("'", "''") + "'") as TALRANIA.Net.Data.S21DSet.OrderBookRow[];
-            if (rows is null || rows.Length == 0) return;
+            if (rows is null || rows.Length == 0) { dtOrderbook.Clear(); return; }
 
             double BidLotTotal = 0;
             double OffLotTotal = 0;
