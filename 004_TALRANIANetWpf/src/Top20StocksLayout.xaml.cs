@@ -63,6 +63,7 @@ namespace TALRANIA.Net.Wpf
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
             StopInteresting();
+            lastType = -1;
 
             App.DSetTALRANIA.OnTop20DataChanged -= DSetTALRANIA_OnTop20DataChanged;
             App.DSetTALRANIA.OnQuoteDataChanged -= DSetTALRANIA_OnQuoteDataChanged;
@@ -78,6 +79,7 @@ namespace TALRANIA.Net.Wpf
             theGrid.ItemsSource = ListTop20;
 
             cboTopStocks.SelectedIndex = 0;
+            cboTopStocks_SelectionChanged(cboTopStocks, null);
         }
 
         void DSetTALRANIA_OnQuoteDataChanged(object sender, TALRANIA.Net.Data.QuoteDataEventArgs e)
