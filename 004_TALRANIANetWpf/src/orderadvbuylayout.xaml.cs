@@ -125,11 +125,13 @@ namespace TALRANIA.Net.Wpf
             if (cashrow != null)
             {
                 // Available cash is AC + Deposit + Sell - Buy, e.g. 5,000,000 + 1,000,000 +
-                // 500,000 - 2,000,000 = 4,500,000. A zero or negative result leaves the text as it
-                // was, which is "0" after a client change.
+                // 500,000 - 2,000,000 = 4,500,000. A zero or negative result shows as "0".
                 var rem = cashrow.AC + cashrow.Deposit + cashrow.Sell - cashrow.Buy;
                 if (rem <= 0)
+                {
+                    txtCash.Text = "0";
                     return;
+                }
                  
                 txtCash.Text = rem.ToString("N0");
             }
@@ -414,6 +416,8 @@ namespace TALRANIA.Net.Wpf
                 txtCash.Text = "0";
                 tbClientName.Text = clientrow.ClientName;
                 App.RequestClientCash(clientrow.ClientID); 
+                if (cboStock.Text != "")
+                    App.RequestTradeLimit(clientrow.ClientID, cboStock.Text, cboBoard.Text);
             }
         }
 
