@@ -213,6 +213,8 @@ namespace TALRANIA.Net.Wpf
         /// </summary>
         private void Send_Click(object sender, RoutedEventArgs e)
         {
+            bool confirmed = this.isConfirm;
+            this.isConfirm = false;
             if (!validasiArms()) return;
 
             String volume = "";
@@ -222,7 +224,7 @@ namespace TALRANIA.Net.Wpf
             clientOrderIdTakeProfit = (App.ClientOrderId++).ToString();
             clientOrderIdStopLoss = (App.ClientOrderId++).ToString();
 
-            if (App.IsConfirmOrder && !this.isConfirm)
+            if (App.IsConfirmOrder && !confirmed)
             {
                 ShowConfirm();
                 return;
@@ -248,8 +250,8 @@ namespace TALRANIA.Net.Wpf
 
             if (chkStopLoss.IsChecked.Value) //selldown
             {
-                volume = Convert.ToDouble(txtLossQtyValue.Text).ToString();
-                price = Convert.ToDouble(txtLossValue.Text).ToString();
+                volume = App.doubletryparse(txtLossQtyValue.Text).ToString();
+                price = App.doubletryparse(txtLossValue.Text).ToString();
                 // The sell condition also requires item 56 to be above zero, so a zero reading
                 // cannot count as a drop.
                 string requestName = "Q." + cboStock.Text + ".56<=" + price + "&&Q." + cboStock.Text + ".56>0";
@@ -604,12 +606,12 @@ namespace TALRANIA.Net.Wpf
             double price =App.doubletryparse (txtPrice.Text);
             if (chkStopLoss.IsChecked.Value)
             {
-                if (App.doubletryparse(txtLossPercent.Text) == 0 || txtLossValue.Text == "0")
+                if (App.doubletryparse(txtLossPercent.Text) == 0 || App.doubletryparse(txtLossValue.Text) == 0)
                 {
                     ShowMessage("Sell On Drop Trigger Condition must not zero");
                     return false;
                 }
-                if (App.doubletryparse(txtLossQtyPercent.Text) == 0 || txtLossQtyValue.Text == "0")
+                if (App.doubletryparse(txtLossQtyPercent.Text) == 0 || App.doubletryparse(txtLossQtyValue.Text) == 0)
                 {
                     ShowMessage("Sell On Drop Quantity must not zero");
                     return false;
@@ -624,12 +626,12 @@ namespace TALRANIA.Net.Wpf
 
             if (chkTakeProfit.IsChecked.Value)
             {
-                if (App.doubletryparse(txtProfitPercent.Text) == 0 || txtProfitValue.Text == "0")
+                if (App.doubletryparse(txtProfitPercent.Text) == 0 || App.doubletryparse(txtProfitValue.Text) == 0)
                 {
                     ShowMessage("Buy On Up Trigger Condition must not zero");
                     return false;
                 }
-                if (App.doubletryparse(txtProfitQtyPercent.Text) == 0 || txtProfitQtyValue.Text == "0")
+                if (App.doubletryparse(txtProfitQtyPercent.Text) == 0 || App.doubletryparse(txtProfitQtyValue.Text) == 0)
                 {
                     ShowMessage("Buy On Up Quantity must not zero");
                     return false;
