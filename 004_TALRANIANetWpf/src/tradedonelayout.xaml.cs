@@ -161,15 +161,16 @@ namespace TALRANIA.Net.Wpf
 
         private void Result(Intraday.TotalTradeAtPrice[] data)
         {
-            // A null result re-issues the request. An empty array leaves the previous rows in the
-            // grid.
+            // A null result leaves the next timer tick to request again. An empty array leaves the
+            // previous rows in the grid.
             if (data == null)
             {
-                Request();
+                isRequest = true;
                 return;
             }
             if (data.Length == 0)
             {
+                isRequest = true;
                 return;
             }
 
