@@ -252,13 +252,13 @@ namespace TALRANIA.Net.Wpf
                         // lotSize 100 show 25. In amend mode the selected order's lots are added
                         // (25 + 5 = 30), because btnSend_Click compares the amended lot against
                         // this figure.
-                        double num = App.doubletryparse(e.Balance);
+                        double balance = App.doubletryparse(e.Balance);
                         if (this.flagOrder == 3 && this.cboOrder.SelectedIndex >= 0 && this.cboOrder.SelectedIndex < this.ListAmendWithdraw.Count)
                         {
-                            this.txtBalance.Text = (Math.Floor(num / this.lotSize) + (double)this.ListAmendWithdraw[this.cboOrder.SelectedIndex].Lot).ToString("N0");
+                            this.txtBalance.Text = (Math.Floor(balance / this.lotSize) + this.ListAmendWithdraw[this.cboOrder.SelectedIndex].Lot).ToString("N0");
                             return;
                         }
-                        this.txtBalance.Text = Math.Floor(num / this.lotSize).ToString("N0");
+                        this.txtBalance.Text = Math.Floor(balance / this.lotSize).ToString("N0");
                     }
                 }
             }
@@ -412,25 +412,25 @@ namespace TALRANIA.Net.Wpf
                         {
                             if (!(App.DSetTALRANIA.Order[i].BuySell == "8"))
                             {
-                                string value = App.DSetTALRANIA.Order[i].OrderID.ToString();
-                                string value2 = (App.DSetTALRANIA.Order[i].BuySell == "B") ? "Buy" : "Sell";
+                                string orderID = App.DSetTALRANIA.Order[i].OrderID.ToString();
+                                string side = (App.DSetTALRANIA.Order[i].BuySell == "B") ? "Buy" : "Sell";
                                 string boardID = App.DSetTALRANIA.Order[i].BoardID;
-                                string text = App.DSetTALRANIA.Order[i].StockID;
-                                string value3 = App.DSetTALRANIA.Order[i].OrderPrice.ToString("N0");
-                                string value4 = App.DSetTALRANIA.Order[i].OrderLot.ToString("N0");
+                                string stockID = App.DSetTALRANIA.Order[i].StockID;
+                                string price = App.DSetTALRANIA.Order[i].OrderPrice.ToString("N0");
+                                string lot = App.DSetTALRANIA.Order[i].OrderLot.ToString("N0");
                                 // Amount is volume times price: 500 shares at 1,000 gives 500,000.
                                 // Lot keeps the order's lot count.
                                 this.ListAmendWithdraw.Add(new AmendWithdraw
                                 {
-                                    OrderID = value,
+                                    OrderID = orderID,
                                     BuySell = App.DSetTALRANIA.Order[i].BuySell,
                                     Board = boardID,
-                                    Stock = text,
+                                    Stock = stockID,
                                     Price = App.DSetTALRANIA.Order[i].OrderPrice,
                                     Lot = App.DSetTALRANIA.Order[i].OrderLot,
                                     Amount = App.DSetTALRANIA.Order[i].OrderVolume * App.DSetTALRANIA.Order[i].OrderPrice
                                 });
-                                this.cboOrder.Items.Add("Order#" + value + " " + value2 + " " + boardID + ":" + text + "@" + value3 + " Lot:" + value4);
+                                this.cboOrder.Items.Add("Order#" + orderID + " " + side + " " + boardID + ":" + stockID + "@" + price + " Lot:" + lot);
                             }
                         }
                     }
@@ -458,14 +458,14 @@ namespace TALRANIA.Net.Wpf
         private bool CheckOrder()
         {
             bool result = false;
-            string text = "Buy";
+            string side = "Buy";
             if (this.flagOrder == 2)
             {
-                text = "Sell";
+                side = "Sell";
             }
             if (App.doubletryparse(this.txtLot.Text) == 0.0 || App.doubletryparse(this.txtPrice.Text) == 0.0)
             {
-                this.ShowMessage(text, "Enty Not Valid!!!");
+                this.ShowMessage(side, "Enty Not Valid!!!");
                 return result;
             }
             S21DSet.StockRow stockRow = App.DSetTALRANIA.Stock.FindByStockID(this.cboStock.Text);
@@ -473,43 +473,43 @@ namespace TALRANIA.Net.Wpf
             {
                 if (App.CekSuspendStock(stockRow.SuspendBuy))
                 {
-                    this.ShowMessage(text, "Stock Already Suspend!!!");
+                    this.ShowMessage(side, "Stock Already Suspend!!!");
                     return result;
                 }
             }
             else
             {
-                this.ShowMessage(text, "Security Not Valid!!!");
+                this.ShowMessage(side, "Security Not Valid!!!");
                 return result;
             }
             // Read back from the displayed, formatted text. Limit and amount are money; balance
             // and lot are lots.
-            double num = App.doubletryparse(this.txtLimit.Text);
-            double num2 = App.doubletryparse(this.txtAmount.Text);
-            double num3 = App.doubletryparse(this.txtBalance.Text);
-            double num4 = App.doubletryparse(this.txtLot.Text);
+            double limit = App.doubletryparse(this.txtLimit.Text);
+            double amount = App.doubletryparse(this.txtAmount.Text);
+            double balance = App.doubletryparse(this.txtBalance.Text);
+            double lot = App.doubletryparse(this.txtLot.Text);
             if (this.flagOrder == 1)
             {
                 if (stockRow != null && App.CekSuspendStock(stockRow.SuspendBuy))
                 {
-                    this.ShowMessage(text, "Stock Already Suspend!!!");
+                    this.ShowMessage(side, "Stock Already Suspend!!!");
                     return result;
                 }
                 // A MARGIN account may buy only stocks that App.CekMargin accepts.
                 if (this.ClientCategory == "MARGIN" && !App.CekMargin(stockRow.Margin))
                 {
-                    this.ShowMessage(text, "This account is for margin stocks only");
+                    this.ShowMessage(side, "This account is for margin stocks only");
                     return result;
                 }
                 // A zero limit is rejected even for NoApprove clients.
-                if (num <= 0.0)
+                if (limit <= 0.0)
                 {
-                    this.ShowMessage(text, "Client no limit");
+                    this.ShowMessage(side, "Client no limit");
                     return result;
                 }
-                if (!this.NoApprove && num2 > num)
+                if (!this.NoApprove && amount > limit)
                 {
-                    this.ShowMessage(text, "Over Limit, Order Canceled!");
+                    this.ShowMessage(side, "Over Limit, Order Canceled!");
                     return result;
                 }
             }
@@ -517,48 +517,48 @@ namespace TALRANIA.Net.Wpf
             {
                 if (stockRow != null && App.CekSuspendStock(stockRow.SuspendSell))
                 {
-                    this.ShowMessage(text, "Stock Already Suspend!!!");
+                    this.ShowMessage(side, "Stock Already Suspend!!!");
                     return result;
                 }
-                if (num3 <= 0.0)
+                if (balance <= 0.0)
                 {
-                    this.ShowMessage(text, "Client no balance");
+                    this.ShowMessage(side, "Client no balance");
                     return result;
                 }
                 // Both sides are lots, since the balance is shown in lots.
-                if (!this.NoApprove && num4 > num3)
+                if (!this.NoApprove && lot > balance)
                 {
-                    this.ShowMessage(text, "Short sell, Order Canceled!");
+                    this.ShowMessage(side, "Short sell, Order Canceled!");
                     return result;
                 }
             }
             // Large orders are split into pieces of at most App.MaxLotPerOrder, with the count
             // rounded up. With a max of 500, 1,200 lots give 2.4, so 3 pieces of 500, 500 and 200.
             // Exactly 1,000 gives 2 pieces of 500.
-            int num5 = 1;
-            double[] array = new double[1];
-            double num6 = App.doubletryparse(this.txtLot.Text);
-            array[0] = num6;
-            if (num6 > App.MaxLotPerOrder)
+            int pieceCount = 1;
+            double[] pieces = new double[1];
+            double remainingLot = App.doubletryparse(this.txtLot.Text);
+            pieces[0] = remainingLot;
+            if (remainingLot > App.MaxLotPerOrder)
             {
-                double num7 = num6 / App.MaxLotPerOrder;
-                num5 = (int)Math.Floor(num7);
-                if (num7 > (double)num5)
+                double exactPieces = remainingLot / App.MaxLotPerOrder;
+                pieceCount = (int)Math.Floor(exactPieces);
+                if (exactPieces > pieceCount)
                 {
-                    num5++;
+                    pieceCount++;
                 }
-                array = new double[num5];
-                for (int k = 0; k < num5; k++)
+                pieces = new double[pieceCount];
+                for (int k = 0; k < pieceCount; k++)
                 {
-                    if (num6 > App.MaxLotPerOrder)
+                    if (remainingLot > App.MaxLotPerOrder)
                     {
-                        array[k] = App.MaxLotPerOrder;
-                        num6 -= App.MaxLotPerOrder;
+                        pieces[k] = App.MaxLotPerOrder;
+                        remainingLot -= App.MaxLotPerOrder;
                     }
                     else
                     {
-                        array[k] = num6;
-                        num6 = 0.0;
+                        pieces[k] = remainingLot;
+                        remainingLot = 0.0;
                     }
                 }
             }
@@ -580,19 +580,19 @@ namespace TALRANIA.Net.Wpf
                     return result;
                 }
             }
-            for (int l = 0; l < array.Length; l++)
+            for (int l = 0; l < pieces.Length; l++)
             {
                 // Every piece carries the total piece count. A buy passes the displayed limit and
                 // a sell the displayed balance.
-                if (array[l] > 0.0)
+                if (pieces[l] > 0.0)
                 {
                     if (this.flagOrder == 1)
                     {
-                        App.SendOrder(this.cboClient.Text, "B", this.cboStock.Text, this.txtPrice.Text, array[l].ToString(), this.txtLimit.Text, "0", "0", "0", num5.ToString(), 0);
+                        App.SendOrder(this.cboClient.Text, "B", this.cboStock.Text, this.txtPrice.Text, pieces[l].ToString(), this.txtLimit.Text, "0", "0", "0", pieceCount.ToString(), 0);
                     }
                     else if (this.flagOrder == 2)
                     {
-                        App.SendOrder(this.cboClient.Text, "S", this.cboStock.Text, this.txtPrice.Text, array[l].ToString(), "0", this.txtBalance.Text, "0", "0", num5.ToString(), 0);
+                        App.SendOrder(this.cboClient.Text, "S", this.cboStock.Text, this.txtPrice.Text, pieces[l].ToString(), "0", this.txtBalance.Text, "0", "0", pieceCount.ToString(), 0);
                     }
                 }
             }
@@ -619,12 +619,12 @@ namespace TALRANIA.Net.Wpf
                 {
                     AmendWithdraw amendWithdraw = this.ListAmendWithdraw[this.cboOrder.SelectedIndex];
                     double price = amendWithdraw.Price;
-                    double num = App.doubletryparse(this.txtPrice.Text);
+                    double newPrice = App.doubletryparse(this.txtPrice.Text);
                     double lot = amendWithdraw.Lot;
-                    double num2 = App.doubletryparse(this.txtLot.Text);
+                    double newLot = App.doubletryparse(this.txtLot.Text);
                     // An amend must change the price or the lot; the values are compared as
                     // numbers, not text.
-                    if (price == num && lot == num2)
+                    if (price == newPrice && lot == newLot)
                     {
                         this.ShowMessage("Amend", "No changes in order price or quantity");
                     }
@@ -635,14 +635,14 @@ namespace TALRANIA.Net.Wpf
                         // lots.
                         if (amendWithdraw.BuySell == "B")
                         {
-                            double num3 = App.doubletryparse(this.txtLimit.Text);
-                            double num4 = App.doubletryparse(this.txtAmount.Text);
-                            if (num3 <= 0.0)
+                            double limit = App.doubletryparse(this.txtLimit.Text);
+                            double amount = App.doubletryparse(this.txtAmount.Text);
+                            if (limit <= 0.0)
                             {
                                 this.ShowMessage("Amend", "Client no limit");
                                 return;
                             }
-                            if (num4 > num3)
+                            if (amount > limit)
                             {
                                 this.ShowMessage("Amend", "Over Limit, Order Canceled!");
                                 return;
@@ -650,14 +650,13 @@ namespace TALRANIA.Net.Wpf
                         }
                         else if (amendWithdraw.BuySell == "S")
                         {
-                            double num5 = App.doubletryparse(this.txtBalance.Text);
-                            double num6 = App.doubletryparse(this.txtLot.Text);
-                            if (num5 <= 0.0)
+                            double balance = App.doubletryparse(this.txtBalance.Text);
+                            if (balance <= 0.0)
                             {
                                 this.ShowMessage("Amend", "Client no balance");
                                 return;
                             }
-                            if (num6 > num5)
+                            if (newLot > balance)
                             {
                                 this.ShowMessage("Amend", "Short sell, Order Canceled!");
                                 return;
@@ -713,16 +712,16 @@ namespace TALRANIA.Net.Wpf
         /// </summary>
         private void ShowRatio()
         {
-            double num = App.doubletryparse(this.txtAmount.Text);
+            double amount = App.doubletryparse(this.txtAmount.Text);
             double currentRatio = App.GetCurrentRatio(this.cboClient.Text, 2, 0.0);
-            double currentRatio2 = App.GetCurrentRatio(this.cboClient.Text, 2, num);
-            if (currentRatio == currentRatio2)
+            double ratioWithAmount = App.GetCurrentRatio(this.cboClient.Text, 2, amount);
+            if (currentRatio == ratioWithAmount)
             {
                 this.txtRatio.Text = currentRatio.ToString("N2");
             }
             else
             {
-                this.txtRatio.Text = currentRatio.ToString("N2") + " -> " + currentRatio2.ToString("N2");
+                this.txtRatio.Text = currentRatio.ToString("N2") + " -> " + ratioWithAmount.ToString("N2");
             }
         }
 
@@ -740,11 +739,11 @@ namespace TALRANIA.Net.Wpf
                 {
                     if (!(this.txtAmount == null))
                     {
-                        double num = App.doubletryparse(this.txtPrice.Text);
-                        double num2 = App.doubletryparse(this.txtLot.Text);
+                        double price = App.doubletryparse(this.txtPrice.Text);
+                        double lot = App.doubletryparse(this.txtLot.Text);
                         if (this.txtPrice.IsFocused)
                         {
-                            if (num <= 0.0 && !string.IsNullOrEmpty(this.txtPrice.Text))
+                            if (price <= 0.0 && !string.IsNullOrEmpty(this.txtPrice.Text))
                             {
                                 this.txtPrice.Text = "0";
                                 this.txtAmount.Text = "0";
@@ -753,7 +752,7 @@ namespace TALRANIA.Net.Wpf
                         }
                         else if (this.txtLot.IsFocused)
                         {
-                            if (num2 <= 0.0 && !string.IsNullOrEmpty(this.txtLot.Text))
+                            if (lot <= 0.0 && !string.IsNullOrEmpty(this.txtLot.Text))
                             {
                                 this.txtLot.Text = "0";
                                 this.txtAmount.Text = "0";
@@ -762,27 +761,26 @@ namespace TALRANIA.Net.Wpf
                         }
                         else if (this.txtAmount.IsFocused)
                         {
-                            if (num <= 0.0)
+                            if (price <= 0.0)
                             {
                                 this.txtPrice.Text = "0";
                             }
-                            double num3 = App.doubletryparse(this.txtAmount.Text);
-                            if (num3 <= 0.0)
+                            double amount = App.doubletryparse(this.txtAmount.Text);
+                            if (amount <= 0.0)
                             {
                                 this.txtLot.Text = "0";
                             }
-                            if (num > 0.0)
+                            if (price > 0.0)
                             {
-                                double num4 = Math.Floor(num3 / num / this.lotSize);
-                                this.txtLot.Text = num4.ToString("N0");
+                                double wholeLots = Math.Floor(amount / price / this.lotSize);
+                                this.txtLot.Text = wholeLots.ToString("N0");
                             }
                         }
-                        num = App.doubletryparse(this.txtPrice.Text);
-                        num2 = App.doubletryparse(this.txtLot.Text);
-                        if (num > 0.0 && num2 > 0.0)
+                        price = App.doubletryparse(this.txtPrice.Text);
+                        lot = App.doubletryparse(this.txtLot.Text);
+                        if (price > 0.0 && lot > 0.0)
                         {
-                            double num5 = 1.0;
-                            this.txtAmount.Text = (num * num2 * this.lotSize * num5).ToString("N0");
+                            this.txtAmount.Text = (price * lot * this.lotSize).ToString("N0");
                         }
                         this.ShowRatio();
                     }
@@ -933,9 +931,9 @@ namespace TALRANIA.Net.Wpf
             }
             else
             {
-                double num = App.doubletryparse(this.txtLot.Text);
-                num += (double)data;
-                this.txtLot.Text = num.ToString("N0");
+                double lot = App.doubletryparse(this.txtLot.Text);
+                lot += data;
+                this.txtLot.Text = lot.ToString("N0");
             }
         }
 
@@ -948,31 +946,30 @@ namespace TALRANIA.Net.Wpf
         {
             if (this.flagOrder == 1)
             {
-                double num = App.doubletryparse(this.txtLimit.Text);
-                if (num <= 0.0)
+                double limit = App.doubletryparse(this.txtLimit.Text);
+                if (limit <= 0.0)
                 {
                     this.ShowMessage("", "Limit must more than zero");
                     return;
                 }
-                num = num * (double)data / 100.0;
-                double num2 = App.doubletryparse(this.txtPrice.Text);
-                if (num2 <= 0.0)
+                limit = limit * data / 100.0;
+                double price = App.doubletryparse(this.txtPrice.Text);
+                if (price <= 0.0)
                 {
                     this.ShowMessage("", "Please entry price");
                     return;
                 }
-                if (num2 > 0.0 && this.lotSize > 0.0)
+                if (price > 0.0 && this.lotSize > 0.0)
                 {
-                    TextBox textBox = this.txtLot;
-                    double num3 = num / (this.lotSize * num2);
-                    textBox.Text = Math.Floor(num3).ToString("N0");
-                    this.txtAmount.Text = (num2 * App.doubletryparse(this.txtLot.Text) * this.lotSize).ToString("N0");
+                    double lots = limit / (this.lotSize * price);
+                    this.txtLot.Text = Math.Floor(lots).ToString("N0");
+                    this.txtAmount.Text = (price * App.doubletryparse(this.txtLot.Text) * this.lotSize).ToString("N0");
                 }
             }
             else if (this.flagOrder == 2)
             {
-                double num4 = App.doubletryparse(this.txtBalance.Text);
-                this.txtLot.Text = Math.Floor(num4 * (double)data / 100.0).ToString("N0");
+                double balance = App.doubletryparse(this.txtBalance.Text);
+                this.txtLot.Text = Math.Floor(balance * data / 100.0).ToString("N0");
             }
         }
 
@@ -991,43 +988,43 @@ namespace TALRANIA.Net.Wpf
                     App.RequestClientCash(this.cboClient.Text);
                     return;
                 }
-                double num = client_CashRow.AC + client_CashRow.Deposit;
-                if (num <= 0.0)
+                double cash = client_CashRow.AC + client_CashRow.Deposit;
+                if (cash <= 0.0)
                 {
                     return;
                 }
-                double num2 = App.doubletryparse(this.txtPrice.Text);
-                if (num2 <= 0.0)
+                double price = App.doubletryparse(this.txtPrice.Text);
+                if (price <= 0.0)
                 {
                     this.ShowMessage("", "Please entry price");
                     return;
                 }
-                if (num2 > 0.0 && this.lotSize > 0.0)
+                if (price > 0.0 && this.lotSize > 0.0)
                 {
-                    double num3 = num / (this.lotSize * num2);
-                    this.txtLot.Text = Math.Floor(num3).ToString("N0");
-                    this.txtAmount.Text = (num2 * App.doubletryparse(this.txtLot.Text) * this.lotSize).ToString("N0");
+                    double lots = cash / (this.lotSize * price);
+                    this.txtLot.Text = Math.Floor(lots).ToString("N0");
+                    this.txtAmount.Text = (price * App.doubletryparse(this.txtLot.Text) * this.lotSize).ToString("N0");
                 }
             }
             else if (data == 2)
             {
-                double num4 = App.doubletryparse(this.txtLimit.Text);
-                if (num4 <= 0.0)
+                double limit = App.doubletryparse(this.txtLimit.Text);
+                if (limit <= 0.0)
                 {
                     this.ShowMessage("", "Limit must more than zero");
                     return;
                 }
-                double num5 = App.doubletryparse(this.txtPrice.Text);
-                if (num5 <= 0.0)
+                double price = App.doubletryparse(this.txtPrice.Text);
+                if (price <= 0.0)
                 {
                     this.ShowMessage("", "Please entry price");
                     return;
                 }
-                if (num5 > 0.0 && this.lotSize > 0.0)
+                if (price > 0.0 && this.lotSize > 0.0)
                 {
-                    double num6 = num4 / (this.lotSize * num5);
-                    this.txtLot.Text = Math.Floor(num6).ToString("N0");
-                    this.txtAmount.Text = (num5 * App.doubletryparse(this.txtLot.Text) * this.lotSize).ToString("N0");
+                    double lots = limit / (this.lotSize * price);
+                    this.txtLot.Text = Math.Floor(lots).ToString("N0");
+                    this.txtAmount.Text = (price * App.doubletryparse(this.txtLot.Text) * this.lotSize).ToString("N0");
                 }
             }
             else if (data == 3)
