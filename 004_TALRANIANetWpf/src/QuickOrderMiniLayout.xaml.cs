@@ -95,19 +95,19 @@ namespace TALRANIA.Net.Wpf
         {
             // Indexes the client table by combo position, so both must list clients in the same
             // order. The caller ensures SelectedIndex >= 0.
-            S21DSet.ClientRow i = App.DSetTALRANIA.Client[cboClient.SelectedIndex];
-            if (i != null)
+            S21DSet.ClientRow client = App.DSetTALRANIA.Client[cboClient.SelectedIndex];
+            if (client != null)
             {
-                ClientCategory = i.ClientCategory;
-                NoApprove = i.NoApprove == "1" ? true : false;
+                ClientCategory = client.ClientCategory;
+                NoApprove = client.NoApprove == "1" ? true : false;
                 // Zeroed first so the previous client's figures are not used. Until the reply
                 // arrives, any buy is over limit unless NoApprove is set.
                 tbLimit.Text = "0";
                 tbBalance.Text = "0";
 
                 // Requests always use the "RG" board, whatever the code.
-                App.RequestTradeLimit(i.ClientID, lastCode, "RG");
-                App.RequestStockBalance(i.ClientID, lastCode, "RG");
+                App.RequestTradeLimit(client.ClientID, lastCode, "RG");
+                App.RequestStockBalance(client.ClientID, lastCode, "RG");
             }
         }
 
