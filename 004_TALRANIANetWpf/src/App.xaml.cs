@@ -544,7 +544,7 @@ namespace TALRANIA.Net.Wpf
         {
             S21DSet.ClientRow client = DSetTALRANIA.Client.FindByClientID(clientId);
             RTradeComm.RequestClientPositionPortfolio(DateTime.Now.ToString("MM/dd/yy", CultureInfo.InvariantCulture), DSetTALRANIA.LoginData.UserId,
-                StatusUser == 3 ? "1" : "0", StatusUser == 2 ? "1" : "0", StatusUser == 1 ? "1" : "0", "1", "1", clientId, client?.OfficeID ?? "");
+                StatusUser == UserStatus.SALES ? "1" : "0", StatusUser == UserStatus.DEALER ? "1" : "0", StatusUser == UserStatus.CONTROLLER ? "1" : "0", "1", "1", clientId, client?.OfficeID ?? "");
         }
 
         public static void RequestCurrentRatio(string clientId)

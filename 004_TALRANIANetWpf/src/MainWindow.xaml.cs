@@ -210,13 +210,13 @@ namespace TALRANIA.Net.Wpf {
             }
 
             if (rows[0].AsController == "1") {
-                App.StatusUser = 1;
+                App.StatusUser = UserStatus.CONTROLLER;
             } else if (rows[0].AsDealer == "1") {
-                App.StatusUser = 2;
+                App.StatusUser = UserStatus.DEALER;
             } else if (rows[0].AsSales == "1") {
-                App.StatusUser = 3;
+                App.StatusUser = UserStatus.SALES;
             } else if (rows[0].AsClient == "1") {
-                App.StatusUser = 4;
+                App.StatusUser = UserStatus.TRADER3;
             }
 
             if (rows[0].OrderEntryBuy == "0") {

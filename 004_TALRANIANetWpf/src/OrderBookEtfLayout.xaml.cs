@@ -340,7 +340,7 @@ namespace TALRANIA.Net.Wpf
 
         public string GetStock()
         {
-            return cboStock.Text.ToString();
+            return cboStock.Text;
         }
 
         private void cboStock_SelectionChanged(object sender, SelectionChangedEventArgs e)

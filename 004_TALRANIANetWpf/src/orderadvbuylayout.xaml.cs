@@ -241,7 +241,7 @@ namespace TALRANIA.Net.Wpf
             {
                 // For users with status 4 the price is cleared as well and focus goes back to the
                 // stock; otherwise the price stays for the next order.
-                if (App.StatusUser != 4)
+                if (App.StatusUser != UserStatus.TRADER3)
                 {
                     txtLot.Text = "";
                     // Called with null args to reset cash and limit and request cash again; the

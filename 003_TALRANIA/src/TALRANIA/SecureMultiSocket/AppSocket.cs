@@ -36,7 +36,7 @@ namespace TALRANIA.SecureMultiSocket
         ParsingState _rx_state;
         BinaryFrame _rx_header, _rx_data, _rx_ack, _rx_nak, _rx_idn, _rx_esc;
         BinaryFrame _tx_data, _tx_control;
-        byte[] ReceivedData = new byte[32768];
+        byte[] ReceivedData = new byte[ConstReceivedBufferSize];
         bool ReceivedDataAvailable = false; // to indicate if there's some data available to read
         int ReceivedDataCount = 0;
         Int64 _trace = 0; // Note: DO NOT MODIFIY _trace directly. Instead, use "TraceStatus" proeprty
@@ -55,7 +55,7 @@ namespace TALRANIA.SecureMultiSocket
 
         Queue<Byte[]> receivedData = new Queue<byte[]>();
 
-        byte[] _mask = new byte[256];
+        byte[] _mask = new byte[SocketScreenBuilder.MaskLength];
 
         Int16 DummySeqNum = 0;
 
@@ -532,7 +532,7 @@ namespace TALRANIA.SecureMultiSocket
                             /********************************************
                              * Send Data with locking TransmiteData 
                              * ******************************************/
-                            AllStream.Write(control_data, 0, (int)control_data.Length);
+                            AllStream.Write(control_data, 0, control_data.Length);
 
                             counterSendSizeTenMiliSecond(control_data.Length);
                             counterTotalSendSize(control_data.Length);
@@ -580,7 +580,7 @@ namespace TALRANIA.SecureMultiSocket
                     }
 
                     if(data != null)
-                        AllStream.Write(data, 0, (int)data.Length);
+                        AllStream.Write(data, 0, data.Length);
 
                     counterSendSizeTenMiliSecond(data.Length);
                     counterTotalSendSize(data.Length);
