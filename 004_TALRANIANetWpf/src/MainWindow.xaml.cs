@@ -1543,7 +1543,7 @@ namespace TALRANIA.Net.Wpf {
             }
             ListTabitem.Remove(tab);
 
-            if ((int)tab.Tag == 0) {
+            if ((int)tab.Tag == (int)MainWindow.Child.EnumMdiType.Mdi) {
                 //find child
                 MdiChild childTmp = Container.Children.Cast<MdiChild>().SingleOrDefault(i => i.Name == tabName);
                 if (childTmp == null) {
@@ -1554,7 +1554,7 @@ namespace TALRANIA.Net.Wpf {
                     childTmp.WindowState = WindowState.Normal;
                 }
                 childTmp.Close();
-            } else if ((int)tab.Tag == 1) {
+            } else if ((int)tab.Tag == (int)MainWindow.Child.EnumMdiType.Win) {
                 //find window
                 FormChild windowTmp = App.Children.Cast<FormChild>().SingleOrDefault(i => i.Name == tabName);
                 if (windowTmp == null) {
@@ -1617,13 +1617,13 @@ namespace TALRANIA.Net.Wpf {
                 return;
             }
             SelectedTab.IsSelected = true;
-            if ((int)SelectedTab.Tag == 0) {
+            if ((int)SelectedTab.Tag == (int)MainWindow.Child.EnumMdiType.Mdi) {
                 MdiChild findChild = Container.Children.Cast<MdiChild>().SingleOrDefault(i => i.Name == SelectedTab.Name);
                 if (findChild != null) {
                     LastActiveChild = SelectedTab.Name;
                     findChild.Focused = true;
                 }
-            } else if ((int)SelectedTab.Tag == 1) {
+            } else if ((int)SelectedTab.Tag == (int)MainWindow.Child.EnumMdiType.Win) {
                 FormChild findChild = App.Children.Cast<FormChild>().SingleOrDefault(i => i.Name == SelectedTab.Name);
                 if (findChild != null) {
                     LastActiveChild = SelectedTab.Name;
@@ -1647,9 +1647,9 @@ namespace TALRANIA.Net.Wpf {
                 return;
             }
             isExclude = true;
-            TabItem findChild = ListTabitem.Cast<TabItem>().SingleOrDefault(i => i.Name == e.Child.Name && (int)i.Tag == 0);
+            TabItem findChild = ListTabitem.Cast<TabItem>().SingleOrDefault(i => i.Name == e.Child.Name && (int)i.Tag == (int)MainWindow.Child.EnumMdiType.Mdi);
             if (findChild != null) {
-                findChild.Tag = 1;
+                findChild.Tag = (int)MainWindow.Child.EnumMdiType.Win;
                 LastActiveChild = findChild.Name;
                 findChild.IsSelected = true;
             }
@@ -1659,9 +1659,9 @@ namespace TALRANIA.Net.Wpf {
 
         public void WindowExcludeMdiChild(FormChild Child) {
             isExclude = true;
-            TabItem findChild = ListTabitem.Cast<TabItem>().SingleOrDefault(i => i.Name == Child.Name && (int)i.Tag == 1);
+            TabItem findChild = ListTabitem.Cast<TabItem>().SingleOrDefault(i => i.Name == Child.Name && (int)i.Tag == (int)MainWindow.Child.EnumMdiType.Win);
             if (findChild != null) {
-                findChild.Tag = 0;
+                findChild.Tag = (int)MainWindow.Child.EnumMdiType.Mdi;
                 LastActiveChild = findChild.Name;
                 findChild.IsSelected = true;
             }
