@@ -17,8 +17,8 @@ namespace TALRANIA.Net.Wpf
         private double lastPrice = 0;
         private double lotSize = 0;
         /// <summary>
-        /// When true, Send_Click skips the confirmation. ShowConfirm clears it and HideConfirm sets
-        /// it to the user's choice.
+        /// When true, Send_Click skips the confirmation. ShowConfirm clears it, and HideConfirm sets
+        /// it to the user's choice for the one send that follows.
         /// </summary>
         private bool isConfirm = false;
 
@@ -224,8 +224,6 @@ namespace TALRANIA.Net.Wpf
 
         private void Send_Click(object sender, RoutedEventArgs e)
         {
-            bool confirmed = isConfirm;
-            isConfirm = false;
             if (!validasiArms())
             {
                 return;
@@ -239,7 +237,7 @@ namespace TALRANIA.Net.Wpf
             // When confirmation is on, the first click only opens the dialog. OK calls
             // HideConfirm(true), which sets isConfirm and re-enters this method, so validation
             // runs again on the values as they are at that moment before anything is sent.
-            if (App.IsConfirmOrder && !confirmed)
+            if (App.IsConfirmOrder && !isConfirm)
             {
                 ShowConfirm();
                 return;
@@ -689,6 +687,7 @@ namespace TALRANIA.Net.Wpf
             if (status)
             {
                 Send_Click(null, null);
+                isConfirm = false;
             }
             else
             {

@@ -213,8 +213,6 @@ namespace TALRANIA.Net.Wpf
         /// </summary>
         private void Send_Click(object sender, RoutedEventArgs e)
         {
-            bool confirmed = this.isConfirm;
-            this.isConfirm = false;
             if (!validasiArms()) return;
 
             String volume = "";
@@ -224,7 +222,7 @@ namespace TALRANIA.Net.Wpf
             clientOrderIdTakeProfit = (App.ClientOrderId++).ToString();
             clientOrderIdStopLoss = (App.ClientOrderId++).ToString();
 
-            if (App.IsConfirmOrder && !confirmed)
+            if (App.IsConfirmOrder && !this.isConfirm)
             {
                 ShowConfirm();
                 return;
@@ -710,6 +708,7 @@ namespace TALRANIA.Net.Wpf
             if (status)
             {
                 Send_Click(null, null);
+                this.isConfirm = false;
             }
             else
             {
