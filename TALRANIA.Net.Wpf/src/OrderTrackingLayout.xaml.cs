@@ -178,9 +178,7 @@ namespace TALRANIA.Net.Wpf
         private void cboOrder_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (cboMarketOrderID.SelectedIndex < 0) return;
-            System.Data.DataRow row = cboMarketOrderID.SelectedItem as System.Data.DataRow;
-            if (row == null) return;
-            string selectedID = Convert.ToString(row["MarketOrderID"]);
+            string selectedID = (cboMarketOrderID.SelectedItem as S21DSet.OrderRow)?.MarketOrderID;
             if (string.IsNullOrEmpty(selectedID)) return;
 
             GetData(selectedID, "", "", "");

@@ -120,15 +120,6 @@ namespace TALRANIA.Net.Wpf
             LocalData tmp = ListPivot.SingleOrDefault(x => x.Code == Code);
             if (tmp != null)
             {
-                tmp.PivotPoint = PP.ToString("N0");
-                tmp.ResistantLevel1 = ((2 * PP) - rowS.LowTradePrice).ToString("N0");
-                tmp.ResistantLevel2 = (PP + (rowS.HighTradedPrice - rowS.LowTradePrice)).ToString("N0");
-                tmp.ResistantLevel3 = (rowS.HighTradedPrice + (2 * (PP - rowS.LowTradePrice))).ToString("N0");
-                tmp.SupportLevel1 = ((2 * PP) - rowS.HighTradedPrice).ToString("N0");
-                tmp.SupportLevel2 = (PP - (rowS.HighTradedPrice - rowS.LowTradePrice)).ToString("N0");
-                tmp.SupportLevel3 = (rowS.LowTradePrice - (2 * (rowS.HighTradedPrice - PP))).ToString("N0");
-                tmp.Color = GetColor(rowS.LastTradedPrice, rowS.ClosePrice);
-                tmp.ColorOp = GetColor(rowS.AveragePrice, rowS.ClosePrice);
                 ListPivot[ListPivot.IndexOf(tmp)] = data;
             }
             else
