@@ -650,18 +650,18 @@ namespace TALRANIA.SecureMultiSocket
     {
       AppSocket connector = (AppSocket)sender;
 
-      _connection_id = e.IdnData;
-
       if (e.Authentication != null)
       {
+        _connection_id = e.IdnData;
         byte[] temp = e.Authentication;
         connector.SetMask(SocketScreenBuilder.Build(_connection_id));
         connector.PutMasker(temp, 0);
         connector.SendIdn(_connection_id, temp);
       }
 
-      // This code makes the socket aware of the connection
-      if (e.IdnData == _connection_id)
+      // This code makes the socket aware of the connection, once the server echoes the id
+      // taken from its challenge
+      else if (e.IdnData == _connection_id)
       {
         // Make our socket (finally we can trust this connection);
         connector.SetMask(SocketScreenBuilder.Build(_connection_id));
