@@ -601,7 +601,7 @@ namespace TALRANIA.SecureMultiSocket
 
       protected static bool ValidateServerCertificateCallback(Object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
       {
-         return true;
+         return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
       }
       protected static X509Certificate LocalCertificateSelectionCallback(object sender, string targetHost, X509CertificateCollection localCertificates, X509Certificate remoteCertificate, string[] acceptableIssuers)
       {
