@@ -47,7 +47,7 @@ namespace TALRANIA.SecureMultiSocket
 
         private short _packet_ctr = 0;
 
-        private UdpServer _udp = null;
+        private UdpServer _udp = new UdpServer();
 
         /// <summary>
         /// Set only by ProcessUdp, once the UDP port has been confirmed.
@@ -1075,7 +1075,8 @@ namespace TALRANIA.SecureMultiSocket
                 // last one goes, carrying that last child.
                 if (client.ConnectionState == EnumSocketState.StateDisconnected)
                 {
-                    _allconnection.Remove((ISocket)client);
+                    lock (_allconnection)
+                        _allconnection.Remove((ISocket)client);
                     if (_allconnection.Count == 0)
                     {
                         if (OnDisconnected != null)
@@ -1443,9 +1444,11 @@ namespace TALRANIA.SecureMultiSocket
                         lock (PasiveThreadList)
                         {
                             // At most 50 idle workers are kept. Beyond that, the worker is removed
-                            // from both lists.
+                            // from both lists and its loops end.
                             if (PasiveThreadList.Count < 50)
                                 PasiveThreadList.Add(thread);
+                            else
+                                thread._ThreadState = eThreadState.ThreadStopped;
                         }
                         System.Console.WriteLine("U Active/Pasive " + ActiveThreadList.Count.ToString() + "/" + PasiveThreadList.Count.ToString());
                     }
