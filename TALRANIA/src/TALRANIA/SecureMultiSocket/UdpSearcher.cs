@@ -102,8 +102,12 @@ namespace TALRANIA.SecureMultiSocket
 
             DataReply reply = new DataReply(this.ReplyBuffer);
 
-            // A reply counts only if it echoes this step's counter and total (1 of 2). Any other
-            // reply ends the search with false.
+            // A reply counts only if it echoes this step's service, counter and total (1 of 2). Any
+            // other reply ends the search with false.
+            if (reply.serviceID != request.serviceID) {
+                return false;
+            }
+
             if (reply.trialCounter != request.trialCounter) {
                 return false;
             }
@@ -163,6 +167,9 @@ namespace TALRANIA.SecureMultiSocket
             }
 
             reply = new DataReply(this.ReplyBuffer);
+            if (reply.serviceID != request.serviceID) {
+                return false;
+            }
             if (reply.trialCounter != request.trialCounter) {
                 return false;
             }

@@ -108,6 +108,7 @@ namespace TALRANIA.SecureMultiSocket
 				}
 
 				DataRequest newRequest = new DataRequest(ClientRequestBuffer);
+				if (newRequest.serviceID != currentServiceID) continue;
 				ClientPort = ((IPEndPoint)ClientEndPoint).Port;
 
 				DataReply newReply = new DataReply();
