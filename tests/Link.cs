@@ -14,9 +14,9 @@ namespace TALRANIA.Tests
         public readonly SecureServer Listener = new SecureServer(0);
         public readonly SecureClientSocket Client;
         public SecureServerSocket Server;
-        public readonly Inbox ClientRt = new Inbox(), ServerRt = new Inbox(), ServerIqp = new Inbox(), ServerData = new Inbox();
+        public readonly Inbox ClientRt = new Inbox(), ClientIqp = new Inbox(), ServerRt = new Inbox(), ServerIqp = new Inbox(), ServerData = new Inbox();
 
-        public Link(Action<SecureClientSocket> addSockets = null)
+        public Link(Action<SecureClientSocket> addSockets = null, bool useUdp = false)
         {
             var joined = new ManualResetEventSlim();
             Listener.OnNewClient += (s, e) =>
@@ -27,8 +27,9 @@ namespace TALRANIA.Tests
                 Server.OnReceiveData += (o, r) => ServerData.Add(r);
                 joined.Set();
             };
-            Client = new SecureClientSocket(1, IPAddress.Loopback, Listener.Port, false, false);
+            Client = new SecureClientSocket(1, IPAddress.Loopback, Listener.Port, false, useUdp);
             Client.OnReceiveDataRT += (o, r) => ClientRt.Add(r);
+            Client.OnReceiveDataIqp += (o, r) => ClientIqp.Add(r);
             (addSockets ?? (c => c.AddSocket()))(Client);
             Client.Connect("127.0.0.1", Listener.Port);
             if (!joined.Wait(10000) || !SpinWait.SpinUntil(() => Client.Connected, 10000))

@@ -1,8 +1,12 @@
 using System;
+using System.Collections;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Mono.Security.Cryptography;
 using TALRANIA.SecureMultiSocket;
 using Xunit;
@@ -100,6 +104,86 @@ namespace TALRANIA.Tests
                 link.Client.SendDataRT(new byte[] { 0x42 });
                 Assert.Equal(new byte[] { 0x42 }, link.ServerRt.Take());
             }
+        }
+    
+
+        [Fact]
+        public void ClientTrustsTheServerOnlyWhenItEchoesTheChallengedId()
+        {
+            foreach (long shift in new long[] { 1, 0 })
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                using (var runner = new AppSocketRunner())
+                using (var client = new SecureClientSocket(1, IPAddress.Loopback, port, false, false))
+                {
+                    var connected = new ManualResetEventSlim();
+                    client.OnConnected += (o, e) => connected.Set();
+                    client.AddSocket();
+                    client.Connect("127.0.0.1", port);
+                    var peer = new AppSocket(listener.AcceptTcpClient(), false);
+                    peer.OnIdn += (o, e) => peer.SendIdn(e.IdnData + shift, null);
+                    Assert.True(peer.AuthenticateAsServer());
+                    runner.AddSocket(peer);
+                    Assert.Equal(shift == 0, connected.Wait(shift == 0 ? 10000 : 3000));
+                    peer.Dispose();
+                }
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void UdpDataReachesTheClientOnceItsSearchFindsTheLink()
+        {
+            using (var link = new Link(useUdp: true))
+            {
+                var found = Task.Run(() => link.Server.ProcessUdp());
+                Thread.Sleep(200);
+                link.Server.SendDataListenerUdpPort(null);
+                Assert.True(found.Wait(20000), "the search never reached the link");
+                Assert.Null(found.Exception);
+                byte[] data = { 0x49, 0x51, 0x50 };
+                link.Server.SendDataUdp(data);
+                Assert.Equal(data, link.ClientIqp.Take(15000));
+            }
+        }
+
+        [Fact]
+        public void UdpSearchRefusesAServerOfAnotherService()
+        {
+            using (var other = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var searcher = new UdpSearcher { multicastPort = ((IPEndPoint)other.Client.LocalEndPoint).Port })
+            {
+                // Answers both steps of the search, echoing each step as a server of service 7.
+                Task.Run(() =>
+                {
+                    for (var from = new IPEndPoint(IPAddress.Any, 0); ;)
+                    {
+                        var request = new DataRequest(other.Receive(ref from));
+                        var reply = new byte[100];
+                        int length = new DataReply { serviceID = 7, trialCounter = request.trialCounter, trialTotal = request.trialTotal }.SerializeToPacket(reply);
+                        other.Send(reply, length, from);
+                    }
+                });
+                Assert.False(searcher.ServerFinder(IPAddress.Loopback, 99));
+            }
+        }
+
+        [Fact]
+        public void WorkersBeyondTheIdlePoolStopWhenTheirLinksClose()
+        {
+            var flags = BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+            var worker = typeof(SecureServerSocket).GetNestedType("SecureServerSocketThread", flags);
+            var links = Enumerable.Range(0, 60).Select(i => new SecureServerSocket(7000L + i)).ToList();
+            var ours = ((IList)worker.GetField("ActiveThreadList", flags).GetValue(null)).Cast<object>()
+                .Where(w => links.Contains(worker.GetField("ChannelHandled", flags).GetValue(w))).ToList();
+            links.ForEach(l => l.Dispose());
+            var pool = (IList)worker.GetField("PasiveThreadList", flags).GetValue(null);
+            var dropped = ours.Where(w => !pool.Contains(w)).ToList();
+            Assert.NotEmpty(dropped);
+            foreach (var w in dropped)
+                Assert.True(((Thread)worker.GetField("_ExecutionThread", flags).GetValue(w)).Join(3000), "a dropped worker still runs");
         }
     }
 }
