@@ -27,8 +27,8 @@ namespace TALRANIA.Net.Wpf
         }
 
         /// <summary>
-        /// Pings until the call reports success, then lists the ETF keys to fill the combo box. If
-        /// the control is loaded again with rd already set, the live subscription is dropped first.
+        /// Pings once, then lists the ETF keys to fill the combo box. If the control is loaded
+        /// again with rd already set, the live subscription is dropped first.
         /// </summary>
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
@@ -39,11 +39,8 @@ namespace TALRANIA.Net.Wpf
             {
                 rd = new Redis(App.RedisIp, App.RedisPort);
                 aResult = false;
-                while (!aResult)
-                {
-                    rd.Ping("Form600_ETF List", ref aResult, ref ErrMsg);
-                    Console.WriteLine("Ping ->");
-                }
+                rd.Ping("Form600_ETF List", ref aResult, ref ErrMsg);
+                Console.WriteLine("Ping ->");
             }
             else
                 rd.Unsubscribe(ref aResult, ref ErrMsg);
@@ -55,6 +52,7 @@ namespace TALRANIA.Net.Wpf
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
             rd.Dispose();
+            rd = null;
         }
 
         Redis rd;
@@ -114,6 +112,11 @@ namespace TALRANIA.Net.Wpf
             if (String.IsNullOrEmpty(data)) return;
             this.Dispatcher.Invoke(DispatcherPriority.Normal, (Action)(() =>
             {
+                // Each message carries the whole side, so it replaces that side's entries.
+                if (BS == "BID")
+                    Bid.Clear();
+                else if (BS == "OFF")
+                    Off.Clear();
                 string[] split_data = data.Split('|');
                 if (split_data.Length > 0)
                 {
@@ -275,6 +278,7 @@ namespace TALRANIA.Net.Wpf
         /// </summary>
         private void GetRedisData()
         {
+            if (cboStock.SelectedValue == null) return;
             theGrid.ItemsSource = null;
             book.Clear();
             Bid.Clear();
