@@ -191,6 +191,7 @@ namespace TALRANIA.Net.Wpf
         {
             if (data == null)
             {
+                isRequest = true;
                 return;
             }
 
