@@ -463,8 +463,15 @@ namespace TALRANIA.Net.Wpf
 			// LoadFilter has already emptied it before SetFilter runs at load and on close.
 			if ((chkFavStock.IsChecked.Value == true) || (chkStock.IsChecked.Value == true) || (chkSector.IsChecked.Value == true)) { ListFilterAllStock.Clear(); }
 			if(chkFavStock.IsChecked.Value == true) {
-				tbFilter.Text += " Favstock " + listBoxStockSelect.Items.Count + " items, "; 
+				tbFilter.Text += " Favstock " + App.ListFavStock.Count + " items, "; 
 				isFavStock = true;
+				foreach (string stock in App.ListFavStock)
+				{
+					if (ListFilterAllStock.Exists(items => items.ToUpper() == stock.ToUpper()) == false)
+					{
+						ListFilterAllStock.Add(stock);
+					}
+				}
 			}
 			if ((chkStock.IsChecked.Value == true) && (listBoxStockSelect.Items.Count > 0))
 			{
