@@ -177,7 +177,7 @@ namespace TALRANIA.Net.Wpf
                 "Net Buy Sell Broker", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(950,600),true,false)},
             {306,new StFormList(306,typeof(NetBuySellBrokerDomesticLayout).ToString(),
                 "Net Buy Sell Broker Domestic", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(950,600),true,false)},
-            {307,new StFormList(307,typeof(NetBuySellBrokerDomesticLayout).ToString(),
+            {307,new StFormList(307,typeof(NetBuySellBrokerForeignLayout).ToString(),
                 "Net Buy Sell Broker Foreign", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(950,600),true,false)},
             {308,new StFormList(308,typeof(NetBuySellStockLayout).ToString(),
                 "Net Buy Sell Stock", FormsCollectionManager.S21FormCategories.Generic,new System.Windows.Size(950,600),true,false)},
