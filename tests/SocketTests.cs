@@ -105,7 +105,6 @@ namespace TALRANIA.Tests
                 Assert.Equal(new byte[] { 0x42 }, link.ServerRt.Take());
             }
         }
-    
 
         [Fact]
         public void ClientTrustsTheServerOnlyWhenItEchoesTheChallengedId()
